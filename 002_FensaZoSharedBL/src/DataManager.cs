@@ -71,13 +71,13 @@ namespace FensaZo.Shared.BL
             // date.
             if(modifiedAfter.HasValue) predicate = $"({predicate}) and ModifiedAt>{modifiedAfter.Value.Ticks}";
 
-            // nameof keeps the sort column tied to the interface property, so a rename fails at
+            // nameof keeps the sort column tied to the entity property, so a rename fails at
             // compile time instead of producing a bad query.
-            const string sortColumn = nameof(IBusinessEntity.ModifiedAt);
+            const string sortColumn = nameof(Asset.ModifiedAt);
 
             // Oldest changes come first, so an upload that stops partway has already sent the
             // earlier edits.
-            var items = LocalDatabase.GetItemsByFilterSort<T>(predicate, sort: sortColumn);
+            var items = LocalDatabase.GetItemsByFilterSort<T>(predicate, sortColumn: sortColumn);
             return items;
         }
 
@@ -88,9 +88,9 @@ namespace FensaZo.Shared.BL
             // flagged.
             var predicate = $"AssetID=? and Type=? and IsSyncPending=1";
             var predicateParams = new object[] { assetID , (int)ImageType.Regular};
-            const string sortColumn = nameof(IBusinessEntity.ModifiedAt);
+            const string sortColumn = nameof(ImageItem.ModifiedAt);
 
-            var items = LocalDatabase.GetItemsByFilterSort<ImageItem>(predicate, predicateParams, sort: sortColumn);
+            var items = LocalDatabase.GetItemsByFilterSort<ImageItem>(predicate, predicateParams, sortColumn: sortColumn);
             return items;
         }
 
@@ -431,7 +431,7 @@ namespace FensaZo.Shared.BL
 
         #region "Contact"
         //Get the contacts
-        public static IEnumerable<Contact> GetContactsByFilterSort(string whereClause = null, object[] args = null, string sortColumn = null, string sortOrder = null, int? topN = default(int?))
+        public static List<Contact> GetContactsByFilterSort(string whereClause = null, object[] args = null, string sortColumn = null, string sortOrder = null, int? topN = default(int?))
         {
             return LocalDatabase.GetItemsByFilterSort<Contact>(whereClause, args, sortColumn, sortOrder, topN);
         }
@@ -475,7 +475,7 @@ namespace FensaZo.Shared.BL
         }
 
         //Get the location records
-        public static IEnumerable<Location> GetActiveLocations()
+        public static List<Location> GetActiveLocations()
         {
             // Rows flagged as deleted are kept locally but left out of this result.
             var list = LocalDatabase.GetItemsByFilterSort<Location>("IsDeleted=0");

@@ -1050,7 +1050,7 @@ namespace FensaZo.Shared.BL
                 signatureController.IsHidden = true;
                 groupControls.Add(Util.CloneObject(signatureController) as MobileSignature);
 
-                var groupDelivery = Util.CloneObject(_button) as MobileButton;
+                groupDelivery = Util.CloneObject(_button) as MobileButton;
                 groupDelivery.Caption = TextResources.form_get_delivery_proof_lbl;
                 groupDelivery.IsMultipleButtons = true;
                 groupDelivery.IsHidden = false;

@@ -671,7 +671,7 @@ namespace FensaZo.Shared.BL
 
             if (success && processedCount > 0)
             {
-                Logger.Track("DownloadAssets", new NameValue("count", processedCount), startTime: startTime, webAPITotalTimeTaken: totalApiCallTime);
+                Logger.Track("DownloadAssets", new NameValue("count", processedCount), startTime: startTime, timeApiCalls: totalApiCallTime);
             }
             Logger.Log(LogSeverity.Info, string.Format("Finish. Success: {0}. Updated {1} assets", success, processedCount));
             Logger.LogTimeTaken(startTime, "TIME_DOWNLOAD_ASSETS");
@@ -829,7 +829,7 @@ namespace FensaZo.Shared.BL
             while (success && contacts.Count == DATA_BATCH_SIZE_CONTACT);
             if (success && processedCount > 0)
             {
-                Logger.Track("DownloadContacts", new NameValue("count", processedCount), startTime: startTime, webAPITotalTimeTaken: totalApiCallTime);
+                Logger.Track("DownloadContacts", new NameValue("count", processedCount), startTime: startTime, timeApiCalls: totalApiCallTime);
                 // The cached count is refreshed only after a successful download that returned
                 // rows.
                 g.Settings.ContactsCount = ContactManager.GetCount();
@@ -910,7 +910,7 @@ namespace FensaZo.Shared.BL
             if (processedCount > 0) LocationManager.UpdateHasLocations();
             if (success && processedCount > 0)
             {
-                Logger.Track("DownloadLocations", new NameValue("count", processedCount), startTime: startTime, webAPITotalTimeTaken: totalApiCallTime);
+                Logger.Track("DownloadLocations", new NameValue("count", processedCount), startTime: startTime, timeApiCalls: totalApiCallTime);
                 g.Settings.LocationsCount = LocationManager.GetCount();
             }
             Logger.Log(LogSeverity.Info, string.Format("Updated locations in {0} contacts", contactsUpdated));
@@ -1166,7 +1166,7 @@ namespace FensaZo.Shared.BL
         static void DeleteInvalidDataCache()
         {
             var whereClause = "IsValid=0";
-            DataManager.DeleteItems<DataCache>(whereClause);
+            DataManager.DeleteItems<DataCache>(whereClause, null);
         }
 
 

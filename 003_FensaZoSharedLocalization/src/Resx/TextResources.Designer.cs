@@ -5655,5 +5655,32 @@ namespace FensaZo.Shared.Localization.Resx {
                 return ResourceManager.GetString("print_label_error_not_selected", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to DONE.
+        /// </summary>
+        public static string action_bar_modal_done {
+            get {
+                return ResourceManager.GetString("action_bar_modal_done", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No lockers available.
+        /// </summary>
+        public static string err_locker_no_lockers_avail {
+            get {
+                return ResourceManager.GetString("err_locker_no_lockers_avail", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to {0}: {1} open.
+        /// </summary>
+        public static string label_locker_title_no_of_open {
+            get {
+                return ResourceManager.GetString("label_locker_title_no_of_open", resourceCulture);
+            }
+        }
     }
 }
