@@ -35,6 +35,7 @@ namespace FensaZo.Shared.BL
         public List<LockerBank> EnabledLockerBanks { get; set; }
         public List<AssetAlert> ActiveAssetAlerts { get; set; }
         public List<ReserveLocker> AvailabledReserveLockers { get; set; }
+        public List<ReserveLocker> Lockers { get; set; }
         public List<LockerBank> SelectedLockerBanks { get; set; }
         public ReserveLocker SelectedRearLocker { get; set; }
         public Cookie LockerSessionCookie { get; set; }

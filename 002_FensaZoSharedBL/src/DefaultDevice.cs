@@ -23,6 +23,8 @@ namespace FensaZo.Shared.BL
 
         public bool IsZebraDevice => false;
 
+        public bool IsSimulator => false;
+
         public void SetAppContext(object context)
         {
         }

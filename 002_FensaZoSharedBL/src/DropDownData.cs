@@ -40,12 +40,13 @@ namespace FensaZo.Shared.BL
         public bool IsDeleted { get; set; }
         public bool IsMultiSelectEnabled { get; set; }
         public bool IsAccessibilityRequired { get; set; }
+        public string FilterBindingName { get; set; }
 
         public DropdownData() { }
 
         public DropdownData(int? value, string t1, string t2 = null, string t3 = null, string t4 = null,
             bool isSelected = false, bool IsAccessibilityRequired = false, EventHandler onItemSelected = null,
-            string uniqueID = null)
+            string uniqueID = null, string filterBindingName = null)
         {
             Value = value;
             DisplayText1 = t1;
@@ -56,6 +57,7 @@ namespace FensaZo.Shared.BL
             // fires during construction.
             IsSelected = isSelected;
             UniqueID = uniqueID;
+            FilterBindingName = filterBindingName;
             OnItemSelected = onItemSelected;
         }
 

@@ -180,6 +180,19 @@ namespace FensaZo.Shared.BL
     }
 
     /// <summary>
+    /// Captions a layout shows outside its controls.
+    /// </summary>
+    public class LayoutSettings
+    {
+        public MobileDisplayText RearLoading { get; set; }
+
+        public LayoutSettings()
+        {
+            RearLoading = new MobileDisplayText { Caption = FensaZo.Shared.Localization.Resx.TextResources.home_rear_lockers };
+        }
+    }
+
+    /// <summary>
     /// Form layout with its controls; MobileControls and MobileGroupControls hold LayoutControl
     /// subclasses polymorphically.
     /// </summary>
@@ -219,10 +232,13 @@ namespace FensaZo.Shared.BL
 
         public int MailCount { get; set; }
 
+        public LayoutSettings Settings { get; set; }
+
         public Layout()
         {
             MobileControls = new List<LayoutControl>();
             MobileGroupControls = new List<LayoutControl>();
+            Settings = new LayoutSettings();
         }
 
         public string Serialize()

@@ -43,6 +43,27 @@ namespace FensaZo.Shared.BL
         }
 
         /// <summary>
+        /// Debug trace of the calling method; without a message it marks the method's start.
+        /// </summary>
+        public static void Log(string message = null, [CallerFilePath] string sourceFile = null, [CallerMemberName] string method = null)
+        {
+            Log(LogSeverity.Debug, message ?? "Start", null, sourceFile, method);
+        }
+
+        /// <summary>
+        /// Marks a point of the calling method by its category ("Finish").
+        /// </summary>
+        public static void Log(LogSeverity severity, Category category, [CallerFilePath] string sourceFile = null, [CallerMemberName] string method = null)
+        {
+            Log(severity, category.ToString(), null, sourceFile, method);
+        }
+
+        public static void LogError(Exception ex, [CallerFilePath] string sourceFile = null, [CallerMemberName] string method = null)
+        {
+            Log(LogSeverity.Error, ex.Message, ex, sourceFile, method);
+        }
+
+        /// <summary>
         /// Calls to this method, including evaluation of their arguments, are removed from builds
         /// without the DEBUG symbol.
         /// </summary>
@@ -255,7 +276,7 @@ namespace FensaZo.Shared.BL
         /// Each name may appear only once: a duplicate name among nv1 to nv5, or one equal to an
         /// "x-" key, makes Dictionary.Add throw.
         /// </summary>
-        public static void Track(string eventName, NameValue nv1 = null, NameValue nv2 = null, NameValue nv3 = null, NameValue nv4 = null, NameValue nv5 = null, DateTime? startTime = null, double timeApiCalls = 0, string caller = null, [CallerFilePath] string sourceFile = null, [CallerMemberName] string method = null)
+        public static void Track(string eventName, NameValue nv1 = null, NameValue nv2 = null, NameValue nv3 = null, NameValue nv4 = null, NameValue nv5 = null, DateTime? startTime = null, double timeApiCalls = 0, string caller = null, string step = null, [CallerFilePath] string sourceFile = null, [CallerMemberName] string method = null)
         {
             var properties = new Dictionary<string, string>();
             // Null values are replaced by "<null>" so the property still shows up instead of being
@@ -283,6 +304,8 @@ namespace FensaZo.Shared.BL
             if (caller == null)
                 caller = Util.GetMethodName(sourceFile, method);
             properties.Add("x-caller", caller);
+            if (step != null)
+                properties.Add("x-step", step);
             // The device and user values added here may be null; XamarinInsightsTrack strips null
             // values before sending.
             if (g.Device != null)

@@ -33,6 +33,8 @@ namespace FensaZo.Shared.BL
 
         public static NameValue TrackingNumber(string value) => new NameValue("trackingNumber", value);
 
+        public static NameValue TrackingNumbers(string value) => new NameValue("trackingNumbers", value);
+
         public static NameValue TrackingNumbers(IEnumerable<string> values) => new NameValue("trackingNumbers", values == null ? null : string.Join(",", values));
 
         public static NameValue LockerNumber(object value) => new NameValue("lockerNumber", value?.ToString());

@@ -389,6 +389,16 @@ namespace FensaZo.Shared.BL
             return list == null || list.Count == 0;
         }
 
+        /// <summary>The rest of the stream from its current position.</summary>
+        public static byte[] StreamToBytes(this Stream stream)
+        {
+            using (var memoryStream = new MemoryStream())
+            {
+                stream.CopyTo(memoryStream);
+                return memoryStream.ToArray();
+            }
+        }
+
         private static readonly MethodInfo memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
         /// <summary>

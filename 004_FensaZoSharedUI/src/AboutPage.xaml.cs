@@ -1,6 +1,5 @@
 using FensaZo.Shared.BL;
 using FensaZo.Shared.Localization;
-using FensaZo.Shared.Utils;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -9,7 +9,6 @@ using FensaZo.Shared.BL;
 using FensaZo.Shared.Localization;
 using FensaZo.Shared.Localization.Resx;
 using Xamarin.Forms;
-using FensaZo.Shared.BL.COMMS;
 using System.Globalization;
 using System.IO;
 

@@ -11,6 +11,8 @@ namespace FensaZo.Shared.UI
     public partial class App : Application
     {
         public static Data g => Data.Instance;
+        public static App Instance => (App)Current;
+        public IDevice Device => g.Device;
         public static ILocalize CurrentLocalize { get; set; }
         public static string Locale => CurrentLocalize.GetCurrentCultureInfo().TextInfo.CultureName;
         public static ISoundService SoundService { get; set; }
@@ -128,7 +130,7 @@ namespace FensaZo.Shared.UI
             App.Current.MainPage = new PrimaryNavigationPage(new LoginPage());
         }
 
-        private void LoadHomePage()
+        public static void LoadHomePage()
         {
             App.Current.MainPage = new PrimaryNavigationPage(new HomePage());
         }

@@ -1,6 +1,6 @@
 using System;
 using Xamarin.Forms;
-using PbStyles = FensaZo.Shared.BL.Styles;
+using FensaZo.Shared.BL;
 
 namespace FensaZo.Shared.UI
 {

@@ -713,6 +713,14 @@ namespace FensaZo.Shared.UI {
                 await ShowDialog("Not Implemented", "This feature is not yet implemented.", TextResources.button_close);
             }
         }
+        async Task DoSyncTrans(bool showProgressBar) {
+            // The menu sync runs at once, without the queue-count check, and tells the user when
+            // there is no network.
+            if (showProgressBar) ShowProcessingDialog(TextResources.sync_progress, true);
+            await DoSyncTrans(true, 0);
+            if (showProgressBar) ShowProcessingDialog(TextResources.sync_progress, false);
+        }
+
         async Task DoSyncTrans() {
             if (SyncManager.SyncQueueCount < 1) {
                 // The background sync only runs when the sync queue is empty. If another sync is
@@ -771,7 +779,7 @@ namespace FensaZo.Shared.UI {
 
             if (progressReporter != null) {
                 SyncProgress progress = new SyncProgress(true);
-                progressReporter.Report(progress);
+                ((IProgress<SyncProgress>)progressReporter).Report(progress);
             }
 
             IsCheckForSyncAndLoadRunning = false;

@@ -9,7 +9,6 @@ using Xamarin.Forms.Xaml;
 
 namespace FensaZo.Shared.UI
 {
-    [XamlFilePath("Pages/ImageGalleryPage.xaml")]
 	public partial class ImageGalleryPage : PbContentPage
 	{
         ImageGalleryViewModel vm;

@@ -7,7 +7,6 @@ using Xamarin.Forms.Xaml;
 namespace FensaZo.Shared.UI
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]
-    [XamlFilePath("Pages/ImagePreviewPage.xaml")]
     public partial class ImagePreviewPage : CarouselPage
     {
         private ImagePreviewModel vm;

@@ -12,7 +12,6 @@ using System;
 using Rg.Plugins.Popup.Services;
 using ZXing.Net.Mobile.Forms;
 using FensaZo.Shared.Localization;
-using FensaZo.Shared.BL.ServiceReferences;
 
 #endregion
 
@@ -278,7 +277,7 @@ namespace FensaZo.Shared.UI
             {
                 if (item.IsSelected)
                 {
-                    ZXing.Result scanResult = new ZXing.Result(item.DisplayText1, null, null, ZXing.BarcodeFormat.Predefined_Galvato_ID_SendBy);
+                    ZXing.Result scanResult = new ZXing.Result(item.DisplayText1, null, null, ZXing.BarcodeFormat.All_1D);
                     KeepOpen = true;
                     await Navigation.PushAsync(new WorkflowPage(CollectionType.Shipment, WorkFlowType.Manual, scanResult, true));
                 }

@@ -5,7 +5,6 @@ using Xamarin.Forms.PlatformConfiguration;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using FensaZo.Shared.BL;
 using Rg.Plugins.Popup.Extensions;
-using static FensaZo.Shared.UI.Style.Theme;
 
 namespace FensaZo.Shared.UI
 {
@@ -16,15 +15,18 @@ namespace FensaZo.Shared.UI
     public class PbContentPage : ContentPage
     {
         public static Data g { get { return Data.Instance; } }
+        public static Data Global => g;
+        protected static Data PbDevice => g;
+        protected static Data app => g;
         public bool IsAndroid { get { return Device.RuntimePlatform == Device.Android; } }
         public bool IsIos { get { return Device.RuntimePlatform == Device.iOS; } }
 
-        public PbContentPage(bool useSafeArea = true)
+        public PbContentPage(bool useSafeArea = true, bool showLogo = false, bool keepOutBarcodeRouting = false)
         {
             string name = GetType().Name;
             Logger.Track("Page." + name);
             // Pages pushed on top of this one show a back button with no title text.
-            NavigationPage.SetBackButtonTitle(this, string.Empty);
+            Xamarin.Forms.NavigationPage.SetBackButtonTitle(this, string.Empty);
             this.On<iOS>().SetUseSafeArea(useSafeArea);
         }
 
@@ -74,7 +76,7 @@ namespace FensaZo.Shared.UI
         }
 
 
-        protected void AddSafeAreaPaddingBottom(Layout layout, int padding = 30)
+        protected void AddSafeAreaPaddingBottom(Xamarin.Forms.Layout layout, int padding = 30)
         {
             if (g.Device.Model == "iPhone X")
             {
@@ -85,7 +87,7 @@ namespace FensaZo.Shared.UI
             }
         }
 
-        protected void AddSafeAreaPaddingTopToActionBar(Layout layout)
+        protected void AddSafeAreaPaddingTopToActionBar(Xamarin.Forms.Layout layout)
         {
             if (g.Device.Model == "iPhone X")
             {
@@ -126,7 +128,7 @@ namespace FensaZo.Shared.UI
 
         public static INavigation ModalNavigation { get; set; }
 
-        public void ReloadListView(ListView listView)
+        public void ReloadListView(Xamarin.Forms.ListView listView)
         {
             // Resetting to null first makes the list rebuild even though the same source is
             // reassigned.

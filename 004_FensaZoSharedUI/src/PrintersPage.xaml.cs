@@ -12,12 +12,12 @@ namespace FensaZo.Shared.UI
         private PrintersViewModel vm;
 
         // Constructors:
-        public PrintersPage(bool keepOpen = true) : base(true)
+        public PrintersPage(bool isBackPage = true) : base(true)
         {
             this.InitializeComponent();
             this.BindingContext = this.vm = new PrintersViewModel(this);
 
-            this.vm.KeepOpen = keepOpen;
+            this.vm.KeepOpen = isBackPage;
         }
 
         // Overriden methods

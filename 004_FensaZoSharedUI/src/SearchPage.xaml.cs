@@ -9,6 +9,7 @@ namespace FensaZo.Shared.UI
     public partial class SearchPage : PbContentPage
     {
         SearchViewModel vm = null;
+        System.Windows.Input.ICommand BarcodeScannedCommand { get => g.BarcodeScannedCommand; set => g.BarcodeScannedCommand = value; }
 
         public SearchPage() : base(keepOutBarcodeRouting: true)
         {

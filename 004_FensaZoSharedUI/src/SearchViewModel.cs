@@ -868,7 +868,7 @@ namespace FensaZo.Shared.UI
         {
             object displayText = null;
             if (Field.FormItem != null)
-                displayText = Field.FormItem.GetValue();
+                displayText = ((FormItemBase)Field.FormItem).GetValue();
             else if (g.CurrentSelectedItem != null)
                 displayText = g.CurrentSelectedItem.DisplayText1;
             if (!string.IsNullOrEmpty(displayText?.ToString()))

@@ -120,6 +120,11 @@ namespace FensaZo.Shared.UI
 	    public List<DropdownData> SelectedOptions => Options?.FindAll(o => o.IsSelected);
 
 	    /// <summary>
+	    ///     Gets or sets whether a single-select choice may be cleared by tapping it again.
+	    /// </summary>
+	    public bool IsOptional { get; set; }
+
+	    /// <summary>
 	    ///     Gets or sets a value indicating whether [multi select].
 	    /// </summary>
 	    /// <value>
@@ -248,7 +253,7 @@ namespace FensaZo.Shared.UI
 
                 // Single-select keeps one item selected: tapping the current item again does not
                 // clear it.
-                if (!item.IsSelected)
+                if (!item.IsSelected && !IsOptional)
                     item.IsSelected = true;
             }
 

@@ -21,6 +21,7 @@ namespace FensaZo.Shared.UI
     public class ViewModelBase : BaseViewModel
     {
         public static Data g => Data.Instance;
+        public static Data My => Data.Instance;
 
         public bool IsAndroid
         {
@@ -261,6 +262,17 @@ namespace FensaZo.Shared.UI
         {
             get { return _isError; }
             set { SetProperty(ref _isError, value); }
+        }
+
+        public void ShowErrorMessage(string message)
+        {
+            ErrorMessage = message;
+            IsError = true;
+        }
+
+        public void Loading(bool isLoading)
+        {
+            IsBusy = isLoading;
         }
 
         private ICommand _popModalCommand;

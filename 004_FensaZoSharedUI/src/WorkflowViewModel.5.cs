@@ -368,7 +368,7 @@ namespace FensaZo.Shared.UI
                     ReserveLockerField = null;
                     CurrentTabName = tabName;
 
-                    Layout layout = Layouts[tabIndex];
+                    FensaZo.Shared.BL.Layout layout = Layouts[tabIndex];
                     SetCurrentLayout(layout);
 
                     SetTabVisibility();
@@ -523,7 +523,7 @@ namespace FensaZo.Shared.UI
 
         private async void DoSave()
         {
-            ShowFormLevelError(false);
+            ShowFormLevelError(false, null);
 
             asset.Timestamp = DateTime.UtcNow;
             asset.ModifiedAt = DateTime.UtcNow;

@@ -7,13 +7,10 @@ using FensaZo.Shared.UI.ViewModels;
 using Plugin.Vibrate;
 using DLToolkit.Forms.Controls;
 using System.Linq;
-using FensaZo.Shared.UI.Views;
-using FensaZo.Shared.UI.Views.Popups;
 using CarouselView.FormsPlugin.Abstractions;
 using ZXing.Net.Mobile.Forms;
 using ZXing;
 using ZXing.Mobile;
-using FensaZo.Shared.UI.Utilities;
 
 namespace FensaZo.Shared.UI
 {

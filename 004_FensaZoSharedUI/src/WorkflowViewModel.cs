@@ -8,7 +8,6 @@ using FensaZo.Shared.Localization.Resx;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Timers;
 
 namespace FensaZo.Shared.UI

@@ -56,7 +56,7 @@ namespace FensaZo.Shared.UI
                     {
                         // IsDeleted is nullable and read with .Value, so an item with no value
                         // here throws.
-                        if (asset.IsDeleted.Value)
+                        if (asset.IsDeleted)
                         {
                             await ShowDeletedScanPrompt(asset);
                         }
@@ -82,7 +82,7 @@ namespace FensaZo.Shared.UI
 
                         // Status 204 is shown as "disposed" in the duplicate prompt; disposed and
                         // deleted assets both go to that prompt instead of the form.
-                        if (asset.StatusID == 204 || asset.IsDeleted.Value)
+                        if (asset.StatusID == 204 || asset.IsDeleted)
                         {
                             Play(SoundType.DuplicateScan, VibrateType.Short);
                             await ShowDuplicateScanPrompt(asset);
@@ -300,7 +300,7 @@ namespace FensaZo.Shared.UI
             }
             else if (g.CurrentLayout.CollectionType == CollectionType.Asset)
             {
-                if (asset.IsDeleted.Value)
+                if (asset.IsDeleted)
                 {
                     title = string.Format(TextResources.asset_delete_dialog_title);
                     // ModifiedAt is read with .Value here, so an asset without it throws on this

@@ -347,6 +347,27 @@ namespace FensaZo.Shared.BL.Misc
     }
 }
 
+namespace FensaZo.Shared.BL.Enums
+{
+    /// <summary>
+    /// Form field names a task keys on (compared with FieldDef.FieldName as text).
+    /// </summary>
+    public enum TaskType
+    {
+        locker_bank,
+    }
+
+    /// <summary>
+    /// Fixed status ids (Asset.StatusID / OldStatusID) the UI tests for by name. The other fixed
+    /// ids (100 received, 101 ready for pickup, 102 delivered, 105 in locker, 204 disposed) are
+    /// written as numbers by their callers.
+    /// </summary>
+    public enum AssetStatus
+    {
+        Damaged = 107,
+    }
+}
+
 namespace LorriRa.Shipping.Api.Horizon.Enums
 {
     /// <summary>

@@ -19,6 +19,8 @@ namespace FensaZo.Shared.BL
 
         bool IsZebraDevice { get; }
 
+        bool IsSimulator { get; }
+
         /// <summary>Gives the implementation the platform's activity/context.</summary>
         void SetAppContext(object context);
 

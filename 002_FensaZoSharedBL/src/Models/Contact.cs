@@ -80,6 +80,15 @@ namespace FensaZo.Shared.BL
         [JsonProperty("location_full_name")]
         public string LocationFullName { get; set; }
 
+        [JsonProperty("mobile")]
+        public string Mobile { get; set; }
+
+        [JsonProperty("email")]
+        public string Email { get; set; }
+
+        [JsonProperty("is_notification")]
+        public bool IsNotification { get; set; }
+
         [JsonProperty("is_accessibility_required")]
         public bool IsAccessibilityRequired { get; set; }
 

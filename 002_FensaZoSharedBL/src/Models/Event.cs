@@ -10,13 +10,13 @@ namespace FensaZo.Shared.BL
     public class Event
     {
         [JsonProperty("id")]
-        public int? EventID { get; set; }
+        public int ID { get; set; }
 
         [JsonProperty("status_id")]
         public int? StatusID { get; set; }
 
         [JsonProperty("timestamp")]
-        public DateTime? Timestamp { get; set; }
+        public DateTime Timestamp { get; set; }
 
         [JsonProperty("signature_path")]
         public string SignaturePath { get; set; }

@@ -1,9 +1,7 @@
 using Rg.Plugins.Popup.Services;
 using FensaZo.Shared.BL;
-using FensaZo.Shared.BL.Base;
 using FensaZo.Shared.Localization.Resx;
 using System.Collections.Generic;
-using FensaZo.Shared.UI.Support;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -13,12 +11,13 @@ namespace FensaZo.Shared.UI.Pages
 	{
         private SelectOptionViewModel vm;
 
-        public SelectOptionPage(string formTitle, List<DropdownData> options, string notFoundMessage = null, bool multiSelect = false) : base(true)
+        public SelectOptionPage(string formTitle, List<DropdownData> options, string notFoundMessage = null, bool multiSelect = false, bool isOptional = false) : base(true)
 		{
 			InitializeComponent();
 
             // vm must be set before UpdateToolbarItems reads its commands.
             BindingContext = vm = new SelectOptionViewModel(this, formTitle, options, notFoundMessage, multiSelect);
+            vm.IsOptional = isOptional;
 
             UpdateToolbarItems(options);
         }
@@ -73,7 +72,7 @@ namespace FensaZo.Shared.UI.Pages
                 if (vm.MultiSelect)
                     data.IsSelected = !data.IsSelected;
                 else
-                    data.IsSelected = true;
+                    data.IsSelected = !(vm.IsOptional && data.IsSelected);
 
                 ((ListView) sender).SelectedItem = null;
             }

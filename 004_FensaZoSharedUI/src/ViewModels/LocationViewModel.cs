@@ -8,7 +8,6 @@ using Plugin.Connectivity;
 using Acr.UserDialogs;
 using System.Windows.Input;
 using Rg.Plugins.Popup.Extensions;
-using FensaZo.Shared.UI.Utilities;
 
 namespace FensaZo.Shared.UI.ViewModels
 {
