@@ -1,19 +1,16 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
-using FensaZo.Shared.BL;
-using SQLite;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xunit;
 
 namespace FensaZo.Tests
 {
     /// <summary>
-    /// Puts the minimum of a platform in place so the app's own code can run in a test:
-    /// DependencyService lookups work, and ISQLite opens plain database files in a temp folder.
+    /// Puts the app's platform in place so the app's own code can run in a test: the Android
+    /// stand-in's Forms.Init (main looper, timers, DependencyService finding the Android head's
+    /// registrations, so ISQLite is the head's own). $HOME is a temp folder, so the app's files
+    /// folder and database are the test run's own.
     /// </summary>
     public static class TestApp
     {
@@ -29,72 +26,14 @@ namespace FensaZo.Tests
                 if (initialized)
                     return;
                 Directory.CreateDirectory(DataFolder);
-                Device.PlatformServices = new HeadlessPlatformServices();
-                DependencyService.RegisterSingleton<ISQLite>(new FileSQLite(DataFolder));
+                Environment.SetEnvironmentVariable("HOME", DataFolder);
+                AndroidDevice.Handheld.PrepareAppFolders();
+                // Forms.Init makes the calling thread the app's main thread and gives it the
+                // looper's SynchronizationContext; the test runner's own context is put back.
+                var context = SynchronizationContext.Current;
+                Forms.Init(Android.App.Application.Context, null);
+                SynchronizationContext.SetSynchronizationContext(context);
                 initialized = true;
-            }
-        }
-
-        private class FileSQLite : ISQLite
-        {
-            private readonly string folder;
-
-            public FileSQLite(string folder)
-            {
-                this.folder = folder;
-            }
-
-            public SQLiteConnection GetConnection(string fileName, string licenseKey, string key, bool reset)
-            {
-                var path = Path.Combine(folder, fileName);
-                if (reset && File.Exists(path))
-                    File.Delete(path);
-                return new SQLiteConnection(path);
-            }
-
-            public bool Exists(string fileName) => File.Exists(Path.Combine(folder, fileName));
-
-            public void Delete(string fileName) => File.Delete(Path.Combine(folder, fileName));
-        }
-
-        private class HeadlessPlatformServices : IPlatformServices
-        {
-            public bool IsInvokeRequired => false;
-
-            public OSAppTheme RequestedTheme => OSAppTheme.Unspecified;
-
-            public string RuntimePlatform => "Test";
-
-            public void BeginInvokeOnMainThread(Action action) => action();
-
-            public Ticker CreateTicker() => throw new NotSupportedException();
-
-            public Assembly[] GetAssemblies() => new Assembly[0];
-
-            public string GetHash(string input) => input;
-
-            public string GetMD5Hash(string input) => input;
-
-            public Color GetNamedColor(string name) => Color.Default;
-
-            public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes) => 14;
-
-            public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint) => new SizeRequest();
-
-            public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
-
-            public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
-
-            public void OpenUriAction(Uri uri)
-            {
-            }
-
-            public void QuitApplication()
-            {
-            }
-
-            public void StartTimer(TimeSpan interval, Func<bool> callback)
-            {
             }
         }
     }

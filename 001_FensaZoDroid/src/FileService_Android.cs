@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using FensaZo.Shared.BL;
-using FensaZo.Shared.resources;
 
 namespace FensaZo.Droid
 {

@@ -68,6 +68,7 @@ namespace Android.App
         private State state = State.None;
         private bool hasFocus;
         private LayoutInflater layoutInflater;
+        private View decorView;
 
         /// <summary>Activities created and not yet destroyed, oldest first (the task's back stack).</summary>
         public static IReadOnlyList<Activity> Activities
@@ -89,6 +90,12 @@ namespace Android.App
         public IWindowManager WindowManager
         {
             get { return Android.Views.WindowManager.Default; }
+        }
+
+        /// <summary>The view with focus in the activity's window (its decor view while the window has focus).</summary>
+        public View CurrentFocus
+        {
+            get { return hasFocus ? (decorView ?? (decorView = new Android.Widget.FrameLayout(this))) : null; }
         }
 
         public LayoutInflater LayoutInflater

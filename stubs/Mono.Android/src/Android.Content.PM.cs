@@ -3,6 +3,8 @@
 // permissions; both are plain sets the host may change (e.g. install another app).
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace Android.Content.PM
 {
@@ -36,6 +38,12 @@ namespace Android.Content.PM
     public class PackageInfo : Java.Lang.Object
     {
         public string PackageName { get; internal set; }
+
+        /// <summary>android:versionName of the app's manifest.</summary>
+        public string VersionName { get; internal set; }
+
+        /// <summary>android:versionCode of the app's manifest.</summary>
+        public int VersionCode { get; internal set; }
     }
 
     public class PackageManager : Java.Lang.Object
@@ -65,7 +73,35 @@ namespace Android.Content.PM
                     throw new NameNotFoundException(packageName);
                 }
             }
-            return new PackageInfo { PackageName = packageName };
+            var info = new PackageInfo { PackageName = packageName };
+            if (packageName == Context.AppPackageName)
+            {
+                ReadManifest(info);
+            }
+            return info;
+        }
+
+        /// <summary>The version of the app, from the AndroidManifest.xml embedded in the app assembly.</summary>
+        private static void ReadManifest(PackageInfo info)
+        {
+            XNamespace android = "http://schemas.android.com/apk/res/android";
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            {
+                string name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.EndsWith("AndroidManifest.xml", StringComparison.OrdinalIgnoreCase));
+                if (name == null)
+                {
+                    continue;
+                }
+                using (var stream = assembly.GetManifestResourceStream(name))
+                {
+                    var root = XDocument.Load(stream).Root;
+                    info.VersionName = (string)root.Attribute(android + "versionName");
+                    int code;
+                    int.TryParse((string)root.Attribute(android + "versionCode"), out code);
+                    info.VersionCode = code;
+                }
+                return;
+            }
         }
 
         internal static bool IsGranted(string permission)

@@ -24,6 +24,10 @@ namespace Android.Content
         private static readonly List<Intent> startedIntents = new List<Intent>();
         private static readonly PackageManager packageManager = new PackageManager();
         private static readonly Resources resources = new Resources();
+        private static readonly ContentResolver contentResolver = new ContentResolver();
+        private static readonly AssetManager assets = new AssetManager();
+
+        public const string InputMethodService = "input_method";
 
         /// <summary>The app's package name, as in its manifest.</summary>
         public static string AppPackageName { get; set; } = "com.pb.fensazo";
@@ -46,6 +50,21 @@ namespace Android.Content
         public virtual Resources Resources
         {
             get { return resources; }
+        }
+
+        public virtual ContentResolver ContentResolver
+        {
+            get { return contentResolver; }
+        }
+
+        public virtual AssetManager Assets
+        {
+            get { return assets; }
+        }
+
+        public virtual Java.Lang.Object GetSystemService(string name)
+        {
+            return name == InputMethodService ? Android.Views.InputMethods.InputMethodManager.Default : null;
         }
 
         /// <summary>Implicit intents the app asked the system to start (nothing else is installed to take them).</summary>

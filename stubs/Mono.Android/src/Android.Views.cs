@@ -99,6 +99,14 @@ namespace Android.Views
 
         public int Id { get; set; }
 
+        /// <summary>All views are in the activity's one window.</summary>
+        public Android.OS.IBinder WindowToken
+        {
+            get { return windowToken; }
+        }
+
+        private static readonly Android.OS.IBinder windowToken = new Android.OS.WindowToken();
+
         public ViewGroup Parent { get; internal set; }
 
         public ViewStates Visibility { get; set; }

@@ -310,10 +310,10 @@ namespace Xamarin.Forms.Platform.Android
 
     internal sealed class AppStorage : IIsolatedStorageFile
     {
-        /// <summary>The app's files folder (Android's Context.FilesDir), under $HOME.</summary>
+        /// <summary>The app's files folder (Android's Context.FilesDir), which is the app's personal folder.</summary>
         public static string Root
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".local", "share", global::Android.Content.Context.AppPackageName, "files"); }
+            get { return Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create); }
         }
 
         private static string Full(string path)
