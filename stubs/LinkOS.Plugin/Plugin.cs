@@ -1,7 +1,8 @@
 // Stand-in for the LinkOS.Plugin package (Zebra Link-OS SDK, LinkOS.Plugin): ConnectionBuilder,
 // ZebraPrinterFactory and the Bluetooth/USB discoverers. There is no radio: the printers the
 // device "has" are kept in the static StandInPrinters registry, and a connection keeps in memory
-// what was written to it, so a printed label can be read back.
+// what was written to it, so a printed label can be read back; a printer that is not ready refuses
+// what is written.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -199,6 +200,11 @@ namespace LinkOS.Plugin
             lock (StandInPrinters.Locker)
             {
                 var e = StandInPrinters.Get(Address);
+                // a printer that is not ready (cover open, out of media) takes no label
+                if (!e.IsReady)
+                {
+                    throw new ConnectionException("Printer " + Address + " is not ready to print");
+                }
                 if (data != null)
                 {
                     e.Written.Write(data, 0, data.Length);

@@ -64,9 +64,20 @@ namespace AndroidDevice
             }
             HttpTracker.Start();
             PrepareAppFolders();
+            AddPrinters();
             var device = new Handheld();
             device.StartApp();
             return device;
+        }
+
+        /// <summary>
+        /// The Bluetooth label printers paired with the handheld, which discovery reports: one
+        /// ready, and one that is not ready to print (its cover is open), so it refuses a label.
+        /// </summary>
+        public static void AddPrinters()
+        {
+            LinkOS.Plugin.StandInPrinters.Add("AC:3F:A4:52:10:01", "ZQ520 Mail Room");
+            LinkOS.Plugin.StandInPrinters.Add("AC:3F:A4:52:10:02", "ZQ320 Loading Dock", isReady: false);
         }
 
         /// <summary>
