@@ -160,7 +160,7 @@ namespace FensaZo.Shared.UI
 
         public string GroupCountDisplay
         {
-            get { return string.Format("{0} {1}", TextResources.form_package_count_total, GroupCount); }
+            get { return string.Format(TextResources.form_package_count_total, GroupCount); }
         }
 
         public bool IsCurrentFieldTrackingNumber

@@ -78,7 +78,11 @@ namespace FensaZo.Shared.UI
             g.CurrentAsset = asset;
 
             if (IsCurrentFieldTrackingNumber)
+            {
                 asset.IsDecoded = true;
+                // The parameter hides the form's asset field: a decoded tracking number makes it the form's asset.
+                this.asset = asset;
+            }
             AssetManager.ProcessAssetImages(asset);
             await ShowFormData();
             Logger.Log(LogSeverity.Debug, category: Category.Finish);
