@@ -77,7 +77,9 @@ namespace FensaZo.Shared.UI
                 Logger.Track("Search.Package.TrackingNumber",
                                 NameValue.TrackingNumber(g.ScanResult.Text),
                                 NameValue.ScanMode(ScanModeType.Barcode));
-                Navigation.PushAsync(new WorkflowPage(CollectionType.Retrieve, WorkFlowType.Retrieve, g.ScanResult, false));
+                // No layout serves Retrieve.Retrieve: the scanned package opens as a typed or
+                // hardware-scanned search does (HomeViewModel.ExecuteSearchAsync).
+                Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.UPDATE, g.ScanResult, false));
             }
 
             // SearchByName decides what a selected item means: a name search opens its package

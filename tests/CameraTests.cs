@@ -1,0 +1,203 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Android.OS;
+using AndroidDevice;
+using FensaZo.Shared.BL;
+using FensaZo.Shared.UI;
+using Xamarin.Forms;
+using Xunit;
+using ZXing;
+using ZXing.Common;
+
+namespace FensaZo.Tests
+{
+    /// <summary>
+    /// Camera scanning and scan routing on the stand-in device: the tracking field's camera button
+    /// opens ScanPage, the camera sees a PNG (made here with ZXing.Net's writer) and the result goes
+    /// back to the workflow that opened it; a hardware scan reaches the page on top.
+    /// </summary>
+    [Collection("App")]
+    public class CameraTests
+    {
+        private static Data g => Data.Instance;
+
+        private static void OnDevice(Action<Handheld> body)
+        {
+            var context = SynchronizationContext.Current;
+            var user = g.CurrentUser;
+            var command = g.BarcodeScannedCommand;
+            try
+            {
+                TestApp.Init();
+                Looper.PrepareMainLooper();
+                var device = Handheld.Launch();
+                try
+                {
+                    // a clerk who may receive: the workflow page gets its Receive and Edit layouts
+                    g.CurrentUser = new User { UserName = "anna.clerk@northwind.example", HasBasicReceive = true };
+                    g.Layouts = null;
+                    body(device);
+                }
+                finally
+                {
+                    CloseDialogs(device);
+                    device.Shutdown();
+                }
+            }
+            finally
+            {
+                g.CurrentUser = user;
+                g.Layouts = null;
+                g.BarcodeScannedCommand = command;
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+
+        /// <summary>Dialogs outlive the device: those the scans opened are closed.</summary>
+        private static void CloseDialogs(Handheld device)
+        {
+            for (var i = 0; i < 5 && device.Screen().Contains("\ndialog ("); i++)
+                Run(device, "back");
+        }
+
+        private static WorkflowPage Open(Handheld device, WorkFlowType workflowType)
+        {
+            var page = new WorkflowPage(CollectionType.PACKAGE, workflowType);
+            Application.Current.MainPage.Navigation.PushAsync(page);
+            device.WaitIdle();
+            return page;
+        }
+
+        private static string Run(Handheld device, string command)
+        {
+            bool quit;
+            return device.Execute(command, out quit);
+        }
+
+        private static Page Top => Application.Current.MainPage.Navigation.NavigationStack.Last();
+
+        [Fact]
+        public void CameraScanFromTrackingFieldGoesBackToItsWorkflow()
+        {
+            OnDevice(device =>
+            {
+                var page = Open(device, WorkFlowType.RECEIVE);
+                var tapped = Run(device, "tap buttonScan");
+                Assert.True(Top is ScanPage, tapped);
+
+                // a picture without a barcode: the camera goes on scanning and nothing is handed on
+                var blank = Run(device, "camera " + Png(null));
+                Assert.StartsWith("camera: no barcode found", blank);
+                Assert.IsType<ScanPage>(Top);
+                Assert.Null(g.LastScanResult);
+
+                var screen = Run(device, "camera " + Png("1Z12345E0205271688"));
+
+                Assert.StartsWith("camera: read CODE_128 1Z12345E0205271688", screen);
+                Assert.Same(page, Top);
+                // WorkflowPage.OnAppearing took the result and handed it to ProcessScanResult,
+                // which found the tracking field to scan into
+                Assert.Null(g.LastScanResult);
+                Assert.Equal("1Z12345E0205271688", g.ScanResult.Text);
+                Assert.Contains("labelToast \"Successful Scan\"", screen);
+            });
+        }
+
+        [Fact]
+        public void HardwareScanRunsTheCommandOfThePageOnTop()
+        {
+            OnDevice(device =>
+            {
+                // two Receive workflows (Receive looks nothing up on the server), one over the other
+                var below = Open(device, WorkFlowType.RECEIVE);
+                var top = Open(device, WorkFlowType.RECEIVE);
+                Assert.Same(((WorkflowViewModel)top.BindingContext).BarcodeScannedCommand, g.BarcodeScannedCommand);
+
+                Handheld.SendScan(device.Activity, "123456789012");
+                device.WaitIdle();
+                Assert.Contains("labelToast \"Successful Scan\"", device.Screen());
+
+                // back on the page below, it takes the scanner again
+                CloseDialogs(device);
+                Application.Current.MainPage.Navigation.PopAsync();
+                device.WaitIdle();
+                Assert.Same(below, Top);
+                Assert.DoesNotContain("Successful Scan", device.Screen());
+                Assert.Same(((WorkflowViewModel)below.BindingContext).BarcodeScannedCommand, g.BarcodeScannedCommand);
+
+                Handheld.SendScan(device.Activity, "123456789012");
+                device.WaitIdle();
+                Assert.Contains("labelToast \"Successful Scan\"", device.Screen());
+            });
+        }
+
+        /// <summary>A PNG of a Code 128 barcode of the text (null: a blank picture), in a temp file.</summary>
+        private static string Png(string text)
+        {
+            int width = 400, height = 160;
+            var gray = Enumerable.Repeat((byte)255, width * height).ToArray();
+            if (text != null)
+            {
+                var writer = new BarcodeWriterPixelData
+                {
+                    Format = BarcodeFormat.CODE_128,
+                    Options = new EncodingOptions { Width = width, Height = height, Margin = 20 }
+                };
+                var pixels = writer.Write(text);
+                width = pixels.Width;
+                height = pixels.Height;
+                gray = new byte[width * height];
+                for (var i = 0; i < gray.Length; i++)
+                    gray[i] = pixels.Pixels[i * 4];
+            }
+
+            var raw = new MemoryStream();
+            for (var y = 0; y < height; y++)
+            {
+                raw.WriteByte(0);
+                raw.Write(gray, y * width, width);
+            }
+            var idat = new MemoryStream();
+            using (var zlib = new ZLibStream(idat, CompressionLevel.Optimal, true))
+                zlib.Write(raw.ToArray());
+
+            var header = new byte[13];
+            BigEndian(width).CopyTo(header, 0);
+            BigEndian(height).CopyTo(header, 4);
+            header[8] = 8; // bit depth; colour type 0 (grey)
+            var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", idat.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+
+            var file = Path.Combine(TestApp.DataFolder, "camera-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(file, png.ToArray());
+            return file;
+        }
+
+        private static void Chunk(Stream png, string type, byte[] data)
+        {
+            var typed = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            png.Write(BigEndian(data.Length));
+            png.Write(typed);
+            uint crc = 0xFFFFFFFF;
+            foreach (var b in typed)
+            {
+                crc ^= b;
+                for (var k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            png.Write(BigEndian((int)(crc ^ 0xFFFFFFFF)));
+        }
+
+        private static byte[] BigEndian(int value)
+        {
+            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+        }
+    }
+}
