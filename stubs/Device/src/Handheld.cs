@@ -27,7 +27,7 @@ namespace AndroidDevice
     {
         public const string Help =
             "commands: screen | tap TARGET | type TARGET TEXT | enter TARGET | scan DATA | sign | camera FILE |\n" +
-            "          answer TEXT | back | sleep | resume | wait SECONDS | quit   (TARGET: AutomationId, else visible text; quote it when it has spaces)";
+            "          answer TEXT | back | sleep | resume | network on|off | wait SECONDS | quit   (TARGET: AutomationId, else visible text; quote it when it has spaces)";
 
         // DataWedge's intent output: the action the app's profile sends and the extras it reads.
         public const string ScanAction = "pb.bradelin.scan";
@@ -248,6 +248,9 @@ namespace AndroidDevice
                         break;
                     case "resume":
                         message = Resume();
+                        break;
+                    case "network":
+                        message = Network(Need(args, 1, "network on|off"));
                         break;
                     case "wait":
                         message = Wait(Need(args, 1, "wait SECONDS"));
@@ -560,6 +563,22 @@ namespace AndroidDevice
             activity.PerformResume();
             activity.PerformWindowFocusChanged(true);
             return null;
+        }
+
+        /// <summary>Switches the device's network on or off, as Plugin.Connectivity reports it to the app.</summary>
+        private string Network(string state)
+        {
+            switch (state.ToLowerInvariant())
+            {
+                case "on":
+                    Plugin.Connectivity.CrossConnectivity.ForcedState = true;
+                    return null;
+                case "off":
+                    Plugin.Connectivity.CrossConnectivity.ForcedState = false;
+                    return null;
+                default:
+                    throw new DeviceException("usage: network on|off");
+            }
         }
 
         private string Wait(string seconds)
