@@ -68,7 +68,8 @@ namespace FensaZo.Tests
         public void FormEntryShowsNamePickedAfterItWasBound()
         {
             // FormItemPopupListView binds the entry to the asset first and sets the display name
-            // by field name afterwards.
+            // by field name afterwards. Bindings apply at once only on the main thread.
+            Android.OS.Looper.PrepareMainLooper();
             var asset = new Asset(CollectionType.Package);
             var entry = new Entry { BindingContext = asset };
             entry.SetBinding(Entry.TextProperty, "RecipientName");
