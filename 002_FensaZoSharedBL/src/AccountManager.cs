@@ -105,7 +105,9 @@ namespace FensaZo.Shared.BL
                 Logger.Log(LogSeverity.Info, "Validation failed. Clear local password.");
                 user.Password = null;
                 user.OktaRefreshToken = null;
-                SaveUser(user);
+                // only a user who signed in here has a row (keyed by the server's user id) to clear
+                if (user.ID != 0)
+                    SaveUser(user);
             }
 
             if (loginResponse.IsSuccess)

@@ -113,7 +113,8 @@ namespace FensaZo.Shared.BL
 
             if (useBasicAuth) {
                 var (username, password) = GetBasicAuthCredentials();
-                defaultHeaders.Authorization = AuthenticationHeaderBasic(username, password);
+                if (username != null)
+                    defaultHeaders.Authorization = AuthenticationHeaderBasic(username, password);
 
             } else {
                 AddAuthToken(cookieContainer);
@@ -782,9 +783,9 @@ namespace FensaZo.Shared.BL
                     return ("QA_BASIC_AUTH_USERNAME", "QA_BASIC_AUTH_PASSWORD");
             }
 
-            // Environments not listed here have no basic-auth credentials, so a sys_setting GET
-            // there throws before the request is sent.
-            throw new ArgumentOutOfRangeException("Environment", g.Settings.Environment, null);
+            // Environments not listed here (PROD, the default, among them) have no basic-auth
+            // credentials: their sys_setting GET is sent without them.
+            return (null, null);
         }
     }
 }

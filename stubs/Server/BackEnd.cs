@@ -1,6 +1,6 @@
 // Stand-in for the app's back end (see Program.cs), the endpoints on g.Settings.HostURL:
 //   GET  /ping                         {"now": server UTC time}
-//   GET  /sys_setting                  Basic auth (seed: basic_auth) → system settings
+//   GET  /sys_setting                  Basic auth (seed: basic_auth) when sent → system settings
 //   POST /login?mobile                 {"refresh_token"} (from the sign-in service) or {"username","password"}
 //                                      → cookies authToken + access_token, header user_id, body = user metadata
 //   POST /refresh_token?mobile         authToken cookie → new authToken + access_token cookies; 401 when expired
@@ -37,8 +37,10 @@ namespace FensaZo.Stubs.Server
 
             app.MapGet("/sys_setting", (HttpContext c) =>
             {
+                // Basic auth is checked when sent: the app has credentials for its DEV, SANDBOX
+                // and QA1-4 environments only, and sends none from the others (PROD, the default)
                 var (user, password) = Program.BasicCredentials(c);
-                if (!store.IsClient("basic_auth", user, password))
+                if (c.Request.Headers.ContainsKey("Authorization") && !store.IsClient("basic_auth", user, password))
                     return Program.Error(401, "Unauthorized");
                 lock (store.Sync)
                     return Program.Json(SysSetting(store));
@@ -55,8 +57,9 @@ namespace FensaZo.Stubs.Server
                     var refreshToken = (string)body["refresh_token"];
                     if (refreshToken != null)
                     {
-                        if (store.RefreshTokens.TryGetValue(refreshToken, out var userId))
-                            user = store.FindUser(userId);
+                        var userId = store.RefreshTokenUser(refreshToken);
+                        if (userId != null)
+                            user = store.FindUser(userId.Value);
                     }
                     else if (body["username"] != null)
                     {

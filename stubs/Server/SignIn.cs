@@ -113,8 +113,7 @@ namespace FensaZo.Stubs.Server
                     store.AuthCodes.Remove(code);
                     if (grant.ExpiresAt <= DateTime.UtcNow || grant.ClientId != id || grant.RedirectUri != (string)form["redirect_uri"])
                         return Program.Error(400, "invalid_grant", "error");
-                    var refreshToken = Store.NewToken(32);
-                    store.RefreshTokens[refreshToken] = grant.UserId;
+                    var refreshToken = store.NewRefreshToken(grant.UserId);
                     return Program.Json(new JsonObject
                     {
                         ["token_type"] = "Bearer",

@@ -4,12 +4,13 @@
 # 127.0.0.1 (/etc/hosts), makes a local CA and a server certificate for them with openssl and
 # trusts the CA system-wide (.NET on Linux reads /etc/ssl/certs), then listens on
 # https://127.0.0.1:443 and http://127.0.0.1:$SERVER_HTTP_PORT (8080). Every step is idempotent.
-# Certificates live outside the repository ($SERVER_CERT_DIR); pid and log under /tmp.
+# Certificates live outside the repository, in one place for the machine ($SERVER_CERT_DIR);
+# pid and log under /tmp.
 # Needs root (hosts file, CA store, port 443). Usage: stubs/Server/start.sh [extra server args]
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 HTTP_PORT="${SERVER_HTTP_PORT:-8080}"
-CERT_DIR="${SERVER_CERT_DIR:-$HOME/.local/share/fensazo-stub-server/certs}"
+CERT_DIR="${SERVER_CERT_DIR:-/var/lib/fensazo-stub-server/certs}"
 PID_FILE=/tmp/fensazo-stub-server.pid
 LOG_FILE=/tmp/fensazo-stub-server.log
 # the hosts the code names: the back end and web host (Setting/Data account types), the gateway
@@ -18,9 +19,19 @@ HOSTS="tracking-commercial.example tracking-government.example api-qa.gateway.ex
 
 as_root() { if [ "$(id -u)" = 0 ]; then "$@"; else sudo "$@"; fi; }
 
+# 0. the tools this script uses (a clean machine may lack them)
+missing=""
+command -v openssl >/dev/null 2>&1 || missing="$missing openssl"
+command -v update-ca-certificates >/dev/null 2>&1 || missing="$missing ca-certificates"
+command -v curl >/dev/null 2>&1 || missing="$missing curl"
+if [ -n "$missing" ]; then
+    as_root apt-get update -qq >/dev/null
+    as_root env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $missing >/dev/null
+fi
+
 # 1. hosts file
 for h in $HOSTS; do
-    if ! grep -Eq "^[[:space:]]*127\.0\.0\.1[[:space:]].*(^|[[:space:]])$h([[:space:]]|$)" /etc/hosts; then
+    if ! awk -v h="$h" '$1 == "127.0.0.1" { for (i = 2; i <= NF; i++) if ($i == h) found = 1 } END { exit !found }' /etc/hosts; then
         echo "127.0.0.1 $h" | as_root tee -a /etc/hosts >/dev/null
     fi
 done

@@ -16,8 +16,11 @@ namespace FensaZo.Shared.BL
         public const string AuthTokenPropertyName = nameof(AuthToken);
         public const string OktaRefreshTokenPropertyName = nameof(OktaRefreshToken);
 
+        /// <summary>
+        /// The server's user id (AccountManager takes it from the login answer's user_id header,
+        /// ServiceHelper sends it back), so one row per user: not a local counter.
+        /// </summary>
         [PrimaryKey]
-        [AutoIncrement]
         [JsonIgnore]
         public int ID { get; set; }
 
