@@ -19,6 +19,16 @@ HOSTS="tracking-commercial.example tracking-government.example api-qa.gateway.ex
 
 as_root() { if [ "$(id -u)" = 0 ]; then "$@"; else sudo "$@"; fi; }
 
+# 0. the tools this script uses (a clean machine may lack them)
+missing=""
+command -v openssl >/dev/null 2>&1 || missing="$missing openssl"
+command -v update-ca-certificates >/dev/null 2>&1 || missing="$missing ca-certificates"
+command -v curl >/dev/null 2>&1 || missing="$missing curl"
+if [ -n "$missing" ]; then
+    as_root apt-get update -qq >/dev/null
+    as_root env DEBIAN_FRONTEND=noninteractive apt-get install -y -qq --no-install-recommends $missing >/dev/null
+fi
+
 # 1. hosts file
 for h in $HOSTS; do
     if ! awk -v h="$h" '$1 == "127.0.0.1" { for (i = 2; i <= NF; i++) if ($i == h) found = 1 } END { exit !found }' /etc/hosts; then
