@@ -40,6 +40,10 @@ namespace FensaZo.Tests
                     // a clerk who may receive: the workflow page gets its Receive and Edit layouts
                     g.CurrentUser = new User { UserName = "anna.clerk@northwind.example", HasBasicReceive = true };
                     g.Layouts = null;
+                    g.CurrentAssetGroup.Clear();
+                    // a scan of an earlier test may still be answered on this launch
+                    device.WaitIdle();
+                    CloseDialogs(device);
                     body(device);
                 }
                 finally
@@ -117,7 +121,7 @@ namespace FensaZo.Tests
                 var top = Open(device, WorkFlowType.RECEIVE);
                 Assert.Same(((WorkflowViewModel)top.BindingContext).BarcodeScannedCommand, g.BarcodeScannedCommand);
 
-                Handheld.SendScan(device.Activity, "123456789012");
+                Handheld.SendScan(device.Activity, "123456789036");
                 device.WaitIdle();
                 Assert.Contains("labelToast \"Successful Scan\"", device.Screen());
 
@@ -129,7 +133,7 @@ namespace FensaZo.Tests
                 Assert.DoesNotContain("Successful Scan", device.Screen());
                 Assert.Same(((WorkflowViewModel)below.BindingContext).BarcodeScannedCommand, g.BarcodeScannedCommand);
 
-                Handheld.SendScan(device.Activity, "123456789012");
+                Handheld.SendScan(device.Activity, "123456789029");
                 device.WaitIdle();
                 Assert.Contains("labelToast \"Successful Scan\"", device.Screen());
             });
