@@ -87,7 +87,7 @@ namespace FensaZo.Shared.UI
             {
                 if (vm.SearchByName)
                 {
-                    g.CurrentLayout = LayoutManager.GetLayouts(CollectionType.Retrieve, WorkFlowType.Map)[0];        //hard-coding Map as the easy solution for now
+                    g.CurrentLayout = LayoutManager.GetLayouts(CollectionType.Package, WorkFlowType.Edit)[0];        //hard-coding the package Edit layout (no Retrieve/Map layout is ever loaded)
                     Page p = new PackageListPage(g.CurrentSelectedItem);
                     vm.PushPage(p);
                     vm.SearchByName = false;

@@ -279,7 +279,7 @@ namespace FensaZo.Shared.UI
                 {
                     ZXing.Result scanResult = new ZXing.Result(item.DisplayText1, null, null, ZXing.BarcodeFormat.All_1D);
                     KeepOpen = true;
-                    await Navigation.PushAsync(new WorkflowPage(CollectionType.Shipment, WorkFlowType.Manual, scanResult, true));
+                    await Navigation.PushAsync(new WorkflowPage(CollectionType.Package, WorkFlowType.Edit, scanResult, true));
                 }
             }
 
@@ -580,7 +580,7 @@ namespace FensaZo.Shared.UI
                     item.DisplayText1 = asset.TrackingNumber;
                     item.OnItemSelected += OnItemSelected;
 
-                    if (g.CurrentLayout.CollectionType == CollectionType.Shipment)
+                    if (g.CurrentLayout.CollectionType == CollectionType.Package)
                     {
                         item.DisplayText2 = GetTextFromDropDown(g.Carriers, asset.CarrierID);
                         item.DisplayText3 = ContactManager.GetContact(asset.RecipientID)?.Name;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
@@ -14,8 +15,11 @@ namespace FensaZo.Shared.BL
     /// the server assigns one. Custom field values and events are kept as JSON text columns.
     /// </summary>
     [JsonObject]
-    public class Asset : IBusinessEntity
+    public class Asset : IBusinessEntity, INotifyPropertyChanged
     {
+        /// <summary>Raised by SetProperty, so a form entry bound to the property shows the new value.</summary>
+        public event PropertyChangedEventHandler PropertyChanged;
+
         public const string CUSTOM_FIELD_PREFIX = "custom_";
 
         [PrimaryKey]
@@ -392,6 +396,7 @@ namespace FensaZo.Shared.BL
                     return;
                 }
                 property.SetValue(this, ConvertTo(value, property.PropertyType));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property.Name));
             }
             catch (Exception ex)
             {

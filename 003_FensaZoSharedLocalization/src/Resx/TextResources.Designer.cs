@@ -2403,7 +2403,7 @@ namespace FensaZo.Shared.Localization.Resx {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to  {0} total.
+        ///   Looks up a localized string similar to Total.
         /// </summary>
         public static string form_package_count_total {
             get {

@@ -335,7 +335,13 @@ namespace AndroidDevice
         private string Tap(string target)
         {
             CheckNoDialog();
-            var node = Find(target, n => n.Tap != null);
+            var node = Find(target, n => n.Tap != null || (n.Element is InputView && ((VisualElement)n.Element).IsEnabled));
+            if (node.Tap == null)
+            {
+                // a tap on an entry or editor focuses it, as a finger on the phone would
+                Focus((VisualElement)node.Element);
+                return null;
+            }
             Unfocus(node.Element as Element);
             if (node.Element is Picker)
             {
