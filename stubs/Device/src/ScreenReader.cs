@@ -67,6 +67,11 @@ namespace AndroidDevice
                 var current = ((MultiPage<Page>)page).CurrentPage;
                 return current == null ? page : Resolve(current, chain);
             }
+            if (page is CarouselPage)
+            {
+                var current = ((CarouselPage)page).CurrentPage;
+                return current == null ? page : Resolve(current, chain);
+            }
             return page;
         }
 
