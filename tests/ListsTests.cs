@@ -65,9 +65,9 @@ namespace FensaZo.Tests
         /// <summary>Signs in with the sign-in service's stored refresh token, then the first sync.</summary>
         private async Task SignInAndSync(string userName, string password)
         {
-            var token = "refresh-" + Guid.NewGuid().ToString("N");
+            string token;
             lock (store.Sync)
-                store.RefreshTokens[token] = Store.Id(store.FindUser(userName));
+                token = store.NewRefreshToken(Store.Id(store.FindUser(userName)));
             var user = DataManager.GetUser(userName) ?? new User();
             user.UserName = userName;
             user.OktaRefreshToken = token;
