@@ -149,6 +149,7 @@ namespace FensaZo.Shared.BL
             this.LockerBanks = new List<LockerBank>();
             this.SelectedLockerBanks = new List<LockerBank>();
             EnabledLockerBanks = new List<LockerBank>();
+            ActiveAssetAlerts = new List<AssetAlert>();
             AccountTypes = new List<AccountType>();
             LoadLoginPage = true;
         }
@@ -170,7 +171,7 @@ namespace FensaZo.Shared.BL
                 // An empty ServerURL falls back to the commercial server, the same URL as the
                 // first account type offered in LoadAccountType.
                 setting.ServerURL = "https://tracking-commercial.example";
-                setting.AccountType = "Commerical";
+                setting.AccountType = "Commercial";
             }
 
             // Defaults are applied before the values are read, so the log level and environment

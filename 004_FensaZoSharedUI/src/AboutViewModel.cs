@@ -44,8 +44,8 @@ namespace FensaZo.Shared.UI
 		{
 			get
 			{
-				// A default DateTime means there has never been a sync.
-				return g.Settings.LastSyncDate != default(DateTime);
+				// A default DateTime or Util.InitialDate (the settings' "never") means there has never been a sync.
+				return g.Settings.LastSyncDate != default(DateTime) && g.Settings.LastSyncDate != Util.InitialDate;
 			}
 		}
 		/// <summary>

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using FensaZo.Shared.BL;
@@ -6,18 +7,23 @@ using Xamarin.Forms;
 namespace FensaZo.Shared.UI
 {
     /// <summary>
-    /// Contact us page: the support line of the user's market country (else the country of the
-    /// app locale, else the United States), its hours, and the support code.
+    /// Contact us page: the support line of the country chosen on CountryListPage (else the user's
+    /// market country, else the country of the app locale, else the United States), its hours,
+    /// and the support code.
     /// </summary>
     public class ContactUsViewModel : ViewModelBase
     {
         private const string DefaultCountryCode = "US";
 
-        private readonly SupportContact contact;
+        // The country last chosen on CountryListPage, kept while the app runs.
+        private static string chosenCountryCode;
+
+        private SupportContact contact;
 
         public ContactUsViewModel() : base()
         {
-            contact = SupportContact.Find(g.CurrentUser?.MarketCountry)
+            contact = SupportContact.Find(chosenCountryCode)
+                ?? SupportContact.Find(g.CurrentUser?.MarketCountry)
                 ?? SupportContact.Find(GetLocaleCountryCode())
                 ?? SupportContact.Find(DefaultCountryCode);
         }
@@ -55,7 +61,22 @@ namespace FensaZo.Shared.UI
         private async Task ExecuteShowCountry()
         {
             // The list page has its own Done toolbar item, so it gets a navigation bar.
-            await PushModalPage(new SecondaryNavigationPage(new CountryListPage(), PbColor.SecondaryNavBar));
+            var page = new CountryListPage();
+            var list = (CountryListViewModel)page.BindingContext;
+            list.SelectedContact = list.SupportContacts.FirstOrDefault(o => o.CountryCode == contact.CountryCode);
+            list.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(CountryListViewModel.SelectedContact) && list.SelectedContact != null)
+                {
+                    contact = list.SelectedContact;
+                    chosenCountryCode = contact.CountryCode;
+                    OnPropertyChanged(nameof(ContactNumbers));
+                    OnPropertyChanged(nameof(ContactHours));
+                    OnPropertyChanged(nameof(ContactHours2));
+                    OnPropertyChanged(nameof(IsContactHours2Available));
+                }
+            };
+            await PushModalPage(new SecondaryNavigationPage(page, PbColor.SecondaryNavBar));
         }
 
         /// <summary>

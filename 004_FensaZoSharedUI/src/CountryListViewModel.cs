@@ -13,5 +13,13 @@ namespace FensaZo.Shared.UI
         }
 
         public List<SupportContact> SupportContacts { get; private set; }
+
+        private SupportContact _selectedContact;
+        /// <summary>The country whose support numbers Contact us shows; a tap on a row changes it.</summary>
+        public SupportContact SelectedContact
+        {
+            get { return _selectedContact; }
+            set { SetProperty(ref _selectedContact, value); }
+        }
     }
 }

@@ -4,6 +4,9 @@
 //   2. POST /saase2e/v3/securityServices/login    Bearer access_token, {"username","password"} → sessionToken
 //   3. GET  /oauth2/{server}/v1/authorize?...     sessionToken, state, redirect_uri → 302 Location redirect_uri?code=..&state=..
 //   4. POST /oauth2/{server}/v1/token             Basic client id:secret, form code + redirect_uri → refresh_token
+// and the gateway's password recovery (ServiceClient.SendForgotPasswordEmail):
+//   POST /horizon/users/password/email?passwordResetUrl=..&clientId=..   body: the e-mail as a JSON string → 200,
+//        recorded in Store.PasswordResetRequests (the same answer whether or not a user has that address)
 // Users and passwords are the seed's; a wrong password is refused in step 2 with 401. The
 // refresh token of step 4 is what the back end's POST /login?mobile takes.
 using System;
@@ -71,6 +74,39 @@ namespace FensaZo.Stubs.Server
                         ["expiresAt"] = Store.Iso(until),
                         ["user"] = new JsonObject { ["id"] = Store.Id(user), ["login"] = (string)user["user_name"] },
                     });
+                }
+            });
+
+            app.MapPost("/horizon/users/password/email", async (HttpContext c) =>
+            {
+                var clientId = Program.Query(c, "clientId");
+                var resetUrl = Program.Query(c, "passwordResetUrl");
+                string body;
+                using (var reader = new System.IO.StreamReader(c.Request.Body))
+                    body = await reader.ReadToEndAsync();
+                string email = null;
+                try
+                {
+                    email = JsonNode.Parse(body) is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+                }
+                catch (System.Text.Json.JsonException)
+                {
+                }
+                lock (store.Sync)
+                {
+                    if (!store.IsClientId("horizon", clientId))
+                        return Program.Json(new JsonObject { ["errorCode"] = "invalid_client", ["errorSummary"] = "Unknown clientId" }, 400);
+                    if (string.IsNullOrEmpty(resetUrl) || string.IsNullOrEmpty(email) || !email.Contains('@'))
+                        return Program.Json(new JsonObject { ["errorCode"] = "E0000001", ["errorSummary"] = "An e-mail address and passwordResetUrl are required" }, 400);
+                    store.PasswordResetRequests.Add(new JsonObject
+                    {
+                        ["email"] = email,
+                        ["passwordResetUrl"] = resetUrl,
+                        ["clientId"] = clientId,
+                        ["locale"] = c.Request.Headers["app-locale"].FirstOrDefault(),
+                        ["known_user"] = store.Users.Any(u => string.Equals((string)u["user_name"], email, StringComparison.OrdinalIgnoreCase)),
+                    });
+                    return Results.Ok();
                 }
             });
 

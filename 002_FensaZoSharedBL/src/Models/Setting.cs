@@ -343,7 +343,7 @@ namespace FensaZo.Shared.BL
         /// <summary>
         /// Switches to an environment and derives the URLs: WebURL is ServerURL (no trailing '/'),
         /// HostURL is WebURL + "/api"; the gateway (Horizon) is the production one for PROD and
-        /// PREPROD and the QA one otherwise.
+        /// PREPROD, the local server itself for LOCAL, and the QA one otherwise.
         /// </summary>
         public void SetEnvironment(Environments environment)
         {
@@ -355,7 +355,8 @@ namespace FensaZo.Shared.BL
             WebURL = serverUrl;
             HostURL = serverUrl + API_PATH;
             EnvironmentText = info != null ? info.Text : (environment == Environments.PROD ? string.Empty : environment.ToString());
-            HorizonApiUrl = isProduction ? "https://api.gateway.example/horizon" : "https://api-qa.gateway.example/horizon";
+            // A local server is its own gateway.
+            HorizonApiUrl = environment == Environments.LOCAL ? serverUrl + "/horizon" : isProduction ? "https://api.gateway.example/horizon" : "https://api-qa.gateway.example/horizon";
             HorizonClientId = isProduction ? "<PROD_HORIZON_CLIENT_ID>" : "<NONPROD_HORIZON_CLIENT_ID>";
             HorizonBasicAuthToken = isProduction ? "<PROD_HORIZON_BASIC_AUTH_TOKEN>" : "<NONPROD_HORIZON_BASIC_AUTH_TOKEN>";
         }

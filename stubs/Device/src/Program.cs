@@ -10,6 +10,12 @@ namespace AndroidDevice
         public static int Main(string[] args)
         {
             Console.OutputEncoding = System.Text.Encoding.UTF8;
+            // DEVICE_MANUFACTURER="Zebra Technologies" makes the handheld a Zebra device.
+            string manufacturer = Environment.GetEnvironmentVariable("DEVICE_MANUFACTURER");
+            if (!string.IsNullOrEmpty(manufacturer))
+            {
+                Android.OS.Build.Manufacturer = manufacturer;
+            }
             var device = Handheld.Launch();
             Console.WriteLine(device.Screen());
             string line;

@@ -2,6 +2,7 @@
 // on top, its title and toolbar items, each visible element with its AutomationId, type and text),
 // the native views of pages that have them (the camera page), the open dialogs and popups. Each
 // element is a Node that can be found by AutomationId or text, and tapped where a user could tap it.
+// A web view shows its address, or the text of its HTML; an image given as bytes its PNG size.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -422,6 +423,9 @@ namespace AndroidDevice
                         Leaf(indicator, depth, "ActivityIndicator", null, null, "running");
                     }
                     return;
+                case WebView web:
+                    Leaf(web, depth, "WebView", WebText(web.Source), null, web.Source is UrlWebViewSource ? "url" : "html");
+                    return;
                 case ProgressBar progress:
                     Leaf(progress, depth, "ProgressBar", ((int)Math.Round(progress.Progress * 100)) + "%", null, null);
                     return;
@@ -462,6 +466,20 @@ namespace AndroidDevice
             {
                 Walk(child, depth, tap);
             }
+        }
+
+        /// <summary>A web view's address, or the text of its HTML without tags (the first 300 characters).</summary>
+        private static string WebText(WebViewSource source)
+        {
+            if (source is UrlWebViewSource)
+            {
+                return ((UrlWebViewSource)source).Url;
+            }
+            string html = (source as HtmlWebViewSource)?.Html ?? string.Empty;
+            html = System.Text.RegularExpressions.Regex.Replace(html, "<(head|script|style)[^>]*>.*?</\\1>", " ", System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            string text = System.Net.WebUtility.HtmlDecode(System.Text.RegularExpressions.Regex.Replace(html, "<[^>]*>", " "));
+            text = System.Text.RegularExpressions.Regex.Replace(text, "\\s+", " ").Trim();
+            return text.Length > 300 ? text.Substring(0, 300) + "…" : text;
         }
 
         private void ReadList(ListView list, int depth, string notes)
@@ -703,7 +721,36 @@ namespace AndroidDevice
         private static string FileName(ImageSource source)
         {
             var file = source as FileImageSource;
+            if (file == null && source is StreamImageSource)
+            {
+                return StreamImage((StreamImageSource)source);
+            }
             return file?.File;
+        }
+
+        /// <summary>An image given as bytes: "png WIDTHxHEIGHT" (from the PNG header), else its size in bytes.</summary>
+        private static string StreamImage(StreamImageSource source)
+        {
+            try
+            {
+                using (var stream = source.Stream(System.Threading.CancellationToken.None).GetAwaiter().GetResult())
+                using (var copy = new System.IO.MemoryStream())
+                {
+                    stream.CopyTo(copy);
+                    byte[] b = copy.ToArray();
+                    if (b.Length >= 24 && b[0] == 0x89 && b[1] == (byte)'P' && b[2] == (byte)'N' && b[3] == (byte)'G')
+                    {
+                        int width = (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19];
+                        int height = (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23];
+                        return "png " + width + "x" + height;
+                    }
+                    return b.Length + " bytes";
+                }
+            }
+            catch (Exception)
+            {
+                return "unreadable";
+            }
         }
     }
 }
