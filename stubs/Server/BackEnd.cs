@@ -15,6 +15,7 @@
 //   GET  /app_setting[/{name}], GET|PUT /user_setting[/{name}]
 //   PUT  /device/{id}                               stores the device info
 //   GET|DELETE /image/{path}                        images uploaded with assets
+//   locker_bank/locker_detail, locker_reservation   lockers and their reservations (Lockers.cs)
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -148,11 +149,13 @@ namespace FensaZo.Stubs.Server
                 });
             }
 
+            Lockers.Map(api, store);
+
             api.MapGet("asset/{id:int}", (HttpContext c, int id) => One(store, c, "asset", id));
             api.MapGet("contact/{id:int}", (HttpContext c, int id) => One(store, c, "contact", id));
 
             api.MapPost("asset", (Delegate)(Func<HttpContext, Task<IResult>>)(c => SaveAsset(store, c, null)));
-            api.MapPut("asset/rear_load", (Delegate)(Func<HttpContext, Task<IResult>>)(c => SaveAsset(store, c, null)));
+            api.MapPut("asset/rear_load", (Delegate)(Func<HttpContext, Task<IResult>>)(c => SaveAsset(store, c, null, true)));
             api.MapPut("asset/{id:int}", (HttpContext c, int id) => SaveAsset(store, c, id));
             api.MapPost("contact", (Delegate)(Func<HttpContext, Task<IResult>>)(c => SaveContact(store, c, null)));
             api.MapPut("contact/{id:int}", (HttpContext c, int id) => SaveContact(store, c, id));
@@ -338,6 +341,13 @@ namespace FensaZo.Stubs.Server
                 if (row["location_id"] != null) copy["location_name"] = store.LocationFullName((int?)row["location_id"], delimiter);
                 if (row["recipient_location_id"] != null) copy["recipient_location_name"] = store.LocationFullName((int?)row["recipient_location_id"], delimiter);
             }
+            else if (entity == "locker_bank" && Lockers.Counts(store, row) is JsonObject counts)
+            {
+                // counts as the bank's lockers stand now
+                copy["available_locker_counts"] = counts["available_locker_counts"].DeepClone();
+                copy["total_available_locker_counts"] = counts["total_available_locker_counts"].DeepClone();
+                copy["locker_counts"] = counts["locker_counts"].DeepClone();
+            }
             return copy;
         }
 
@@ -357,7 +367,7 @@ namespace FensaZo.Stubs.Server
         /// "image" base64 and "ref_id") are kept under /image/{path} and answered in "image_refs";
         /// every save adds an event to "events".
         /// </summary>
-        static async Task<IResult> SaveAsset(Store store, HttpContext c, int? id)
+        static async Task<IResult> SaveAsset(Store store, HttpContext c, int? id, bool rearLoad = false)
         {
             var incoming = await Program.ReadObject(c);
             if (incoming == null)
@@ -441,6 +451,7 @@ namespace FensaZo.Stubs.Server
                 row["events"] = events;
                 if (isNew)
                     table.Add(row);
+                Lockers.Fill(store, c, row, rearLoad);
 
                 var answer = Out(store, "asset", row, null);
                 answer["image_refs"] = imageRefs;
