@@ -22,7 +22,7 @@ namespace FensaZo.Shared.UI
             {
                 SetDefaultDeliverTo(dd);
                 g.CurrentReceipient = dd;
-                if ((g.CurrentLayout.WorkFlowType == WorkFlowType.New || g.CurrentLayout.WorkFlowType == WorkFlowType.Reroute)
+                if ((g.CurrentLayout.WorkFlowType == WorkFlowType.New || g.CurrentLayout.WorkFlowType == WorkFlowType.Reroute || IsRearLoading)
                     && g.IsLockerDefined)
                 {
                     // When offline, the method returns before the other field handlers and before

@@ -107,7 +107,8 @@ namespace FensaZo.Shared.UI
 
         public bool IsRearLoading
         {
-            get => (g.CurrentWorkFlowType == WorkFlowType.LockerRearLoad);
+            // the Rear Locker tile opens the Locker workflow
+            get => (g.CurrentWorkFlowType == WorkFlowType.LockerRearLoad || g.CurrentWorkFlowType == WorkFlowType.Locker);
         }
 
         public bool ShowHeroMenu { get => HeroMenuText.HasValue(); }
