@@ -197,6 +197,11 @@ namespace FensaZo.Shared.BL
         [JsonIgnore]
         public bool IsInLocker => LockerNumber.HasValue;
 
+        /// <summary>The locker bank as the locker bank field binds it (layout name "LockerIDS").</summary>
+        [Ignore]
+        [JsonIgnore]
+        public int? LockerIDS { get => LockerBankID; set => LockerBankID = value; }
+
         #endregion
 
         #region Kept as JSON text
