@@ -1,14 +1,21 @@
 // Stand-in for the part of Xamarin.Forms.Platform.Android's Platform that the core relies on without
 // drawing: every element of the app's pages is platform-enabled (so alerts, busy signals and other
 // pending page actions go out), and pages get Appearing/Disappearing as their renderers would give
-// when shown or hidden (main page, modal stack, navigation stacks).
+// when shown or hidden (main page, modal stack, navigation stacks). A page pushed on a navigation
+// stack appears, and the one under it disappears, from the main looper once the push transition
+// has run, as the navigation renderer's fragment transaction shows it on a phone.
 using System.Linq;
+using Android.OS;
 using Xamarin.Forms.Internals;
 
 namespace Xamarin.Forms.Platform.Android
 {
     internal static class HeadlessPlatform
     {
+        // Android's fragment open transition, which the navigation renderer waits out on a push.
+        private const int TransitionDuration = 220;
+
+        private static readonly Handler handler = new Handler(Looper.MainLooper);
         private static Page shown;
 
         public static void Attach(Application application)
@@ -37,13 +44,20 @@ namespace Xamarin.Forms.Platform.Android
             {
                 navigation.Pushed += (s, e) =>
                 {
-                    var stack = navigation.Navigation.NavigationStack;
-                    if (stack.Count > 1)
-                    {
-                        ((IPageController)stack[stack.Count - 2]).SendDisappearing();
-                    }
                     Enable(e.Page);
-                    ((IPageController)e.Page).SendAppearing();
+                    handler.PostDelayed(() =>
+                    {
+                        // a page popped or covered again before its transition ended never appears
+                        if (navigation.CurrentPage != e.Page)
+                        {
+                            return;
+                        }
+                        foreach (var page in navigation.Navigation.NavigationStack.Where(p => p != e.Page).ToList())
+                        {
+                            ((IPageController)page).SendDisappearing();
+                        }
+                        ((IPageController)e.Page).SendAppearing();
+                    }, TransitionDuration);
                 };
                 navigation.Popped += (s, e) =>
                 {
