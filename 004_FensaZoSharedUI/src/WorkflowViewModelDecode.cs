@@ -258,7 +258,7 @@ namespace FensaZo.Shared.UI
 
                 // These checks read the form field `asset`, while the text comes from parameter
                 // `a`. Callers pass the same object.
-                if (g.CurrentWorkFlowType == WorkFlowType.Receive || (g.CurrentWorkFlowType == WorkFlowType.Inventory && (!asset.IsDelivered && !asset.IsInLocker)))
+                if (g.CurrentWorkFlowType == WorkFlowType.Receive || ((g.CurrentWorkFlowType == WorkFlowType.Inventory || g.CurrentWorkFlowType == WorkFlowType.Edit) && (!asset.IsDelivered && !asset.IsInLocker)))
                 {
                     title = TextResources.form_duplicate_scan_dialog_title;
                     messageTemplate = TextResources.form_duplicate_scan_dialog_message;
