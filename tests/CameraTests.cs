@@ -108,6 +108,8 @@ namespace FensaZo.Tests
                 Assert.Null(g.LastScanResult);
                 Assert.Equal("1Z12345E0205271688", g.ScanResult.Text);
                 Assert.Contains("labelToast \"Successful Scan\"", screen);
+                device.WaitIdle();
+                Assert.Contains("#tracking_number \"1Z12345E0205271688\"", device.Screen());
             });
         }
 
