@@ -251,17 +251,20 @@ namespace FensaZo.Shared.BL
     public enum FormState
     {
         Form = 0,
-        Item = 1,
         List = 2,
         Group = 3,
-        GroupForm = 4,
-        SingleForm = 5,
-        Bulk = 6,
         Locked = 7,
         AllowSave = 8,
 
-        single = SingleForm,
+        // the item form (the layout's controls) and the group form (its group controls) of a
+        // layout go by several names
+        Item = Form,
+        SingleForm = Form,
+        single = Form,
+        GroupForm = Group,
         group = Group,
+        // the signature page signs the whole group in the group form
+        Bulk = Group,
     }
 
     public enum PageResults
@@ -276,8 +279,9 @@ namespace FensaZo.Shared.BL
         CaptureImage = 7,
         TakePicturerOnOpen = 8,
         PictureDelete = 9,
-        SignaturePage = 10,
-        DeliveryImagePage = 11,
+        // the workflow page reads the signature page's Updated and the camera page's OK by the page's name
+        SignaturePage = Updated,
+        DeliveryImagePage = OK,
         EditAssets = 12,
         EditPanels = 13,
         PackageChange = 14,

@@ -1,0 +1,236 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.OS;
+using AndroidDevice;
+using FensaZo.Shared.BL;
+using FensaZo.Shared.UI;
+using FensaZo.Shared.BL.Packages;
+using FensaZo.Stubs.Server;
+using Program = FensaZo.Stubs.Server.Program;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using PCLCrypto;
+using Plugin.Connectivity;
+using Xamarin.Forms;
+using Xunit;
+
+namespace FensaZo.Tests
+{
+    /// <summary>
+    /// Deliver (issue step 7): a group delivery on the stand-in device, from the scans to the
+    /// server, with a signature and a photo, against the stand-in server started in-process; and
+    /// the rule that hides save while a delivery proof is required.
+    /// </summary>
+    [Collection("App")]
+    public class DeliverTests : IAsyncLifetime
+    {
+        private static Data g => Data.Instance;
+        private WebApplication server;
+        private Store store;
+        private string serverUrl;
+
+        public async Task InitializeAsync()
+        {
+            TestApp.Init();
+            server = Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            await server.StartAsync();
+            store = server.Services.GetRequiredService<Store>();
+            CrossConnectivity.ForcedState = true;
+            if (g.Settings == null)
+                g.LoadSettings();
+            serverUrl = g.Settings.ServerURL;
+            g.Settings.ServerURL = Program.BaseAddress(server);
+            g.Settings.SetEnvironment(g.Settings.Environment);
+            DataManager.EraseLocalData();
+            g.Settings.LastSyncDate = Util.InitialDate;
+            g.Settings.IsSyncSystemDataRequired = true;
+            g.Settings.SignalLogout = false;
+            ServiceClient.CacheSysSetting = null;
+
+            string token;
+            lock (store.Sync)
+                token = store.NewRefreshToken(Store.Id(store.FindUser("anna.clerk@northwind.example")));
+            var user = DataManager.GetUser("anna.clerk@northwind.example") ?? new User();
+            user.UserName = "anna.clerk@northwind.example";
+            user.OktaRefreshToken = token;
+            user.Password = Hash.GetHash("Parcel#2024", HashAlgorithm.Sha256);
+            DataManager.SaveUser(user);
+            Assert.True((await AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024")).IsSuccess);
+            Assert.True(await SyncManager.Sync(null));
+        }
+
+        public async Task DisposeAsync()
+        {
+            CrossConnectivity.ForcedState = null;
+            AccountManager.Logout();
+            DataManager.EraseLocalData();
+            g.Settings.SignalLogout = false;
+            g.Settings.ServerURL = serverUrl;
+            g.Settings.SetEnvironment(g.Settings.Environment);
+            g.SaveSettings();
+            await server.StopAsync();
+            await server.DisposeAsync();
+        }
+
+        private static string Run(Handheld device, string command)
+        {
+            bool quit;
+            return device.Execute(command, out quit) ?? device.Screen();
+        }
+
+        /// <summary>Runs the body on the device with the Deliver workflow page open.</summary>
+        private static void OnDeliverPage(Action<Handheld, WorkflowPage> body)
+        {
+            var context = SynchronizationContext.Current;
+            var user = g.CurrentUser;
+            try
+            {
+                Looper.PrepareMainLooper();
+                // launched on the sign-in page, as the camera tests do; the signed-in user stays current
+                g.Settings.IsLoggedIn = false;
+                g.SaveSettings();
+                var device = Handheld.Launch();
+                try
+                {
+                    g.CurrentUser = user;
+                    device.WaitIdle();
+                    for (var i = 0; i < 5 && device.Screen().Contains("\ndialog ("); i++)
+                        Run(device, "back");
+                    g.Layouts = null;
+                    g.CurrentAssetGroup.Clear();
+                    var page = new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.DELIVER);
+                    Application.Current.MainPage.Navigation.PushAsync(page);
+                    device.WaitIdle();
+                    body(device, page);
+                }
+                finally
+                {
+                    for (var i = 0; i < 5 && device.Screen().Contains("\ndialog ("); i++)
+                        Run(device, "back");
+                    device.Shutdown();
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+
+        [Fact]
+        public async Task GroupDeliveryReachesTheServerWithSignatureAndPhoto()
+        {
+            var photo = Path.Combine(TestApp.DataFolder, "door-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(photo, Png(64, 48));
+            OnDeliverPage((device, page) =>
+            {
+                Run(device, "tap \"Group Delivery Workflow\"");
+                Run(device, "scan 1Z999AA10123456784");
+                Run(device, "scan 9400111899223197428490");
+                // the seed's package alert for the second recipient
+                Run(device, "answer Ok");
+                var group = Run(device, "screen");
+                Assert.Contains("#buttonPackageList \" 2 total\"", group);
+
+                Run(device, "tap buttonFormGroup");
+                Run(device, "tap status_id");
+                Assert.Contains("#buttonFormSign", Run(device, "answer Delivered"));
+
+                // a photo of the delivery through the gallery and the camera page
+                Assert.Contains("ImageGalleryPage", Run(device, "tap buttonCapturePhoto"));
+                Run(device, "tap toolbarTakePicture");
+                Run(device, "camera " + photo);
+                Assert.Single(g.Images);
+                Assert.Contains("PbImage (image png 64x48)", Run(device, "tap btnDone"));
+                Assert.Contains("#buttonFormSign", Run(device, "back"));
+
+                var signature = Run(device, "tap buttonFormSign");
+                Assert.Contains("SignaturePage", signature);
+                Assert.Contains("#saveSignature \"SAVE\" (disabled)", signature);
+                Run(device, "sign");
+                var saved = Run(device, "tap saveSignature");
+                Assert.Contains("#tracking_number \"\"", saved);
+            });
+
+            Assert.True(await SyncManager.SyncTrans(null));
+
+            lock (store.Sync)
+            {
+                foreach (var id in new[] { 1, 2 })
+                {
+                    var row = store.Find("asset", id);
+                    Assert.Equal(102, (int)row["status_id"]);
+                    var evt = (JsonObject)((JsonArray)row["events"])[0];
+                    Assert.True(store.Images.ContainsKey((string)evt["signature_path"]));
+                    var image = (string)Assert.Single((JsonArray)row["images"]);
+                    Assert.True(store.Images[image].Length > 0);
+                }
+            }
+        }
+
+        [Fact]
+        public void RequiredSignatureHidesSaveOnADeliveredPackage()
+        {
+            OnDeliverPage((device, page) =>
+            {
+                // the site asks for a signature on every delivery; picking Delivered reads it again
+                g.AppSettings.Find(o => o.Name == "signature_delivery_mobile").Value = "signature_required";
+                Run(device, "scan 1Z999AA10123456784");
+                Run(device, "tap status_id");
+                var delivered = Run(device, "answer Delivered");
+
+                Assert.Contains("#buttonSign", delivered);
+                Assert.False(delivered.Contains("#buttonSave"), delivered);
+            });
+        }
+
+        private static byte[] Png(int width, int height)
+        {
+            var raw = new MemoryStream();
+            for (var y = 0; y < height; y++)
+            {
+                raw.WriteByte(0);
+                for (var x = 0; x < width; x++)
+                    raw.Write(new byte[] { 200, 120, 40 });
+            }
+            var idat = new MemoryStream();
+            using (var zlib = new ZLibStream(idat, CompressionLevel.Optimal, true))
+                zlib.Write(raw.ToArray());
+            var header = new byte[13];
+            BigEndian(width).CopyTo(header, 0);
+            BigEndian(height).CopyTo(header, 4);
+            header[8] = 8;
+            header[9] = 2;
+            var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", idat.ToArray());
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static void Chunk(Stream png, string type, byte[] data)
+        {
+            var typed = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            png.Write(BigEndian(data.Length));
+            png.Write(typed);
+            uint crc = 0xFFFFFFFF;
+            foreach (var b in typed)
+            {
+                crc ^= b;
+                for (var k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            png.Write(BigEndian((int)(crc ^ 0xFFFFFFFF)));
+        }
+
+        private static byte[] BigEndian(int value)
+        {
+            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+        }
+    }
+}
