@@ -1,7 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using AndroidDevice;
 using FensaZo.Shared.BL;
+using FensaZo.Shared.BL.Packages;
+using FensaZo.Shared.Localization.Resx;
+using FensaZo.Shared.UI;
+using FensaZo.Stubs.Server;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using PCLCrypto;
+using Plugin.Connectivity;
 using Xamarin.Forms;
 using Xunit;
 
@@ -77,6 +87,166 @@ namespace FensaZo.Tests
             asset.SetProperty("RecipientName", "Dana Lee");
 
             Assert.Equal("Dana Lee", entry.Text);
+        }
+
+        [Fact]
+        public void SaveWithARequiredRecipientEmptyShowsTheMessageAndSavesNothing()
+        {
+            var context = System.Threading.SynchronizationContext.Current;
+            var user = g.CurrentUser;
+            Android.OS.Looper.PrepareMainLooper();
+            var device = AndroidDevice.Handheld.Launch();
+            try
+            {
+                g.CurrentUser = new User { UserName = "anna.clerk@northwind.example", HasBasicReceive = true };
+                g.Layouts = null;
+                var page = new FensaZo.Shared.UI.WorkflowPage(CollectionType.PACKAGE, WorkFlowType.RECEIVE);
+                Application.Current.MainPage.Navigation.PushAsync(page);
+                device.WaitIdle();
+                var vm = (FensaZo.Shared.UI.WorkflowViewModel)page.BindingContext;
+                // the recipient is required, as the Rear Locker layout makes it
+                g.CurrentLayout.MobileControls.Find(o => o.FieldName == "recipient_id").IsRequired = true;
+                bool quit;
+
+                device.Execute("scan 1Z12345E0291980793", out quit);
+                device.Execute("tap buttonSave", out quit);
+
+                Assert.True(vm.IsError);
+                Assert.Equal(TextResources.form_missing_required_field, vm.ErrorMessage);
+                Assert.Null(AssetManager.GetAsset("1Z12345E0291980793", CollectionType.PACKAGE));
+            }
+            finally
+            {
+                device.Shutdown();
+                g.CurrentUser = user;
+                g.Layouts = null;
+                System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Receive on the stand-in device against the stand-in server started in-process: the app
+    /// signs in and syncs (SyncManager, as after sign-in), the Receive form takes a scan and a
+    /// picked recipient, saves, and the upload (SyncTrans) stores the package on the server.
+    /// </summary>
+    [Collection("App")]
+    public class ReceiveToServerTests : IAsyncLifetime
+    {
+        private static Data g => Data.Instance;
+        private WebApplication server;
+        private Store store;
+        private string serverUrl;
+        private System.Threading.SynchronizationContext context;
+
+        public async Task InitializeAsync()
+        {
+            TestApp.Init();
+            context = System.Threading.SynchronizationContext.Current;
+            server = FensaZo.Stubs.Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+            await server.StartAsync();
+            store = server.Services.GetRequiredService<Store>();
+            CrossConnectivity.ForcedState = true;
+        }
+
+        public async Task DisposeAsync()
+        {
+            CrossConnectivity.ForcedState = null;
+            if (serverUrl == null)
+                serverUrl = g.Settings.ServerURL;
+            AccountManager.Logout();
+            DataManager.EraseLocalData();
+            g.Settings.SignalLogout = false;
+            g.Settings.ServerURL = serverUrl;
+            g.Settings.SetEnvironment(g.Settings.Environment);
+            g.SaveSettings();
+            g.Layouts = null;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+            await server.StopAsync();
+            await server.DisposeAsync();
+        }
+
+        /// <summary>
+        /// Signs in on AccountManager.LoginServer's stored-token path (the sign-in service's
+        /// refresh token kept from an earlier sign-in) and runs the first sync.
+        /// </summary>
+        private void SignInAndSync(Handheld device)
+        {
+            // after the app has started and read its settings: a fresh install pointed at the server
+            serverUrl = g.Settings.ServerURL;
+            g.Settings.ServerURL = FensaZo.Stubs.Server.Program.BaseAddress(server);
+            g.Settings.SetEnvironment(g.Settings.Environment);
+            DataManager.EraseLocalData();
+            g.Settings.LastSyncDate = Util.InitialDate;
+            g.Settings.IsSyncSystemDataRequired = true;
+            g.Settings.SignalLogout = false;
+            g.Layouts = null;
+            const string userName = "anna.clerk@northwind.example";
+            var token = "refresh-" + Guid.NewGuid().ToString("N");
+            lock (store.Sync)
+                store.RefreshTokens[token] = Store.Id(store.FindUser(userName));
+            var user = DataManager.GetUser(userName) ?? new User();
+            user.UserName = userName;
+            user.OktaRefreshToken = token;
+            user.Password = Hash.GetHash("Parcel#2024", HashAlgorithm.Sha256);
+            DataManager.SaveUser(user);
+            Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer(userName, "Parcel#2024"))).IsSuccess);
+            Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
+        }
+
+        /// <summary>The app's own work may need the main thread meanwhile, so the device runs on.</summary>
+        private static T Wait<T>(Handheld device, Task<T> task)
+        {
+            while (!task.IsCompleted)
+                device.WaitIdle();
+            return task.Result;
+        }
+
+        private static WorkflowPage OpenReceive(Handheld device)
+        {
+            var page = new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.RECEIVE);
+            Application.Current.MainPage.Navigation.PushAsync(page);
+            device.WaitIdle();
+            return page;
+        }
+
+        private static string Run(Handheld device, string command)
+        {
+            bool quit;
+            return device.Execute(command, out quit);
+        }
+
+        [Fact]
+        public void ScannedPackageWithPickedRecipientIsStoredOnTheServer()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                SignInAndSync(device);
+                OpenReceive(device);
+
+                var screen = Run(device, "scan 1Z12345E0205271688");
+                Assert.Contains("#carrier_id \"UPS\"", screen);
+                Run(device, "type recipient_id \"\"");
+                Run(device, "tap \"Dana Lee\"");
+                screen = Run(device, "tap buttonSave");
+                Assert.Contains("#labelLastTrackingNumber \"1Z12345E0205271688\"", screen);
+
+                Assert.True(Wait(device, Task.Run(() => SyncManager.SyncTrans(null))));
+
+                lock (store.Sync)
+                {
+                    var row = Assert.Single(store.Table("asset"), o => (string)o["tracking_number"] == "1Z12345E0205271688");
+                    Assert.Equal(1, (int)row["carrier_id"]);
+                    Assert.Equal(1, (int)row["recipient_id"]);
+                    Assert.Equal(100, (int)row["status_id"]);
+                }
+            }
+            finally
+            {
+                device.Shutdown();
+            }
         }
     }
 }
