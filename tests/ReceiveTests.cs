@@ -182,9 +182,9 @@ namespace FensaZo.Tests
             g.Settings.SignalLogout = false;
             g.Layouts = null;
             const string userName = "anna.clerk@northwind.example";
-            var token = "refresh-" + Guid.NewGuid().ToString("N");
+            string token;
             lock (store.Sync)
-                store.RefreshTokens[token] = Store.Id(store.FindUser(userName));
+                token = store.NewRefreshToken(Store.Id(store.FindUser(userName)));
             var user = DataManager.GetUser(userName) ?? new User();
             user.UserName = userName;
             user.OktaRefreshToken = token;

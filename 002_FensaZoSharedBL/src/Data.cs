@@ -136,7 +136,6 @@ namespace FensaZo.Shared.BL
             Statuses = new List<DropdownData>();
             Events = new List<DropdownData>();
             this.CurrentAssetGroup = new List<Asset>();
-            this.ActiveAssetAlerts = new List<AssetAlert>();
             this.ScanHelpImages = new List<ImageItem>();
             this.CurrentSigner = new DropdownData();
             this.DecodeFormats = new List<DecodeFormat>();
