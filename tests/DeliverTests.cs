@@ -30,51 +30,18 @@ namespace FensaZo.Tests
     public class DeliverTests : IAsyncLifetime
     {
         private static Data g => Data.Instance;
-        private WebApplication server;
-        private Store store;
-        private string serverUrl;
+        private InProcessServer server;
+        private Store store => server.Store;
 
         public async Task InitializeAsync()
         {
-            TestApp.Init();
-            server = Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            await server.StartAsync();
-            store = server.Services.GetRequiredService<Store>();
-            CrossConnectivity.ForcedState = true;
-            if (g.Settings == null)
-                g.LoadSettings();
-            serverUrl = g.Settings.ServerURL;
-            g.Settings.ServerURL = Program.BaseAddress(server);
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            DataManager.EraseLocalData();
-            g.Settings.LastSyncDate = Util.InitialDate;
-            g.Settings.IsSyncSystemDataRequired = true;
-            g.Settings.SignalLogout = false;
-            ServiceClient.CacheSysSetting = null;
-
-            string token;
-            lock (store.Sync)
-                token = store.NewRefreshToken(Store.Id(store.FindUser("anna.clerk@northwind.example")));
-            var user = DataManager.GetUser("anna.clerk@northwind.example") ?? new User();
-            user.UserName = "anna.clerk@northwind.example";
-            user.OktaRefreshToken = token;
-            user.Password = Hash.GetHash("Parcel#2024", HashAlgorithm.Sha256);
-            DataManager.SaveUser(user);
-            Assert.True((await AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024")).IsSuccess);
-            Assert.True(await SyncManager.Sync(null));
+            server = await InProcessServer.StartAsync();
+            await server.SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
         }
 
-        public async Task DisposeAsync()
+        public Task DisposeAsync()
         {
-            CrossConnectivity.ForcedState = null;
-            AccountManager.Logout();
-            DataManager.EraseLocalData();
-            g.Settings.SignalLogout = false;
-            g.Settings.ServerURL = serverUrl;
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            g.SaveSettings();
-            await server.StopAsync();
-            await server.DisposeAsync();
+            return server.StopAsync();
         }
 
         private static string Run(Handheld device, string command)

@@ -25,58 +25,18 @@ namespace FensaZo.Tests
     public class ListsTests : IAsyncLifetime
     {
         private static Data g => Data.Instance;
-        private WebApplication server;
-        private Store store;
-        private string serverUrl;
+        private InProcessServer server;
+        private Store store => server.Store;
 
         public async Task InitializeAsync()
         {
-            TestApp.Init();
-            server = Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            await server.StartAsync();
-            store = server.Services.GetRequiredService<Store>();
-            CrossConnectivity.ForcedState = true;
-            if (g.Settings == null)
-                g.LoadSettings();
-            serverUrl = g.Settings.ServerURL;
-            g.Settings.ServerURL = Program.BaseAddress(server);
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            DataManager.EraseLocalData();
-            g.Settings.LastSyncDate = Util.InitialDate;
-            g.Settings.IsSyncSystemDataRequired = true;
-            g.Settings.SignalLogout = false;
-            ServiceClient.CacheSysSetting = null;
-            await SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
+            server = await InProcessServer.StartAsync();
+            await server.SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
         }
 
-        public async Task DisposeAsync()
+        public Task DisposeAsync()
         {
-            CrossConnectivity.ForcedState = null;
-            AccountManager.Logout();
-            DataManager.EraseLocalData();
-            g.Settings.SignalLogout = false;
-            g.Settings.ServerURL = serverUrl;
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            g.SaveSettings();
-            await server.StopAsync();
-            await server.DisposeAsync();
-        }
-
-        /// <summary>Signs in with the sign-in service's stored refresh token, then the first sync.</summary>
-        private async Task SignInAndSync(string userName, string password)
-        {
-            string token;
-            lock (store.Sync)
-                token = store.NewRefreshToken(Store.Id(store.FindUser(userName)));
-            var user = DataManager.GetUser(userName) ?? new User();
-            user.UserName = userName;
-            user.OktaRefreshToken = token;
-            user.Password = Hash.GetHash(password, HashAlgorithm.Sha256);
-            DataManager.SaveUser(user);
-
-            var response = await AccountManager.LoginServer(userName, password);
-            Assert.True(response.IsSuccess, response.StatusCode.ToString());
-            Assert.True(await SyncManager.Sync(null));
+            return server.StopAsync();
         }
 
         private JsonObject ServerContact(string name)

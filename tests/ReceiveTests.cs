@@ -134,63 +134,30 @@ namespace FensaZo.Tests
     public class ReceiveToServerTests : IAsyncLifetime
     {
         private static Data g => Data.Instance;
-        private WebApplication server;
-        private Store store;
-        private string serverUrl;
+        private InProcessServer server;
+        private Store store => server.Store;
         private System.Threading.SynchronizationContext context;
 
         public async Task InitializeAsync()
         {
-            TestApp.Init();
+            server = await InProcessServer.StartAsync();
             context = System.Threading.SynchronizationContext.Current;
-            server = FensaZo.Stubs.Server.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            await server.StartAsync();
-            store = server.Services.GetRequiredService<Store>();
-            CrossConnectivity.ForcedState = true;
         }
 
         public async Task DisposeAsync()
         {
-            CrossConnectivity.ForcedState = null;
-            if (serverUrl == null)
-                serverUrl = g.Settings.ServerURL;
-            AccountManager.Logout();
-            DataManager.EraseLocalData();
-            g.Settings.SignalLogout = false;
-            g.Settings.ServerURL = serverUrl;
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            g.SaveSettings();
+            await server.StopAsync();
             g.Layouts = null;
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-            await server.StopAsync();
-            await server.DisposeAsync();
         }
 
-        /// <summary>
-        /// Signs in on AccountManager.LoginServer's stored-token path (the sign-in service's
-        /// refresh token kept from an earlier sign-in) and runs the first sync.
-        /// </summary>
+        /// <summary>After the app has started and read its settings: signed in and synced, as a fresh install.</summary>
         private void SignInAndSync(Handheld device)
         {
-            // after the app has started and read its settings: a fresh install pointed at the server
-            serverUrl = g.Settings.ServerURL;
-            g.Settings.ServerURL = FensaZo.Stubs.Server.Program.BaseAddress(server);
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            DataManager.EraseLocalData();
-            g.Settings.LastSyncDate = Util.InitialDate;
-            g.Settings.IsSyncSystemDataRequired = true;
-            g.Settings.SignalLogout = false;
             g.Layouts = null;
-            const string userName = "anna.clerk@northwind.example";
-            string token;
-            lock (store.Sync)
-                token = store.NewRefreshToken(Store.Id(store.FindUser(userName)));
-            var user = DataManager.GetUser(userName) ?? new User();
-            user.UserName = userName;
-            user.OktaRefreshToken = token;
-            user.Password = Hash.GetHash("Parcel#2024", HashAlgorithm.Sha256);
-            DataManager.SaveUser(user);
-            Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer(userName, "Parcel#2024"))).IsSuccess);
+            server.PointAppAtServer();
+            server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
+            Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
             Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
         }
 

@@ -20,42 +20,18 @@ namespace FensaZo.Tests
     public class SyncTests : IAsyncLifetime
     {
         private static Data g => Data.Instance;
-        private WebApplication server;
-        private Store store;
-        private string serverUrl;
+        private InProcessServer server;
+        private Store store => server.Store;
 
         public async Task InitializeAsync()
         {
-            TestApp.Init();
-            server = Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
-            await server.StartAsync();
-            store = server.Services.GetRequiredService<Store>();
-            CrossConnectivity.ForcedState = true;
-            if (g.Settings == null)
-                g.LoadSettings();
-            serverUrl = g.Settings.ServerURL;
-            g.Settings.ServerURL = Program.BaseAddress(server);
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            // a fresh install: nothing synced yet
-            DataManager.EraseLocalData();
-            g.Settings.LastSyncDate = Util.InitialDate;
-            g.Settings.IsSyncSystemDataRequired = true;
-            g.Settings.SignalLogout = false;
-            ServiceClient.CacheSysSetting = null;
+            server = await InProcessServer.StartAsync();
+            server.PointAppAtServer();
         }
 
-        public async Task DisposeAsync()
+        public Task DisposeAsync()
         {
-            CrossConnectivity.ForcedState = null;
-            // signed out, with the local data gone and the app pointed back where it was
-            AccountManager.Logout();
-            DataManager.EraseLocalData();
-            g.Settings.SignalLogout = false;
-            g.Settings.ServerURL = serverUrl;
-            g.Settings.SetEnvironment(g.Settings.Environment);
-            g.SaveSettings();
-            await server.StopAsync();
-            await server.DisposeAsync();
+            return server.StopAsync();
         }
 
         /// <summary>
@@ -65,14 +41,7 @@ namespace FensaZo.Tests
         /// </summary>
         private async Task SignIn(string userName, string password)
         {
-            string token;
-            lock (store.Sync)
-                token = store.NewRefreshToken(Store.Id(store.FindUser(userName)));
-            var user = DataManager.GetUser(userName) ?? new User();
-            user.UserName = userName;
-            user.OktaRefreshToken = token;
-            user.Password = Hash.GetHash(password, HashAlgorithm.Sha256);
-            DataManager.SaveUser(user);
+            server.KeepSignInToken(userName, password);
 
             var response = await AccountManager.LoginServer(userName, password);
 
