@@ -161,5 +161,49 @@ namespace FensaZo.Tests
                 Run(device, "back");
             });
         }
+
+        [Fact]
+        public async Task ReceiveSaveWithPrintOnSavePrintsThePackageLabel()
+        {
+            var server = await InProcessServer.StartAsync();
+            try
+            {
+                OnDevice(device =>
+                {
+                    server.PointAppAtServer();
+                    server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
+                    Assert.True(Finish(Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
+                    Assert.True(Finish(Task.Run(() => SyncManager.Sync(null))));
+                    // the home page's sync brings the app settings (the seed's Receive prints on
+                    // save: "auto"); the layouts are then built anew
+                    Assert.True(Finish(Task.Run(() => SyncManager.SyncTrans(null))));
+                    g.Layouts = null;
+                    SettingManager.SetUserSetting("mobile_print_label_got_it", "True");
+                    StandInPrinters.ClearWritten(Ready);
+                    Choose("ZQ520 Mail Room", Ready);
+                    Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.RECEIVE));
+                    Run(device, "wait 1");
+
+                    Run(device, "scan 1Z12345E0205271688");
+                    Run(device, "type recipient_id \"\"");
+                    Run(device, "tap \"Dana Lee\"");
+                    string screen = Run(device, "tap buttonSave");
+                    Assert.Contains("#labelLastTrackingNumber \"1Z12345E0205271688\"", screen);
+                    Run(device, "wait 1");
+
+                    string label = StandInPrinters.GetWrittenText(Ready);
+                    output.WriteLine(label);
+                    Assert.Contains("ST TT0003M_.TTF 12 12 85 453 Dana Lee\r\n", label);
+                    Assert.Contains("ST TT0003M_.TTF 8 8 315 523 UPS\r\n", label);
+                    Assert.Contains("ST TT0003M_.TTF 10 10 355 523 1Z12345E0205271688\r\n", label);
+                    Assert.EndsWith("MA,1Z12345E0205271688\r\nENDQR\r\nPRINT\r\n", label);
+                });
+            }
+            finally
+            {
+                await server.StopAsync();
+                g.Layouts = null;
+            }
+        }
     }
 }

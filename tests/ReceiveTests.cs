@@ -191,6 +191,10 @@ namespace FensaZo.Tests
             try
             {
                 SignInAndSync(device);
+                // anna's Receive prints its label on save (seed "auto"): intro seen, a ready printer chosen
+                SettingManager.SetUserSetting("mobile_print_label_got_it", "True");
+                PrintManager.Current.SelectedPrinter = new Printer("ZQ520 Mail Room", "AC:3F:A4:52:10:01");
+                Wait(device, PrintManager.Current.ResetConnection().ContinueWith(t => true));
                 OpenReceive(device);
 
                 var screen = Run(device, "scan 1Z12345E0205271688");
