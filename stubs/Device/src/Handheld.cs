@@ -195,6 +195,8 @@ namespace AndroidDevice
         }
 
         /// <summary>The screen as text.</summary>
+        private readonly Dictionary<string, int> printed = new Dictionary<string, int>();
+
         public string Screen()
         {
             var sb = new StringBuilder();
@@ -213,6 +215,18 @@ namespace AndroidDevice
             if (picker != null)
             {
                 sb.AppendLine("picker: " + picker.Title + " [" + string.Join(" | ", picker.Items) + "]");
+            }
+            // what a paired printer printed since the last screen, as it comes out of the printer
+            foreach (var address in LinkOS.Plugin.StandInPrinters.Addresses)
+            {
+                string text = LinkOS.Plugin.StandInPrinters.GetWrittenText(address);
+                printed.TryGetValue(address, out int seen);
+                if (text.Length > seen)
+                {
+                    sb.AppendLine("printer " + address + " printed:");
+                    sb.AppendLine(text.Substring(seen).TrimEnd());
+                }
+                printed[address] = text.Length;
             }
             return sb.ToString().TrimEnd();
         }
