@@ -50,8 +50,8 @@ namespace FensaZo.Tests
             return device.Execute(command, out quit) ?? device.Screen();
         }
 
-        /// <summary>Runs the body on the device with the Deliver workflow page open.</summary>
-        private static void OnDeliverPage(Action<Handheld, WorkflowPage> body)
+        /// <summary>Runs the body on the device with the Deliver (or the given) workflow page open.</summary>
+        private static void OnDeliverPage(Action<Handheld, WorkflowPage> body, WorkFlowType workflow = WorkFlowType.DELIVER, Func<Action> settings = null)
         {
             var context = SynchronizationContext.Current;
             var user = g.CurrentUser;
@@ -62,21 +62,24 @@ namespace FensaZo.Tests
                 g.Settings.IsLoggedIn = false;
                 g.SaveSettings();
                 var device = Handheld.Launch();
+                Action restore = null;
                 try
                 {
                     g.CurrentUser = user;
                     device.WaitIdle();
                     for (var i = 0; i < 5 && device.Screen().Contains("\ndialog ("); i++)
                         Run(device, "back");
+                    restore = settings?.Invoke();
                     g.Layouts = null;
                     g.CurrentAssetGroup.Clear();
-                    var page = new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.DELIVER);
+                    var page = new WorkflowPage(CollectionType.PACKAGE, workflow);
                     Application.Current.MainPage.Navigation.PushAsync(page);
                     device.WaitIdle();
                     body(device, page);
                 }
                 finally
                 {
+                    restore?.Invoke();
                     for (var i = 0; i < 5 && device.Screen().Contains("\ndialog ("); i++)
                         Run(device, "back");
                     device.Shutdown();
@@ -153,6 +156,87 @@ namespace FensaZo.Tests
                 Assert.Contains("#buttonSign", delivered);
                 Assert.False(delivered.Contains("#buttonSave"), delivered);
             });
+        }
+
+        [Fact]
+        public async Task RequiredProofPhotoComesBeforeASkippedSignature()
+        {
+            // the seed asks for a proof photo on every delivery and offers the signature, so one
+            // proof button gathers both and save stays hidden
+            var photo = Path.Combine(TestApp.DataFolder, "porch-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(photo, Png(64, 48));
+            OnDeliverPage((device, page) =>
+            {
+                Run(device, "scan 1Z999AA10123456784");
+                Run(device, "tap status_id");
+                var delivered = Run(device, "answer Delivered");
+                Assert.Contains("#buttonFormGetDeliveryProof", delivered);
+                Assert.False(delivered.Contains("#buttonSave"), delivered);
+
+                Assert.Contains("CameraPage", Run(device, "tap buttonFormGetDeliveryProof"));
+                // leaving the camera without a photo leaves the delivery unsaved
+                Assert.Contains("#buttonFormGetDeliveryProof", Run(device, "back"));
+                Run(device, "tap buttonFormGetDeliveryProof");
+                Run(device, "camera " + photo);
+                Assert.Contains("#skipSignature \"SKIP\"", Run(device, "tap btnDone"));
+                Assert.Contains("#tracking_number \"\"", Run(device, "tap skipSignature"));
+            }, WorkFlowType.DELIVER, UseSeedProofSettings);
+
+            Assert.True(await SyncManager.SyncTrans(null));
+
+            lock (store.Sync)
+            {
+                var row = store.Find("asset", 1);
+                Assert.Equal(102, (int)row["status_id"]);
+                var evt = (JsonObject)((JsonArray)row["events"])[0];
+                Assert.True(store.Images[(string)evt["proof_of_delivery_image"]].Length > 0);
+                Assert.Null(evt["signature_path"]);
+            }
+        }
+
+        [Fact]
+        public void OpeningADeliveredPackageShowsItsStoredProofFromTheServer()
+        {
+            lock (store.Sync)
+            {
+                // the seed's delivered package, with a signature and a proof photo stored on the server
+                store.Images["asset/3/signature.png"] = Png(30, 10);
+                store.Images["asset/3/porch.png"] = Png(64, 48);
+                store.Find("asset", 3)["events"] = new JsonArray(new JsonObject
+                {
+                    ["id"] = 1,
+                    ["signature_path"] = "asset/3/signature.png",
+                    ["proof_of_delivery_image"] = "asset/3/porch.png",
+                });
+            }
+            OnDeliverPage((device, page) =>
+            {
+                Run(device, "scan 123456789012");
+                var opened = Run(device, "answer \"YES, CREATE NEW LOCKER\"");
+
+                Assert.Contains("Image (image png 64x48)", opened);
+                Assert.Contains("Image (image png 30x10)", opened);
+                Assert.Contains("#buttonFormSign \"NEW SIGNATURE\"", opened);
+            }, WorkFlowType.Edit, UseSeedProofSettings);
+        }
+
+        /// <summary>
+        /// Puts the seed's delivery proof settings (signature optional, photo required) in force,
+        /// as a sync gives them; the action returned puts the earlier ones back.
+        /// </summary>
+        private static Action UseSeedProofSettings()
+        {
+            var signature = g.AppSettings.Find(o => o.Name == "signature_delivery_mobile");
+            var picture = g.AppSettings.Find(o => o.Name == "picture_delivery_mobile");
+            var old = new[] { signature.Value, picture.Value };
+            Action<string, string> set = (s, p) =>
+            {
+                signature.Value = s;
+                picture.Value = p;
+                SettingManager.ProofofDeliverySettings(g.AppSettings);
+            };
+            set("signature_optional", "picture_required");
+            return () => set(old[0], old[1]);
         }
 
         private static byte[] Png(int width, int height)

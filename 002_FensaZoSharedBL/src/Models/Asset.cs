@@ -202,6 +202,16 @@ namespace FensaZo.Shared.BL
         [JsonIgnore]
         public int? LockerIDS { get => LockerBankID; set => LockerBankID = value; }
 
+        /// <summary>The stored signature as the signature field reads it (layout name "signature").</summary>
+        [Ignore]
+        [JsonIgnore]
+        public int? signature => SignatureImageID;
+
+        /// <summary>The stored proof photo as the delivery image field reads it (layout name "delivery_image").</summary>
+        [Ignore]
+        [JsonIgnore]
+        public int? delivery_image => ProofOfDeliveryImageID;
+
         #endregion
 
         #region Kept as JSON text

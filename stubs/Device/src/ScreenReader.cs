@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Xamarin.Forms;
+using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 using AView = Android.Views.View;
 using AViewGroup = Android.Views.ViewGroup;
@@ -416,7 +417,18 @@ namespace AndroidDevice
                 case Image image:
                     {
                         string source = FileName(image.Source);
-                        if (tap != null || !string.IsNullOrEmpty(image.AutomationId))
+                        // an image with a renderer of the app's own (PbImage) takes the tap as a touch on that renderer's view
+                        if (visual.IsEnabled && Registrar.Registered.GetHandlerTypeForObject(image) != Registrar.Registered.GetHandlerType(typeof(Image)))
+                        {
+                            var inner = tap;
+                            tap = () =>
+                            {
+                                Touch(image);
+                                inner?.Invoke();
+                            };
+                        }
+                        // a picture given as bytes (a photo or signature the app shows) is listed too
+                        if (tap != null || !string.IsNullOrEmpty(image.AutomationId) || image.Source is StreamImageSource)
                         {
                             Leaf(image, depth, image.GetType().Name, null, tap, notes, source);
                         }
@@ -721,6 +733,15 @@ namespace AndroidDevice
         {
             var list = parts.Where(p => !string.IsNullOrEmpty(p)).ToList();
             return list.Count == 0 ? null : string.Join(", ", list);
+        }
+
+        /// <summary>A finger down and up on the native view of the element's own renderer.</summary>
+        private static void Touch(VisualElement element)
+        {
+            var renderer = Platform.CreateRendererWithContext(element, Forms.Context);
+            long now = 0;
+            renderer.View.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(now, now, Android.Views.MotionEventActions.Down, 0, 0, 0));
+            renderer.View.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(now, now + 80, Android.Views.MotionEventActions.Up, 0, 0, 0));
         }
 
         private static string FileName(ImageSource source)
