@@ -221,7 +221,14 @@ namespace FensaZo.Stubs.Server
             api.MapDelete("image/{**path}", (string path) =>
             {
                 lock (store.Sync)
-                    return store.Images.Remove(path) ? Results.NoContent() : Results.NotFound();
+                {
+                    if (!store.Images.Remove(path))
+                        return Results.NotFound();
+                    // a deleted photo is no longer one of its package's images
+                    foreach (var row in store.Table("asset"))
+                        (row["images"] as JsonArray)?.Where(o => (string)o == path).ToList().ForEach(o => ((JsonArray)row["images"]).Remove(o));
+                    return Results.NoContent();
+                }
             });
         }
 
