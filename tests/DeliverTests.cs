@@ -220,6 +220,39 @@ namespace FensaZo.Tests
             }, WorkFlowType.Edit, UseSeedProofSettings);
         }
 
+        [Fact]
+        public async Task APhotoDeletedInItsPreviewLeavesTheServer()
+        {
+            lock (store.Sync)
+            {
+                store.Images["asset/1/box.png"] = Png(40, 30);
+                var row = store.Find("asset", 1);
+                row["images"] = new JsonArray("asset/1/box.png");
+                row["modified_at"] = Store.Iso(DateTime.UtcNow);
+            }
+            Assert.True(await SyncManager.Sync(null));
+
+            OnDeliverPage((device, page) =>
+            {
+                Run(device, "scan 1Z999AA10123456784");
+                Run(device, "answer \"EDIT PACKAGE\"");
+                Assert.Contains("PbImage (image png 40x30)", Run(device, "tap buttonCapturePhoto"));
+                Assert.Contains("#imagePreview (image png 40x30)", Run(device, "tap \"png 40x30\""));
+                Run(device, "tap buttonDelete");
+                Assert.DoesNotContain("PbImage", Run(device, "answer OK"));
+                Run(device, "back");
+                Run(device, "tap buttonSave");
+            }, WorkFlowType.Edit);
+
+            Assert.True(await SyncManager.SyncTrans(null));
+
+            lock (store.Sync)
+            {
+                Assert.False(store.Images.ContainsKey("asset/1/box.png"));
+                Assert.Empty((JsonArray)store.Find("asset", 1)["images"]);
+            }
+        }
+
         /// <summary>
         /// Puts the seed's delivery proof settings (signature optional, photo required) in force,
         /// as a sync gives them; the action returned puts the earlier ones back.
