@@ -148,13 +148,13 @@ namespace FensaZo.Tests
             ManifestManager.SetOption(option);
             ManifestManager.UpdateFilterCount();
             Assert.Equal(0, option.FilterCount);
-            // packages 1 and 2 wait for delivery; 3 is delivered and 4 is an asset
-            Assert.Equal(2, (await ManifestManager.GetAssets()).Count);
+            // packages 1, 2 and 5 wait for delivery; 3 is delivered and 4 is an asset
+            Assert.Equal(3, (await ManifestManager.GetAssets()).Count);
 
             option.Buildings = new System.Collections.Generic.List<int?> { 1 };
             ManifestManager.UpdateFilterCount();
             Assert.Equal(1, option.FilterCount);
-            Assert.Equal(2, (await ManifestManager.GetAssets()).Count);
+            Assert.Equal(3, (await ManifestManager.GetAssets()).Count);
 
             option.Floors = new System.Collections.Generic.List<int?> { 3 };
             option.ReceivedDateDays = 7;

@@ -58,7 +58,7 @@ namespace FensaZo.Tests
 
             Assert.Equal(5, DataManager.GetCount<Contact>());
             Assert.Equal(5, DataManager.GetCount<Location>());
-            Assert.Equal(4, DataManager.GetCount<Asset>());
+            Assert.Equal(5, DataManager.GetCount<Asset>());
             Assert.Equal("Omar Haddad", DataManager.GetContact(2).Name);
             Assert.Equal("HQ Tower / Floor 1", LocationManager.GetLocation(2).FullName);
             Assert.Equal("LAPTOP-0042", DataManager.GetAsset(4).TrackingNumber);

@@ -207,18 +207,20 @@ namespace FensaZo.Shared.BL
     }
 
     /// <summary>
-    /// When a label is printed (app setting "off", "automatic" or "manual").
+    /// When a label is printed (app setting "off", "auto" or "manual").
     /// </summary>
     public enum PrintLabel
     {
         Off = 0,
         Automatic = 1,
         Manual = 2,
-        ShowOnFirstCapture = 3,
-        ShowAlways = 4,
 
         auto = Automatic,
         manual = Manual,
+        // the package list offers printing the selected labels under these names: printed on
+        // first capture (automatic) or on demand, the print button always shown (manual)
+        ShowOnFirstCapture = Automatic,
+        ShowAlways = Manual,
     }
 
     public enum DataSourceType
@@ -251,7 +253,6 @@ namespace FensaZo.Shared.BL
     public enum FormState
     {
         Form = 0,
-        List = 2,
         Group = 3,
         Locked = 7,
         AllowSave = 8,
@@ -261,6 +262,8 @@ namespace FensaZo.Shared.BL
         Item = Form,
         SingleForm = Form,
         single = Form,
+        // a manifest layout's item form is its package list
+        List = Form,
         GroupForm = Group,
         group = Group,
         // the signature page signs the whole group in the group form
