@@ -100,6 +100,7 @@ namespace FensaZo.Tests
                 Run(device, "type recipient_id \"\"");
                 Run(device, "tap \"Dana Lee\"");
                 Run(device, "tap buttonSave");
+                Run(device, "answer Ok"); // Receive prints on save (seed "auto"): its intro, once
                 StandInPrinters.ClearWritten(printer);
 
                 Run(device, "tap buttonPackageList");
