@@ -101,17 +101,17 @@ namespace FensaZo.Shared.UI
         }
 
         /// <summary>
-        /// The asset's value for this field, read by field name (for example "status_id" or
-        /// "custom_12"). A field without a name has no value.
+        /// The asset's value for this field, read by the name the field binds (for example
+        /// "StatusID" or "custom_12"), else by field name. A field without a name has no value.
         /// </summary>
         public object GetValue()
         {
             if (!Field.IsDefined) return null;
-            return vm.asset.GetProperty(Field.FieldName);
+            return vm.asset.GetProperty(LayoutManager.GetBindingPropertyName(Field) ?? Field.FieldName);
         }
 
         /// <summary>
-        /// Stores a value on the asset under the field name. A DropdownData stores its Value, and
+        /// Stores a value on the asset under the name the field binds. A DropdownData stores its Value, and
         /// its DisplayText1 goes to the field's display property when that is a different one.
         /// Fields that bind to no asset property (buttons, tabs) store nothing.
         /// </summary>
@@ -120,7 +120,7 @@ namespace FensaZo.Shared.UI
             if (!Field.IsDefined || LayoutManager.GetBindingPropertyName(Field) == null) return;
 
             var dd = value as DropdownData;
-            vm.asset.SetProperty(Field.FieldName, dd != null ? dd.Value : value);
+            vm.asset.SetProperty(LayoutManager.GetBindingPropertyName(Field), dd != null ? dd.Value : value);
 
             if (dd != null && LayoutManager.GetBindingDisplayPropertyName(Field) != Field.FieldName)
             {

@@ -419,6 +419,9 @@ namespace FensaZo.Shared.UI
                 asset.LockerNumber = response.ReservedLocker.LockerNumber;
 				asset.LockerBankName = lockerName;
 				asset.IsLockerReserved = true;
+				// The reservation is refreshed every 5 minutes until it is freed or saved.
+				CancelReserLocker = new System.Threading.CancellationTokenSource();
+				_ = RefreshLockerToken();
 
                 // A failure while updating the cached availability is ignored so the reservation
                 // already stored on the asset still reaches the UI.

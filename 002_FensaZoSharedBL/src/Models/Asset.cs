@@ -178,8 +178,15 @@ namespace FensaZo.Shared.BL
         [JsonProperty("locker_type")]
         public string LockerType { get; set; }
 
+        private string lockerFullName;
+
+        /// <summary>The locker as the form shows it ("NO: 9 - Lobby Lockers") once a locker is set (the form writing it back changes nothing); else the text last given.</summary>
         [JsonProperty("locker_full_name")]
-        public string LockerFullName { get; set; }
+        public string LockerFullName
+        {
+            get { return LockerNumber.HasValue ? string.Format(FensaZo.Shared.Localization.Resx.TextResources.form_reserved_locker_fullname_format, LockerNumber, LockerBankName) : lockerFullName; }
+            set { if (!LockerNumber.HasValue) lockerFullName = value; }
+        }
 
         [JsonProperty("is_locker_reserved")]
         public bool IsLockerReserved { get; set; }
@@ -201,6 +208,11 @@ namespace FensaZo.Shared.BL
         [Ignore]
         [JsonIgnore]
         public int? LockerIDS { get => LockerBankID; set => LockerBankID = value; }
+
+        /// <summary>The locker as the assigned locker field binds it (layout name "AssignedLockerID").</summary>
+        [Ignore]
+        [JsonIgnore]
+        public int? AssignedLockerID { get => LockerNumber; set => LockerNumber = value; }
 
         #endregion
 

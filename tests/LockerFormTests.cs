@@ -1,0 +1,95 @@
+using System.Linq;
+using System.Threading.Tasks;
+using AndroidDevice;
+using FensaZo.Shared.BL;
+using FensaZo.Shared.UI;
+using Xamarin.Forms;
+using Xunit;
+
+namespace FensaZo.Tests
+{
+    /// <summary>
+    /// Lockers on the stand-in device against the in-process server: a locker reserved from the
+    /// Edit form's bank, type and size shows on the form and is held on the server until freed.
+    /// </summary>
+    [Collection("App")]
+    public class LockerFormTests : IAsyncLifetime
+    {
+        private static Data g => Data.Instance;
+        private InProcessServer server;
+        private System.Threading.SynchronizationContext context;
+
+        public async Task InitializeAsync()
+        {
+            server = await InProcessServer.StartAsync();
+            context = System.Threading.SynchronizationContext.Current;
+        }
+
+        public async Task DisposeAsync()
+        {
+            g.LockerSessionCookie = null;
+            await server.StopAsync();
+            g.Layouts = null;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+
+        private static T Wait<T>(Handheld device, Task<T> task)
+        {
+            while (!task.IsCompleted)
+                device.WaitIdle();
+            return task.Result;
+        }
+
+        private static string Run(Handheld device, string command)
+        {
+            bool quit;
+            return device.Execute(command, out quit);
+        }
+
+        private int FreeMediumLockers(Handheld device)
+        {
+            Assert.True(Wait(device, Task.Run(() => SyncManager.LoadEnabledLockerBanks(null))));
+            return g.EnabledLockerBanks.Single(o => o.LockerBankNumber == "LB-001").LockerCount[LockerSize.M];
+        }
+
+        [Fact]
+        public void LockerReservedOnTheFormShowsAndIsHeldUntilFreed()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                g.Layouts = null;
+                server.PointAppAtServer();
+                server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
+                Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
+                Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
+                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.Edit));
+                device.WaitIdle();
+
+                Run(device, "scan 1Z999AA10123456784");
+                var screen = Run(device, "answer EDIT PACKAGE");
+                for (int i = 0; i < 20 && screen.Contains("#locker_bank \"\" (disabled)"); i++)
+                    screen = Run(device, "wait 0.5");
+                Run(device, "tap locker_bank");
+                Run(device, "tap \"Lobby Lockers\"");
+                Run(device, "tap DONE");
+                Run(device, "tap locker_type");
+                Run(device, "answer Standard");
+                Run(device, "tap locker_size");
+                screen = Run(device, "answer M");
+
+                Assert.Contains("#reserved_locker \"NO: 9 - Lobby Lockers\"", screen);
+                Assert.Equal(1, FreeMediumLockers(device));
+
+                screen = Run(device, "tap buttonRemoveLocker");
+                Assert.Contains("#reserved_locker \"\"", screen);
+                Assert.Equal(2, FreeMediumLockers(device));
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+    }
+}
