@@ -10,7 +10,8 @@ namespace FensaZo.Tests
 {
     /// <summary>
     /// Lockers on the stand-in device against the in-process server: a locker reserved from the
-    /// Edit form's bank, type and size shows on the form and is held on the server until freed.
+    /// Edit form's bank, type and size shows on the form and is held on the server until freed;
+    /// a rear locker scanned on the Rear Locker form shows with its bank.
     /// </summary>
     [Collection("App")]
     public class LockerFormTests : IAsyncLifetime
@@ -52,6 +53,18 @@ namespace FensaZo.Tests
             return g.EnabledLockerBanks.Single(o => o.LockerBankNumber == "LB-001").LockerCount[LockerSize.M];
         }
 
+        /// <summary>Signed in and synced as a fresh install, then the workflow's page opened.</summary>
+        private void SignInAndOpen(Handheld device, WorkFlowType workflow)
+        {
+            g.Layouts = null;
+            server.PointAppAtServer();
+            server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
+            Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
+            Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
+            Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, workflow));
+            device.WaitIdle();
+        }
+
         [Fact]
         public void LockerReservedOnTheFormShowsAndIsHeldUntilFreed()
         {
@@ -59,13 +72,7 @@ namespace FensaZo.Tests
             var device = Handheld.Launch();
             try
             {
-                g.Layouts = null;
-                server.PointAppAtServer();
-                server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
-                Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
-                Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
-                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.Edit));
-                device.WaitIdle();
+                SignInAndOpen(device, WorkFlowType.Edit);
 
                 Run(device, "scan 1Z999AA10123456784");
                 var screen = Run(device, "answer EDIT PACKAGE");
@@ -85,6 +92,30 @@ namespace FensaZo.Tests
                 screen = Run(device, "tap buttonRemoveLocker");
                 Assert.Contains("#reserved_locker \"\"", screen);
                 Assert.Equal(2, FreeMediumLockers(device));
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void ScannedRearLockerShowsWithItsBank()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                SignInAndOpen(device, WorkFlowType.Locker);
+                Run(device, "scan 1Z12345E0291980701");
+                Run(device, "answer NEW PACKAGE, YEA!");
+                Run(device, "tap recipient_id");
+                Run(device, "tap \"Dana Lee\"");
+
+                var screen = Run(device, "scan {\"manufactureID\":\"LB-001\",\"manufacturerLockerID\":\"4\"}");
+
+                Assert.Contains("#LockerFullName \"NO: 4 - Lobby Lockers\"", screen);
+                Assert.Contains("#locker_bank \"Lobby Lockers\"", screen);
             }
             finally
             {
