@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using AndroidDevice;
 using FensaZo.Shared.BL;
@@ -209,6 +210,65 @@ namespace FensaZo.Tests
                     Assert.Equal(1, (int)row["recipient_id"]);
                     Assert.Equal(100, (int)row["status_id"]);
                 }
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void PackageFoundOnTheServerOpensForUpdateAndItsNewStatusIsPut()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                SignInAndSync(device);
+                // received on another device after this one synced: only the server knows it
+                lock (store.Sync)
+                    store.Table("asset").Add(new JsonObject { ["id"] = 50, ["tracking_number"] = "1Z77777E0000000011", ["type"] = 1, ["carrier_id"] = 1, ["status_id"] = 100, ["recipient_id"] = 1, ["location_id"] = 2, ["is_deleted"] = false, ["modified_at"] = Store.Iso(DateTime.UtcNow) });
+                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.UPDATE));
+                device.WaitIdle();
+
+                Assert.Contains("Duplicate Scan", Run(device, "scan 1Z77777E0000000011"));
+                Assert.Contains("#recipient_id \"Dana Lee\"", Run(device, "answer \"EDIT PACKAGE\""));
+                Run(device, "tap status_id");
+                Run(device, "answer \"Held at Front Desk\"");
+                Run(device, "tap buttonSave");
+                Assert.True(Wait(device, Task.Run(() => SyncManager.SyncTrans(null))));
+
+                lock (store.Sync)
+                    Assert.Equal(103, (int)store.Find("asset", 50)["status_id"]);
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        [Fact]
+        public void CheckpointScanOfAReceivedPackageSavesAnEventOnTheServer()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                SignInAndSync(device);
+                // the site's settings (checkpoints on) come with the next sync, then the layouts again
+                Assert.True(Wait(device, Task.Run(() => SyncManager.SyncTrans(null))));
+                g.Layouts = null;
+                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.CHECKPOINT));
+                device.WaitIdle();
+
+                // the form opens the package and saves it at once (auto-save)
+                Assert.Contains("#labelLastTrackingNumber \"1Z999AA10123456784\"", Run(device, "scan 1Z999AA10123456784"));
+                Run(device, "tap buttonFormGroup");
+                Run(device, "tap buttonSave");
+                Assert.True(Wait(device, Task.Run(() => SyncManager.SyncTrans(null))));
+
+                lock (store.Sync)
+                    Assert.Single((JsonArray)store.Find("asset", 1)["events"]);
             }
             finally
             {

@@ -78,9 +78,10 @@ namespace FensaZo.Shared.BL
         LockerRearLoad = 17,
         ReverseLogistic = 18,
         Ferrari = 19,
-        Out = 20,
         Outbound = 21,
         Inventory = 22,
+        // the decode names the checkpoint workflow Out: a scanned package opens in edit mode
+        Out = Checkpoint,
 
         RECEIVE = Receive,
         receive = Receive,
