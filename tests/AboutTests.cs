@@ -6,7 +6,6 @@ using AndroidDevice;
 using FensaZo.Shared.BL;
 using FensaZo.Stubs.Server;
 using Program = FensaZo.Stubs.Server.Program;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 

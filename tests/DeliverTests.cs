@@ -12,10 +12,6 @@ using FensaZo.Shared.UI;
 using FensaZo.Shared.BL.Packages;
 using FensaZo.Stubs.Server;
 using Program = FensaZo.Stubs.Server.Program;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using PCLCrypto;
-using Plugin.Connectivity;
 using Xamarin.Forms;
 using Xunit;
 

@@ -8,10 +8,6 @@ using FensaZo.Shared.BL;
 using FensaZo.Shared.BL.Packages;
 using FensaZo.Shared.UI;
 using FensaZo.Stubs.Server;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using PCLCrypto;
-using Plugin.Connectivity;
 using Xunit;
 
 namespace FensaZo.Tests

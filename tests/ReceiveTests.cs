@@ -9,10 +9,6 @@ using FensaZo.Shared.BL.Packages;
 using FensaZo.Shared.Localization.Resx;
 using FensaZo.Shared.UI;
 using FensaZo.Stubs.Server;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using PCLCrypto;
-using Plugin.Connectivity;
 using Xamarin.Forms;
 using Xunit;
 

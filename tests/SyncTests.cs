@@ -4,9 +4,6 @@ using System.Threading.Tasks;
 using FensaZo.Shared.BL;
 using FensaZo.Shared.BL.Packages;
 using FensaZo.Stubs.Server;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using PCLCrypto;
 using Plugin.Connectivity;
 using Xunit;
 
