@@ -122,5 +122,33 @@ namespace FensaZo.Tests
                 device.Shutdown();
             }
         }
+
+        [Fact]
+        public void RearLockerPickedFromTheBankIsFilledOnSave()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                SignInAndOpen(device, WorkFlowType.Locker);
+                Run(device, "scan 1Z12345E0291980702");
+                Run(device, "answer NEW PACKAGE, YEA!");
+                Run(device, "tap recipient_id");
+                Run(device, "tap \"Dana Lee\"");
+                Run(device, "tap locker_bank");
+                Run(device, "answer Lobby Lockers");
+                Run(device, "tap assigned_locker");
+                var screen = Run(device, "tap \"9\"");
+                Assert.Contains("#LockerFullName \"NO: 9 - Lobby Lockers\"", screen);
+
+                screen = Run(device, "tap buttonSave");
+                Assert.Contains("#labelLastTrackingNumber \"1Z12345E0291980702\"", screen);
+                Assert.Equal(1, FreeMediumLockers(device));
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
     }
 }

@@ -634,6 +634,7 @@ namespace FensaZo.Shared.UI
 
                     LockerBankDropoDownFormItem.SetBinding();
                     AssignedLockerFormItem.SetBinding();
+                    SetFormItemEnabled(AssignedLockerFormItem, numOpen > 0);
                     var message = string.Format(TextResources.label_locker_title_no_of_open,
                         g.CurrentLayout.Settings.RearLoading.Caption, numOpen);
                     // The open-locker count is always shown as a message. When it is zero, the

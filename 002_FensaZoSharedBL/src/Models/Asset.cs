@@ -180,11 +180,11 @@ namespace FensaZo.Shared.BL
 
         private string lockerFullName;
 
-        /// <summary>The locker as the form shows it ("NO: 9 - Lobby Lockers") once a locker is set (the form writing it back changes nothing); else the text last given.</summary>
+        /// <summary>The locker as the form shows it ("NO: 9 - Lobby Lockers") once a locker is set (the form writing it back changes nothing); else the text last given. A bank picked in the form's bank picker gives only LockerName.</summary>
         [JsonProperty("locker_full_name")]
         public string LockerFullName
         {
-            get { return LockerNumber.HasValue ? string.Format(FensaZo.Shared.Localization.Resx.TextResources.form_reserved_locker_fullname_format, LockerNumber, LockerBankName) : lockerFullName; }
+            get { return LockerNumber.HasValue ? string.Format(FensaZo.Shared.Localization.Resx.TextResources.form_reserved_locker_fullname_format, LockerNumber, string.IsNullOrEmpty(LockerBankName) ? LockerName : LockerBankName) : lockerFullName; }
             set { if (!LockerNumber.HasValue) lockerFullName = value; }
         }
 
