@@ -1,13 +1,12 @@
 using System;
 using System.Linq;
-using System.Threading;
-using Android.OS;
 using AndroidDevice;
 using FensaZo.Shared.BL;
 using FensaZo.Stubs.Server;
 using Program = FensaZo.Stubs.Server.Program;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -19,30 +18,6 @@ namespace FensaZo.Tests
     public class AboutTests
     {
         private static Data g => Data.Instance;
-
-        /// <summary>Runs the body with the app launched and the test's thread as the device's main thread.</summary>
-        private static void OnDevice(Action<Handheld> body)
-        {
-            var context = SynchronizationContext.Current;
-            Handheld device = null;
-            try
-            {
-                TestApp.Init();
-                Looper.PrepareMainLooper();
-                device = Handheld.Launch();
-                body(device);
-            }
-            finally
-            {
-                device?.Shutdown();
-                SynchronizationContext.SetSynchronizationContext(context);
-            }
-        }
-
-        private static string Run(Handheld device, string line)
-        {
-            return device.Execute(line, out _);
-        }
 
         [Fact]
         public void ForgotPasswordSendsTheAddressToTheGateway()

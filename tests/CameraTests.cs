@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -12,6 +11,7 @@ using Xamarin.Forms;
 using Xunit;
 using ZXing;
 using ZXing.Common;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -74,12 +74,6 @@ namespace FensaZo.Tests
             Application.Current.MainPage.Navigation.PushAsync(page);
             device.WaitIdle();
             return page;
-        }
-
-        private static string Run(Handheld device, string command)
-        {
-            bool quit;
-            return device.Execute(command, out quit);
         }
 
         private static Page Top => Application.Current.MainPage.Navigation.NavigationStack.Last();
@@ -161,49 +155,9 @@ namespace FensaZo.Tests
                     gray[i] = pixels.Pixels[i * 4];
             }
 
-            var raw = new MemoryStream();
-            for (var y = 0; y < height; y++)
-            {
-                raw.WriteByte(0);
-                raw.Write(gray, y * width, width);
-            }
-            var idat = new MemoryStream();
-            using (var zlib = new ZLibStream(idat, CompressionLevel.Optimal, true))
-                zlib.Write(raw.ToArray());
-
-            var header = new byte[13];
-            BigEndian(width).CopyTo(header, 0);
-            BigEndian(height).CopyTo(header, 4);
-            header[8] = 8; // bit depth; colour type 0 (grey)
-            var png = new MemoryStream();
-            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            Chunk(png, "IHDR", header);
-            Chunk(png, "IDAT", idat.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-
             var file = Path.Combine(TestApp.DataFolder, "camera-" + Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(file, png.ToArray());
+            File.WriteAllBytes(file, TestApp.Png(width, height, gray));
             return file;
-        }
-
-        private static void Chunk(Stream png, string type, byte[] data)
-        {
-            var typed = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            png.Write(BigEndian(data.Length));
-            png.Write(typed);
-            uint crc = 0xFFFFFFFF;
-            foreach (var b in typed)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++)
-                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            png.Write(BigEndian((int)(crc ^ 0xFFFFFFFF)));
-        }
-
-        private static byte[] BigEndian(int value)
-        {
-            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -14,6 +13,7 @@ using FensaZo.Stubs.Server;
 using Program = FensaZo.Stubs.Server.Program;
 using Xamarin.Forms;
 using Xunit;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -38,12 +38,6 @@ namespace FensaZo.Tests
         public Task DisposeAsync()
         {
             return server.StopAsync();
-        }
-
-        private static string Run(Handheld device, string command)
-        {
-            bool quit;
-            return device.Execute(command, out quit) ?? device.Screen();
         }
 
         /// <summary>Runs the body on the device with the Deliver (or the given) workflow page open.</summary>
@@ -91,7 +85,7 @@ namespace FensaZo.Tests
         public async Task GroupDeliveryReachesTheServerWithSignatureAndPhoto()
         {
             var photo = Path.Combine(TestApp.DataFolder, "door-" + Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(photo, Png(64, 48));
+            File.WriteAllBytes(photo, Photo(64, 48));
             OnDeliverPage((device, page) =>
             {
                 Run(device, "tap \"Group Delivery Workflow\"");
@@ -160,7 +154,7 @@ namespace FensaZo.Tests
             // the seed asks for a proof photo on every delivery and offers the signature, so one
             // proof button gathers both and save stays hidden
             var photo = Path.Combine(TestApp.DataFolder, "porch-" + Guid.NewGuid().ToString("N") + ".png");
-            File.WriteAllBytes(photo, Png(64, 48));
+            File.WriteAllBytes(photo, Photo(64, 48));
             OnDeliverPage((device, page) =>
             {
                 Run(device, "scan 1Z999AA10123456784");
@@ -196,8 +190,8 @@ namespace FensaZo.Tests
             lock (store.Sync)
             {
                 // the seed's delivered package, with a signature and a proof photo stored on the server
-                store.Images["asset/3/signature.png"] = Png(30, 10);
-                store.Images["asset/3/porch.png"] = Png(64, 48);
+                store.Images["asset/3/signature.png"] = Photo(30, 10);
+                store.Images["asset/3/porch.png"] = Photo(64, 48);
                 store.Find("asset", 3)["events"] = new JsonArray(new JsonObject
                 {
                     ["id"] = 1,
@@ -221,7 +215,7 @@ namespace FensaZo.Tests
         {
             lock (store.Sync)
             {
-                store.Images["asset/1/box.png"] = Png(40, 30);
+                store.Images["asset/1/box.png"] = Photo(40, 30);
                 var row = store.Find("asset", 1);
                 row["images"] = new JsonArray("asset/1/box.png");
                 row["modified_at"] = Store.Iso(DateTime.UtcNow);
@@ -268,49 +262,17 @@ namespace FensaZo.Tests
             return () => set(old[0], old[1]);
         }
 
-        private static byte[] Png(int width, int height)
+        /// <summary>A plain orange picture.</summary>
+        private static byte[] Photo(int width, int height)
         {
-            var raw = new MemoryStream();
-            for (var y = 0; y < height; y++)
+            var pixels = new byte[width * height * 3];
+            for (var i = 0; i < pixels.Length; i += 3)
             {
-                raw.WriteByte(0);
-                for (var x = 0; x < width; x++)
-                    raw.Write(new byte[] { 200, 120, 40 });
+                pixels[i] = 200;
+                pixels[i + 1] = 120;
+                pixels[i + 2] = 40;
             }
-            var idat = new MemoryStream();
-            using (var zlib = new ZLibStream(idat, CompressionLevel.Optimal, true))
-                zlib.Write(raw.ToArray());
-            var header = new byte[13];
-            BigEndian(width).CopyTo(header, 0);
-            BigEndian(height).CopyTo(header, 4);
-            header[8] = 8;
-            header[9] = 2;
-            var png = new MemoryStream();
-            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
-            Chunk(png, "IHDR", header);
-            Chunk(png, "IDAT", idat.ToArray());
-            Chunk(png, "IEND", new byte[0]);
-            return png.ToArray();
-        }
-
-        private static void Chunk(Stream png, string type, byte[] data)
-        {
-            var typed = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            png.Write(BigEndian(data.Length));
-            png.Write(typed);
-            uint crc = 0xFFFFFFFF;
-            foreach (var b in typed)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++)
-                    crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            png.Write(BigEndian((int)(crc ^ 0xFFFFFFFF)));
-        }
-
-        private static byte[] BigEndian(int value)
-        {
-            return new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value };
+            return Png(width, height, pixels);
         }
     }
 }

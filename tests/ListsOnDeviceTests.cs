@@ -7,6 +7,7 @@ using FensaZo.Shared.UI;
 using LinkOS.Plugin;
 using Xamarin.Forms;
 using Xunit;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -58,12 +59,6 @@ namespace FensaZo.Tests
                 device?.Shutdown();
                 SynchronizationContext.SetSynchronizationContext(context);
             }
-        }
-
-        private static string Run(AndroidDevice.Handheld device, string line)
-        {
-            bool quit;
-            return device.Execute(line, out quit);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using FensaZo.Shared.BL;
 using FensaZo.Shared.UI;
 using Xamarin.Forms;
 using Xunit;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -32,19 +33,6 @@ namespace FensaZo.Tests
             await server.StopAsync();
             g.Layouts = null;
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-        }
-
-        private static T Wait<T>(Handheld device, Task<T> task)
-        {
-            while (!task.IsCompleted)
-                device.WaitIdle();
-            return task.Result;
-        }
-
-        private static string Run(Handheld device, string command)
-        {
-            bool quit;
-            return device.Execute(command, out quit);
         }
 
         private int FreeMediumLockers(Handheld device)

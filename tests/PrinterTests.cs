@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Android.OS;
 using AndroidDevice;
@@ -11,6 +10,7 @@ using LinkOS.Plugin;
 using Xamarin.Forms;
 using Xunit;
 using Xunit.Abstractions;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -32,31 +32,6 @@ namespace FensaZo.Tests
         public PrinterTests(ITestOutputHelper output)
         {
             this.output = output;
-        }
-
-        /// <summary>Runs the body on the launched device, the test's thread as its main thread.</summary>
-        private static void OnDevice(Action<Handheld> body)
-        {
-            var context = SynchronizationContext.Current;
-            Handheld device = null;
-            try
-            {
-                TestApp.Init();
-                Looper.PrepareMainLooper();
-                device = Handheld.Launch();
-                body(device);
-            }
-            finally
-            {
-                device?.Shutdown();
-                SynchronizationContext.SetSynchronizationContext(context);
-            }
-        }
-
-        private static string Run(Handheld device, string line)
-        {
-            bool quit;
-            return device.Execute(line, out quit);
         }
 
         /// <summary>Runs the device's main looper until the task is done.</summary>

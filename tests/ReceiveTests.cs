@@ -11,6 +11,7 @@ using FensaZo.Shared.UI;
 using FensaZo.Stubs.Server;
 using Xamarin.Forms;
 using Xunit;
+using static FensaZo.Tests.TestApp;
 
 namespace FensaZo.Tests
 {
@@ -158,26 +159,12 @@ namespace FensaZo.Tests
             Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
         }
 
-        /// <summary>The app's own work may need the main thread meanwhile, so the device runs on.</summary>
-        private static T Wait<T>(Handheld device, Task<T> task)
-        {
-            while (!task.IsCompleted)
-                device.WaitIdle();
-            return task.Result;
-        }
-
         private static WorkflowPage OpenReceive(Handheld device)
         {
             var page = new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.RECEIVE);
             Application.Current.MainPage.Navigation.PushAsync(page);
             device.WaitIdle();
             return page;
-        }
-
-        private static string Run(Handheld device, string command)
-        {
-            bool quit;
-            return device.Execute(command, out quit);
         }
 
         [Fact]
