@@ -415,8 +415,9 @@ namespace AndroidDevice
             {
                 ((IEditorController)view).SendCompleted();
             }
-            else
+            else if (!string.IsNullOrWhiteSpace(((SearchBar)view).Text))
             {
+                // as Android's SearchView, which submits no empty or blank query
                 ((ISearchBarController)view).OnSearchButtonPressed();
             }
             Unfocus(null);
