@@ -112,6 +112,50 @@ namespace FensaZo.Tests
         }
 
         [Fact]
+        public void UsernameIconOffersTheRecentUsers()
+        {
+            OnDevice((device, store) =>
+            {
+                SignIn(device, Password);
+                Run(device, "tap toolbarMenu", "tap Logout", "type entryUsername ben.porter@northwind.example", "type entryPassword Deliver!2024", "tap buttonSignIn");
+                Run(device, "tap toolbarMenu", "tap Logout", "type entryPassword typed");
+
+                string screen = Run(device, "tap spinner_down");
+                Assert.Contains("\"Recent Users\" [", screen);
+                Assert.Contains(UserName + " | ", screen);
+                Assert.Contains("ben.porter@northwind.example | ", screen);
+
+                screen = Run(device, "answer " + UserName);
+                Assert.Contains("#entryUsername \"" + UserName + "\"", screen);
+                Assert.Contains("#entryPassword \"\" (password)", screen);
+            });
+        }
+
+        [Fact]
+        public void SignInAfterAnEnvironmentSwitchLoadsHome()
+        {
+            OnDevice((device, store) =>
+            {
+                var environment = g.Settings.Environment;
+                try
+                {
+                    Run(device, "tap labelSwitchEnvironment", "answer QA");
+                    SignIn(device, Password);
+                    string screen = Run(device, "wait 5");
+                    Assert.DoesNotContain("#activityIndicator (running)", screen);
+                    Assert.Contains("#labelLocation \"HQ Tower\"", screen);
+                    Assert.Contains("#buttonPackagesCHECKPOINT", screen);
+                }
+                finally
+                {
+                    g.Settings.SetEnvironment(environment);
+                    g.Settings.LastEnvironment = Environments.NA;
+                    g.SaveSettings();
+                }
+            });
+        }
+
+        [Fact]
         public void WrongPasswordShowsTheErrorAndStaysOnSignIn()
         {
             OnDevice((device, store) =>

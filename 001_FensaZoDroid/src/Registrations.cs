@@ -8,6 +8,7 @@ using Xamarin.Forms;
 [assembly: ExportRenderer(typeof(CameraPage), typeof(FensaZo.Droid.CameraPageRenderer))]
 [assembly: ExportRenderer(typeof(PbContentPage), typeof(FensaZo.Droid.PbContentPageRenderer))]
 [assembly: ExportRenderer(typeof(PbButton), typeof(FensaZo.Droid.PbButtonRenderer))]
+[assembly: ExportRenderer(typeof(PbEntry), typeof(FensaZo.Droid.PbEntryRenderer))]
 [assembly: ExportRenderer(typeof(PbEditor), typeof(FensaZo.Droid.PbEditorRenderer))]
 [assembly: ExportRenderer(typeof(PbImage), typeof(FensaZo.Droid.PbImageRenderer))]
 [assembly: ExportRenderer(typeof(ScrollViewWithNotBar), typeof(FensaZo.Droid.ScrollViewWithNotBarRenderer))]

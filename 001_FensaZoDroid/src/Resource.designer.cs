@@ -28,6 +28,9 @@ namespace FensaZo.Droid
 			// aapt resource value: 0x7f020002
 			public const int red_rounded = 2130837506;
 			
+			// aapt resource value: 0x7f020003
+			public const int spinner_down = 2130837507;
+			
 			private Drawable()
 			{
 			}

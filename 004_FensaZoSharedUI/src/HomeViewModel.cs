@@ -864,16 +864,16 @@ namespace FensaZo.Shared.UI {
         private void EraseLocalData() {
             FensaZo.Shared.BL.Logger.Log("HomeView.EraseLocalData", LogSeverity.DEBUG, "Erasing DB");
             DataManager.EraseLocalData();
-            // The user ID is reset to 0 and the settings are set so that the next load needs a
-            // full sync from the initial date. LastSubscriptionID is cleared, so the tenant check
-            // will not fire again until it is set anew.
-            g.CurrentUser.ID = 0;
+            // The current user is saved again under its server id (User's key), with the location
+            // its sign-in gave (UpdateLocationName drops it after the sync if it is gone), and the
+            // settings are set so that the next load needs a full sync from the initial date.
+            // LastSubscriptionID is cleared, so the tenant check will not fire again until it is
+            // set anew.
             g.SaveCurrentUser();
             g.Carriers.Clear();
             g.ActiveAssetAlerts.Clear();
             g.AppSettings.Clear();
             g.UserSettings.Clear();
-            LocationID = null;
             g.Settings.LastEnvironment = Environments.UNDEFINED;
             g.Settings.LastSubscriptionID = null;
             g.Settings.AirWatchDeviceName = null;

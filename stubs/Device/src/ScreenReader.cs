@@ -7,6 +7,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
@@ -366,6 +367,7 @@ namespace AndroidDevice
                         }
                         var node = Leaf(entry, depth, entry.GetType().Name, text ?? string.Empty, null, string.Join(", ", extra));
                         node.Texts.Add(entry.Placeholder);
+                        EntryIcon(entry, depth + 1);
                         return;
                     }
                 case Editor editor:
@@ -733,6 +735,39 @@ namespace AndroidDevice
         {
             var list = parts.Where(p => !string.IsNullOrEmpty(p)).ToList();
             return list.Count == 0 ? null : string.Join(", ", list);
+        }
+
+        private static readonly ConditionalWeakTable<Entry, EntryRenderer> entryRenderers = new ConditionalWeakTable<Entry, EntryRenderer>();
+
+        /// <summary>
+        /// The icon that an entry's renderer of the app's own (PbEntry) draws beside its text, listed
+        /// under the entry by its drawable's name; a tap is a touch on it in that renderer's view.
+        /// </summary>
+        private void EntryIcon(Entry entry, int depth)
+        {
+            if (Registrar.Registered.GetHandlerTypeForObject(entry) == Registrar.Registered.GetHandlerType(typeof(Entry)))
+            {
+                return;
+            }
+            var control = entryRenderers.GetValue(entry, e => (EntryRenderer)Platform.CreateRendererWithContext(e, Forms.Context)).Control;
+            var images = control.GetCompoundDrawables();
+            bool left = images[0] != null;
+            if (!left && images[2] == null)
+            {
+                return;
+            }
+            string name = (left ? images[0] : images[2]).ResourceName;
+            float x = left ? control.TotalPaddingLeft / 2f : control.Width - control.TotalPaddingRight / 2f;
+            var node = AddNode(entry, null, name);
+            if (entry.IsEnabled)
+            {
+                node.Tap = () =>
+                {
+                    control.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 0, Android.Views.MotionEventActions.Down, x, 0, 0));
+                    control.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(0, 80, Android.Views.MotionEventActions.Up, x, 0, 0));
+                };
+            }
+            Line(depth, "icon", null, null, "image " + name + (left ? ", left" : ", right"));
         }
 
         /// <summary>A finger down and up on the native view of the element's own renderer.</summary>

@@ -103,7 +103,7 @@ namespace Android.Content.Res
         public Drawable GetDrawable(int id)
         {
             var entry = Find(id);
-            return new Drawable { ResourceId = id, ResourceName = entry.Name };
+            return new Drawable { ResourceId = id, ResourceName = entry.Name, IntrinsicWidth = 48 };
         }
 
         /// <summary>The XML text of a layout resource.</summary>

@@ -211,6 +211,9 @@ namespace Android.Graphics.Drawables
         public int ResourceId { get; internal set; }
         public string ResourceName { get; internal set; }
 
+        /// <summary>-1 where there is none; a drawable resource is a 48 px (24 dp) icon.</summary>
+        public int IntrinsicWidth { get; internal set; } = -1;
+
         public Color? ColorFilter { get; private set; }
         public PorterDuff.Mode? ColorFilterMode { get; private set; }
 

@@ -1,5 +1,5 @@
 // Stand-in for the Android Support Library v4 bindings (Xamarin.Android.Support.Compat / Core.UI):
-// ContextCompat and ActivityCompat permission calls, and the Android.Support.V4.View namespace.
+// ContextCompat (permission check, drawables) and ActivityCompat permission calls, and the Android.Support.V4.View namespace.
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
@@ -11,6 +11,11 @@ namespace Android.Support.V4.Content
         public static Permission CheckSelfPermission(Context context, string permission)
         {
             return context.CheckSelfPermission(permission);
+        }
+
+        public static Android.Graphics.Drawables.Drawable GetDrawable(Context context, int id)
+        {
+            return context.Resources.GetDrawable(id);
         }
     }
 }

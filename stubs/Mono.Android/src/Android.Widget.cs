@@ -71,6 +71,30 @@ namespace Android.Widget
         {
             MinWidth = minPixels;
         }
+
+        private Drawable[] compoundDrawables = new Drawable[4];
+
+        /// <summary>Left, top, right and bottom.</summary>
+        public Drawable[] GetCompoundDrawables()
+        {
+            return (Drawable[])compoundDrawables.Clone();
+        }
+
+        public void SetCompoundDrawablesWithIntrinsicBounds(Drawable left, Drawable top, Drawable right, Drawable bottom)
+        {
+            compoundDrawables = new[] { left, top, right, bottom };
+        }
+
+        /// <summary>The padding with the width of the drawable on that side.</summary>
+        public int TotalPaddingLeft
+        {
+            get { return PaddingLeft + System.Math.Max(compoundDrawables[0]?.IntrinsicWidth ?? 0, 0); }
+        }
+
+        public int TotalPaddingRight
+        {
+            get { return PaddingRight + System.Math.Max(compoundDrawables[2]?.IntrinsicWidth ?? 0, 0); }
+        }
     }
 
     public class Button : TextView

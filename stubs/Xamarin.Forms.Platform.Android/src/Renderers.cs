@@ -1,5 +1,5 @@
 // Stand-in for Xamarin.Forms.Platform.Android's renderer bases (VisualElementRenderer, ViewRenderer,
-// PageRenderer, ButtonRenderer, EditorRenderer, ImageRenderer, ScrollViewRenderer, ProgressBarRenderer),
+// PageRenderer, ButtonRenderer, EntryRenderer, EditorRenderer, ImageRenderer, ScrollViewRenderer, ProgressBarRenderer),
 // ElementChangedEventArgs, ExportRendererAttribute and Platform.CreateRendererWithContext. A renderer
 // is an Android view holding its element and native control; SetElement raises OnElementChanged and
 // forwards the element's property changes. Nothing is drawn.
@@ -199,6 +199,22 @@ namespace Xamarin.Forms.Platform.Android
     {
         public FormsEditText(Context context) : base(context)
         {
+        }
+    }
+
+    public class EntryRenderer : ViewRenderer<Entry, FormsEditText>
+    {
+        public EntryRenderer(Context context) : base(context)
+        {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Entry> e)
+        {
+            if (e.NewElement != null && Control == null)
+            {
+                SetNativeControl(new FormsEditText(Context));
+            }
+            base.OnElementChanged(e);
         }
     }
 
