@@ -446,7 +446,7 @@ namespace FensaZo.Stubs.Server
                 evt["old_status_id"] = incoming["old_status_id"]?.DeepClone() ?? previousStatus;
                 evt["location_id"] = row["location_id"]?.DeepClone();
                 evt["recipient_id"] = row["recipient_id"]?.DeepClone();
-                evt["delivered_to_id"] = row["delivered_to_id"]?.DeepClone();
+                evt["assigned_id"] = row["assigned_id"]?.DeepClone();
                 evt["comments"] = incoming["event_comments"]?.DeepClone();
                 evt["proof_of_delivery_scan_id"] = incoming["scan_id"]?.DeepClone();
                 evt["timestamp"] = now;
