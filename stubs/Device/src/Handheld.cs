@@ -26,7 +26,7 @@ namespace AndroidDevice
     public sealed class Handheld
     {
         public const string Help =
-            "commands: screen | tap TARGET | type TARGET TEXT | enter TARGET | scan DATA | sign | camera FILE |\n" +
+            "commands: screen | tap TARGET | longpress TARGET | type TARGET TEXT | enter TARGET | scan DATA | sign | camera FILE |\n" +
             "          answer TEXT | back | sleep | resume | network on|off | wait SECONDS | quit   (TARGET: AutomationId, else visible text; quote it when it has spaces)";
 
         // DataWedge's intent output: the action the app's profile sends and the extras it reads.
@@ -247,6 +247,9 @@ namespace AndroidDevice
                     case "tap":
                         message = Tap(Need(args, 1, "tap TARGET"));
                         break;
+                    case "longpress":
+                        message = LongPress(Need(args, 1, "longpress TARGET"));
+                        break;
                     case "type":
                         message = Type(Need(args, 1, "type TARGET TEXT"), CommandLine.Rest(line, 2));
                         break;
@@ -378,6 +381,14 @@ namespace AndroidDevice
                 return null;
             }
             node.Tap();
+            return null;
+        }
+
+        /// <summary>A finger held on a view whose renderer takes long presses (PbImage).</summary>
+        private string LongPress(string target)
+        {
+            CheckNoDialog();
+            Find(target, n => n.LongPress != null).LongPress();
             return null;
         }
 

@@ -27,6 +27,7 @@ namespace AndroidDevice
             public string AutomationId;
             public List<string> Texts = new List<string>();
             public Action Tap;
+            public Action LongPress;
         }
 
         private readonly IDictionary<Page, IVisualElementRenderer> renderers;
@@ -419,6 +420,7 @@ namespace AndroidDevice
                 case Image image:
                     {
                         string source = FileName(image.Source);
+                        Action longPress = null;
                         // an image with a renderer of the app's own (PbImage) takes the tap as a touch on that renderer's view
                         if (visual.IsEnabled && Registrar.Registered.GetHandlerTypeForObject(image) != Registrar.Registered.GetHandlerType(typeof(Image)))
                         {
@@ -428,11 +430,12 @@ namespace AndroidDevice
                                 Touch(image);
                                 inner?.Invoke();
                             };
+                            longPress = () => Touch(image, LongPressHold);
                         }
                         // a picture given as bytes (a photo or signature the app shows) is listed too
                         if (tap != null || !string.IsNullOrEmpty(image.AutomationId) || image.Source is StreamImageSource)
                         {
-                            Leaf(image, depth, image.GetType().Name, null, tap, notes, source);
+                            Leaf(image, depth, image.GetType().Name, null, tap, notes, source).LongPress = longPress;
                         }
                         return;
                     }
@@ -770,13 +773,23 @@ namespace AndroidDevice
             Line(depth, "icon", null, null, "image " + name + (left ? ", left" : ", right"));
         }
 
-        /// <summary>A finger down and up on the native view of the element's own renderer.</summary>
-        private static void Touch(VisualElement element)
+        /// <summary>Longer than Android's long-press timeout (500 ms).</summary>
+        private const int LongPressHold = 600;
+
+        /// <summary>
+        /// A finger down and up on the native view of the element's own renderer; held for
+        /// <paramref name="hold"/> ms, while the main looper runs on.
+        /// </summary>
+        private static void Touch(VisualElement element, int hold = 80)
         {
             var renderer = Platform.CreateRendererWithContext(element, Forms.Context);
             long now = 0;
             renderer.View.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(now, now, Android.Views.MotionEventActions.Down, 0, 0, 0));
-            renderer.View.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(now, now + 80, Android.Views.MotionEventActions.Up, 0, 0, 0));
+            if (hold > 80)
+            {
+                Android.OS.Looper.MainLooper.RunFor(TimeSpan.FromMilliseconds(hold));
+            }
+            renderer.View.DispatchTouchEvent(Android.Views.MotionEvent.Obtain(now, now + hold, Android.Views.MotionEventActions.Up, 0, 0, 0));
         }
 
         private static string FileName(ImageSource source)
