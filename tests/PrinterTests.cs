@@ -138,7 +138,7 @@ namespace FensaZo.Tests
         }
 
         [Fact]
-        public async Task ReceiveSaveWithPrintOnSavePrintsThePackageLabel()
+        public async Task ReceiveSaveWithPrintOnSavePrintsOnlyTheSavedPackagesLabel()
         {
             var server = await InProcessServer.StartAsync();
             try
@@ -162,7 +162,15 @@ namespace FensaZo.Tests
                     Run(device, "scan 1Z12345E0205271688");
                     Run(device, "type recipient_id \"\"");
                     Run(device, "tap \"Dana Lee\"");
+                    // a save refused for the missing tracking number prints nothing
+                    Run(device, "type tracking_number \"\"");
                     string screen = Run(device, "tap buttonSave");
+                    Assert.Contains("#labelFormError \"Please fill missing required fields\"", screen);
+                    Assert.DoesNotContain("Print Error", Run(device, "wait 1"));
+                    Assert.Empty(StandInPrinters.GetWrittenBytes(Ready));
+
+                    Run(device, "type tracking_number 1Z12345E0205271688");
+                    screen = Run(device, "tap buttonSave");
                     Assert.Contains("#labelLastTrackingNumber \"1Z12345E0205271688\"", screen);
                     Run(device, "wait 1");
 

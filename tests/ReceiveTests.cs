@@ -235,6 +235,33 @@ namespace FensaZo.Tests
         }
 
         [Fact]
+        public void ScanOverAChangedPackageShowsItsNotSavedDialogAndKeepsThePackage()
+        {
+            Android.OS.Looper.PrepareMainLooper();
+            var device = Handheld.Launch();
+            try
+            {
+                SignInAndSync(device);
+                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.UPDATE));
+                device.WaitIdle();
+                Run(device, "scan 1Z999AA10123456784");
+                Run(device, "answer \"EDIT PACKAGE\"");
+                Run(device, "type comments changed");
+                Run(device, "tap tracking_number");
+
+                var screen = Run(device, "scan 9400111899223197428490");
+                Assert.Contains("dialog (UserDialogs Alert): \"Changes not saved\" — \"Do you want to discard the unsaved changes?\" [Close]", screen);
+                screen = Run(device, "answer Close");
+                Assert.Contains("#tracking_number \"1Z999AA10123456784\"", screen);
+                Assert.Contains("#comments \"changed\"", screen);
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        [Fact]
         public void CheckpointScanOfAReceivedPackageSavesAnEventOnTheServer()
         {
             Android.OS.Looper.PrepareMainLooper();

@@ -176,8 +176,8 @@ namespace FensaZo.Shared.UI
             }
             else
             {
-                // DoSave is async void, so it is not awaited: ClosePage can run before the server
-                // save and validation have finished.
+                // DoSave is not awaited: ClosePage can run before the server save and validation
+                // have finished.
                 DoSave();
                 if (CloseOnSave)
                 {
@@ -521,7 +521,7 @@ namespace FensaZo.Shared.UI
             }
         }
 
-        private async void DoSave()
+        private async Task DoSave()
         {
             ShowFormLevelError(false, null);
 
@@ -548,7 +548,7 @@ namespace FensaZo.Shared.UI
                     {
                         bool retry = await NetworkErrorDialog();
                         if (retry)
-                            DoSave();
+                            await DoSave();
                         return;
                     }
 

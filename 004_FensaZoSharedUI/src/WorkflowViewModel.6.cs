@@ -74,8 +74,11 @@ namespace FensaZo.Shared.UI
             {
                 await ShowMobilePrintLabelHeroDialog();
             }
-            DoSave();
-            await ExecutePrintLabel(lastSavedAsset);
+            // only an asset that this save stored is printed (a refused save stores none)
+            var previousSavedAsset = lastSavedAsset;
+            await DoSave();
+            if (lastSavedAsset != previousSavedAsset)
+                await ExecutePrintLabel(lastSavedAsset);
         }
 
 
@@ -310,8 +313,8 @@ namespace FensaZo.Shared.UI
         public override bool OnBackButtonPressed()
         {
 
-            // On these devices back only hides the keyboard. The method always returns true, so
-            // the default back navigation never runs.
+            // On these devices back only hides the keyboard. It returns true, so the default back
+            // navigation does not run.
             if (g.Device.IsZebraDevice)
             {
                 HideKeyboard();
@@ -319,7 +322,7 @@ namespace FensaZo.Shared.UI
             }
 
             // Unsaved edits, or a locked group with items in it, ask for confirmation. Otherwise
-            // the current group is committed.
+            // the current group is committed and the default back navigation leaves the page.
             if (asset.IsDirty || 
                 (g.CurrentLayout.HasGroupControls && CurrentFormState == FormState.Locked && g.CurrentAssetGroup.Any()))
             {
@@ -329,6 +332,7 @@ namespace FensaZo.Shared.UI
             {
                 //commit current asset group just in case
                 AssetManager.SaveCurrentGroup();
+                return false;
             }
             return true;
         }
@@ -454,35 +458,29 @@ namespace FensaZo.Shared.UI
             var message = string.Empty;
             var negativeButton = string.Empty;
 
-            // Only the Asset collection type sets any text. Other types show the dialog with empty
-            // strings.
-            if (g.CurrentLayout.CollectionType == CollectionType.Asset)
+            if (g.CurrentWorkFlowType == WorkFlowType.Receive)
             {
-
-                if (g.CurrentWorkFlowType == WorkFlowType.Receive)
-                {
-                    negativeButton = TextResources.button_close;
-                    title = TextResources.form_receive_last_package_not_saved_title;
-                    message = TextResources.form_receive_last_package_not_saved_message;
-                }
-                else if(g.CurrentWorkFlowType == WorkFlowType.Locker)
-                {
-                    negativeButton = TextResources.button_close;
-                    title = TextResources.form_locker_last_package_not_saved_title; 
-                    message = TextResources.form_locker_last_package_not_saved_message; 
-                }
-                else if (g.CurrentWorkFlowType == WorkFlowType.Update)
-                {
-                    negativeButton = TextResources.button_close;
-                    title = TextResources.form_edit_last_package_not_saved_title;
-                    message = TextResources.form_edit_last_package_not_saved_message;
-                }
-                else
-                {
-                    negativeButton = TextResources.button_close;
-                    title = TextResources.form_deliver_last_package_not_saved_title;
-                    message = TextResources.form_deliver_last_package_not_saved_message;
-                }
+                negativeButton = TextResources.button_close;
+                title = TextResources.form_receive_last_package_not_saved_title;
+                message = TextResources.form_receive_last_package_not_saved_message;
+            }
+            else if(g.CurrentWorkFlowType == WorkFlowType.Locker)
+            {
+                negativeButton = TextResources.button_close;
+                title = TextResources.form_locker_last_package_not_saved_title; 
+                message = TextResources.form_locker_last_package_not_saved_message; 
+            }
+            else if (g.CurrentWorkFlowType == WorkFlowType.Update)
+            {
+                negativeButton = TextResources.button_close;
+                title = TextResources.form_edit_last_package_not_saved_title;
+                message = TextResources.form_edit_last_package_not_saved_message;
+            }
+            else
+            {
+                negativeButton = TextResources.button_close;
+                title = TextResources.form_deliver_last_package_not_saved_title;
+                message = TextResources.form_deliver_last_package_not_saved_message;
             }
 
             Play(SoundType.Error, VibrateType.Short);

@@ -303,6 +303,8 @@ namespace FensaZo.Shared.UI
 
         void IsDirtyChanged()
         {
+            // the form's changes mark the asset, which back checks for unsaved edits
+            asset.IsDirty = IsDirty;
         }
 
         void IsEditingChanged()

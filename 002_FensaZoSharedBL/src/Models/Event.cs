@@ -1,4 +1,5 @@
 using System;
+using MvvmHelpers;
 using Newtonsoft.Json;
 
 namespace FensaZo.Shared.BL
@@ -29,16 +30,23 @@ namespace FensaZo.Shared.BL
     }
 
     /// <summary>
-    /// The value of one custom field on an asset.
+    /// The value of one custom field on an asset. A form's entry binds to Value, so a change is
+    /// told to the binding.
     /// </summary>
     [JsonObject]
-    public class CustomProperty
+    public class CustomProperty : ObservableObject
     {
+        string _value;
+
         [JsonProperty("custom_field_id")]
         public int CustomFieldID { get; set; }
 
         [JsonProperty("value")]
-        public string Value { get; set; }
+        public string Value
+        {
+            get { return _value; }
+            set { SetProperty(ref _value, value); }
+        }
 
         public CustomProperty()
         {
