@@ -23,23 +23,8 @@ namespace FensaZo.Tests
     /// the rule that hides save while a delivery proof is required.
     /// </summary>
     [Collection("App")]
-    public class DeliverTests : IAsyncLifetime
+    public class DeliverTests : SignedInServerTests
     {
-        private static Data g => Data.Instance;
-        private InProcessServer server;
-        private Store store => server.Store;
-
-        public async Task InitializeAsync()
-        {
-            server = await InProcessServer.StartAsync();
-            await server.SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
-        }
-
-        public Task DisposeAsync()
-        {
-            return server.StopAsync();
-        }
-
         /// <summary>Runs the body on the device with the Deliver (or the given) workflow page open.</summary>
         private static void OnDeliverPage(Action<Handheld, WorkflowPage> body, WorkFlowType workflow = WorkFlowType.DELIVER, Func<Action> settings = null)
         {

@@ -86,4 +86,23 @@ namespace FensaZo.Tests
             await Web.DisposeAsync();
         }
     }
+
+    /// <summary>Tests against the in-process server with anna signed in and synced.</summary>
+    public abstract class SignedInServerTests : IAsyncLifetime
+    {
+        protected static Data g => Data.Instance;
+        protected InProcessServer server;
+        protected Store store => server.Store;
+
+        public async Task InitializeAsync()
+        {
+            server = await InProcessServer.StartAsync();
+            await server.SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
+        }
+
+        public virtual Task DisposeAsync()
+        {
+            return server.StopAsync();
+        }
+    }
 }

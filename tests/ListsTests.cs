@@ -18,23 +18,8 @@ namespace FensaZo.Tests
     /// at it through Setting.ServerURL.
     /// </summary>
     [Collection("App")]
-    public class ListsTests : IAsyncLifetime
+    public class ListsTests : SignedInServerTests
     {
-        private static Data g => Data.Instance;
-        private InProcessServer server;
-        private Store store => server.Store;
-
-        public async Task InitializeAsync()
-        {
-            server = await InProcessServer.StartAsync();
-            await server.SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
-        }
-
-        public Task DisposeAsync()
-        {
-            return server.StopAsync();
-        }
-
         private JsonObject ServerContact(string name)
         {
             lock (store.Sync)

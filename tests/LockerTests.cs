@@ -12,24 +12,14 @@ namespace FensaZo.Tests
     /// the app's SyncManager calls against the stand-in server started in-process.
     /// </summary>
     [Collection("App")]
-    public class LockerTests : IAsyncLifetime
+    public class LockerTests : SignedInServerTests
     {
-        private static Data g => Data.Instance;
-        private InProcessServer server;
-        private Store store => server.Store;
-
         private const string Reserve = "tracking_number=123456789012&locker_bank_ids=1&size=3&accessibility_required=False&address_book_id=1&refrigerated=False&locker_type=std";
 
-        public async Task InitializeAsync()
-        {
-            server = await InProcessServer.StartAsync();
-            await server.SignInAndSync("anna.clerk@northwind.example", "Parcel#2024");
-        }
-
-        public Task DisposeAsync()
+        public override Task DisposeAsync()
         {
             g.LockerSessionCookie = null;
-            return server.StopAsync();
+            return base.DisposeAsync();
         }
 
         /// <summary>The free M lockers of the lobby bank as the app reloads them.</summary>

@@ -149,37 +149,45 @@ namespace FensaZo.Tests
             System.Threading.SynchronizationContext.SetSynchronizationContext(context);
         }
 
-        /// <summary>After the app has started and read its settings: signed in and synced, as a fresh install.</summary>
-        private void SignInAndSync(Handheld device)
-        {
-            g.Layouts = null;
-            server.PointAppAtServer();
-            server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
-            Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
-            Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
-        }
-
-        private static WorkflowPage OpenReceive(Handheld device)
-        {
-            var page = new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.RECEIVE);
-            Application.Current.MainPage.Navigation.PushAsync(page);
-            device.WaitIdle();
-            return page;
-        }
-
-        [Fact]
-        public void ScannedPackageWithPickedRecipientIsStoredOnTheServer()
+        /// <summary>
+        /// Runs the body on the launched device once the app has started and read its settings:
+        /// signed in and synced, as a fresh install.
+        /// </summary>
+        private void OnSignedInDevice(Action<Handheld> body)
         {
             Android.OS.Looper.PrepareMainLooper();
             var device = Handheld.Launch();
             try
             {
-                SignInAndSync(device);
+                g.Layouts = null;
+                server.PointAppAtServer();
+                server.KeepSignInToken("anna.clerk@northwind.example", "Parcel#2024");
+                Assert.True(Wait(device, Task.Run(() => AccountManager.LoginServer("anna.clerk@northwind.example", "Parcel#2024"))).IsSuccess);
+                Assert.True(Wait(device, Task.Run(() => SyncManager.Sync(null))));
+                body(device);
+            }
+            finally
+            {
+                device.Shutdown();
+            }
+        }
+
+        private static void OpenWorkflow(Handheld device, WorkFlowType workflow)
+        {
+            Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, workflow));
+            device.WaitIdle();
+        }
+
+        [Fact]
+        public void ScannedPackageWithPickedRecipientIsStoredOnTheServer()
+        {
+            OnSignedInDevice(device =>
+            {
                 // anna's Receive prints its label on save (seed "auto"): intro seen, a ready printer chosen
                 SettingManager.SetUserSetting("mobile_print_label_got_it", "True");
                 PrintManager.Current.SelectedPrinter = new Printer("ZQ520 Mail Room", "AC:3F:A4:52:10:01");
                 Wait(device, PrintManager.Current.ResetConnection().ContinueWith(t => true));
-                OpenReceive(device);
+                OpenWorkflow(device, WorkFlowType.RECEIVE);
 
                 var screen = Run(device, "scan 1Z12345E0205271688");
                 Assert.Contains("#carrier_id \"UPS\"", screen);
@@ -197,26 +205,18 @@ namespace FensaZo.Tests
                     Assert.Equal(1, (int)row["recipient_id"]);
                     Assert.Equal(100, (int)row["status_id"]);
                 }
-            }
-            finally
-            {
-                device.Shutdown();
-            }
+            });
         }
 
         [Fact]
         public void PackageFoundOnTheServerOpensForUpdateAndItsNewStatusIsPut()
         {
-            Android.OS.Looper.PrepareMainLooper();
-            var device = Handheld.Launch();
-            try
+            OnSignedInDevice(device =>
             {
-                SignInAndSync(device);
                 // received on another device after this one synced: only the server knows it
                 lock (store.Sync)
                     store.Table("asset").Add(new JsonObject { ["id"] = 50, ["tracking_number"] = "1Z77777E0000000011", ["type"] = 1, ["carrier_id"] = 1, ["status_id"] = 100, ["recipient_id"] = 1, ["location_id"] = 2, ["is_deleted"] = false, ["modified_at"] = Store.Iso(DateTime.UtcNow) });
-                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.UPDATE));
-                device.WaitIdle();
+                OpenWorkflow(device, WorkFlowType.UPDATE);
 
                 Assert.Contains("Duplicate Scan", Run(device, "scan 1Z77777E0000000011"));
                 Assert.Contains("#recipient_id \"Dana Lee\"", Run(device, "answer \"EDIT PACKAGE\""));
@@ -227,23 +227,15 @@ namespace FensaZo.Tests
 
                 lock (store.Sync)
                     Assert.Equal(103, (int)store.Find("asset", 50)["status_id"]);
-            }
-            finally
-            {
-                device.Shutdown();
-            }
+            });
         }
 
         [Fact]
         public void ScanOverAChangedPackageShowsItsNotSavedDialogAndKeepsThePackage()
         {
-            Android.OS.Looper.PrepareMainLooper();
-            var device = Handheld.Launch();
-            try
+            OnSignedInDevice(device =>
             {
-                SignInAndSync(device);
-                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.UPDATE));
-                device.WaitIdle();
+                OpenWorkflow(device, WorkFlowType.UPDATE);
                 Run(device, "scan 1Z999AA10123456784");
                 Run(device, "answer \"EDIT PACKAGE\"");
                 Run(device, "type comments changed");
@@ -254,26 +246,18 @@ namespace FensaZo.Tests
                 screen = Run(device, "answer Close");
                 Assert.Contains("#tracking_number \"1Z999AA10123456784\"", screen);
                 Assert.Contains("#comments \"changed\"", screen);
-            }
-            finally
-            {
-                device.Shutdown();
-            }
+            });
         }
 
         [Fact]
         public void CheckpointScanOfAReceivedPackageSavesAnEventOnTheServer()
         {
-            Android.OS.Looper.PrepareMainLooper();
-            var device = Handheld.Launch();
-            try
+            OnSignedInDevice(device =>
             {
-                SignInAndSync(device);
                 // the site's settings (checkpoints on) come with the next sync, then the layouts again
                 Assert.True(Wait(device, Task.Run(() => SyncManager.SyncTrans(null))));
                 g.Layouts = null;
-                Application.Current.MainPage.Navigation.PushAsync(new WorkflowPage(CollectionType.PACKAGE, WorkFlowType.CHECKPOINT));
-                device.WaitIdle();
+                OpenWorkflow(device, WorkFlowType.CHECKPOINT);
 
                 // the form opens the package and saves it at once (auto-save)
                 Assert.Contains("#labelLastTrackingNumber \"1Z999AA10123456784\"", Run(device, "scan 1Z999AA10123456784"));
@@ -283,11 +267,7 @@ namespace FensaZo.Tests
 
                 lock (store.Sync)
                     Assert.Single((JsonArray)store.Find("asset", 1)["events"]);
-            }
-            finally
-            {
-                device.Shutdown();
-            }
+            });
         }
     }
 }
