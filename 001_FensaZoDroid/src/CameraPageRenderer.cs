@@ -94,6 +94,11 @@ namespace FensaZo.Droid
         protected override void Dispose(bool disposing)
         {
             g.PageResult = PageResults.Cancel;
+            if (disposing)
+            {
+                ReleaseCameraAndPreview();
+            }
+            base.Dispose(disposing);
         }
 
         private void SetupUserInterface()
@@ -223,13 +228,14 @@ namespace FensaZo.Droid
             var display = activity.WindowManager.DefaultDisplay;            
 
             var parameters = camera.GetParameters();
-            // Picks the narrowest supported size at least as wide as the display, e.g. sizes 640,
-            // 1280 and 1920 on a 1080 px display give 1280.
+            // Picks the narrowest supported size at least as wide as the display, else the widest, e.g.
+            // sizes 640, 1280 and 1920 on a 1080 px display give 1280, and on a 2160 px display 1920.
             Android.Hardware.Camera.Size pictureSize = parameters.SupportedPictureSizes
                 .ToList()
                 .OrderBy(o => o.Width)
                 .ToList()
-                .Find(o => o.Width >= display.Width);
+                .Find(o => o.Width >= display.Width)
+                ?? parameters.SupportedPictureSizes.OrderByDescending(o => o.Width).First();
 
             // set picture size
             parameters.SetPictureSize(pictureSize.Width, pictureSize.Height);
