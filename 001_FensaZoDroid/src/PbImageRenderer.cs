@@ -31,6 +31,7 @@ namespace FensaZo.Droid
 
             // Null when the element is not a PbImage; the listener then raises nothing.
             PackageImage = Element as PbImage;
+            _listener.pbImage = PackageImage;
 
             // if getting unwanted callbacks, exit now if were not applying an another element
             if (e.OldElement != null || e.NewElement == null)
