@@ -23,7 +23,7 @@ namespace FensaZo.Shared.BL
             bool success = false;
 
             string hashedPwd = Hash.GetHash(password, HashAlgorithm.Sha256);
-            User user = new User();
+            User user = DataManager.GetUser(username);
             if (user != null && user.Password == hashedPwd)
             {
                 user.LoginTime = DateTime.UtcNow;
