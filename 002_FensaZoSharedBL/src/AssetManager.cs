@@ -669,9 +669,8 @@ namespace FensaZo.Shared.BL
 		private static void ReplaceTempAssetIDsInCurrentAssetGroup(int? tempAssetID, int newAssetID)
 		{
 			var list = g.CurrentAssetGroup;
-			// Throws when the current group is null, unlike the contact version, which checks for
-			// null.
-			if (!list.Any())
+			// Returns early when the current group is null or empty, like the contact version.
+			if (list == null || !list.Any())
 				return;
 
 			for (int i = 0; i < list.Count; i++)
