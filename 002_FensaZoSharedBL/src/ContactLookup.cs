@@ -86,7 +86,7 @@ namespace FensaZo.Shared.BL
 				// This method is typically used for Autocomplete. So, we remove extra spaces.
 				// Usually the Bind method replaces spaces with %, but it doesn't when starts with
 				// is used. So this is a workaround.
-				name = name.Replace(" ", "");
+				name = name.Trim().Replace(" ", "% ");
 				namePattern = name + "%";
 			}
 			else
