@@ -63,7 +63,8 @@ namespace FensaZo.Shared.BL
 
                 result = prop.GetValue(this);
                 Logger.Log("DecodedData.GetValue", LogSeverity.Verbose, "Property [{0}], value [{1}]", propertyName, result);
-                result = Convert.ChangeType(result, valueType);
+                if (result != null)
+                    result = Convert.ChangeType(result, valueType);
             }
 
             return result == null ? null : result.ToString();
