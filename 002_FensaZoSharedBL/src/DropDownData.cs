@@ -57,6 +57,7 @@ namespace FensaZo.Shared.BL
             // fires during construction.
             IsSelected = isSelected;
             UniqueID = uniqueID;
+            this.IsAccessibilityRequired = IsAccessibilityRequired;
             FilterBindingName = filterBindingName;
             OnItemSelected = onItemSelected;
         }
