@@ -320,18 +320,26 @@ namespace FensaZo.Shared.BL
 
             lock (writeLocker)
             {
-                // If a save throws, Commit is never reached and the exception leaves the lock with
-                // the transaction still open.
+                // If a save throws, the transaction is rolled back and the exception leaves the
+                // lock.
                 conn.BeginTransaction();
 
-                foreach (var item in items)
+                try
                 {
-                    SaveItemNoLock(item);
-                    // Counts items attempted, not rows changed.
-                    result += 1;
-                }
+                    foreach (var item in items)
+                    {
+                        SaveItemNoLock(item);
+                        // Counts items attempted, not rows changed.
+                        result += 1;
+                    }
 
-                conn.Commit();
+                    conn.Commit();
+                }
+                catch
+                {
+                    conn.Rollback();
+                    throw;
+                }
             }
 
             return result;
@@ -483,16 +491,24 @@ namespace FensaZo.Shared.BL
             catch (Exception ex)
             {
                 Logger.Log(LogSeverity.Error, "SQL query: " + query + ", Arguments: " + GetArgs(args), ex);
+                throw;
             }
 
-            // On a query error the logged empty list is returned, so callers cannot tell an error
-            // from no matches.
+            // On a query error the exception is logged and rethrown; the public overload returns
+            // an empty list instead, so its callers cannot tell an error from no matches.
             return result ?? new List<T>();
         }
 
         public static List<T> GetItemsByFilterSort<T>(string whereClause = null, object[] args = null, string sortColumn = null, string sortOrder = "asc", int? topN = null, int page = 0) where T : IBusinessEntity, new()
         {
-            return GetItemsByFilterSort<T>(conn, whereClause, args, sortColumn, sortOrder, topN, page);
+            try
+            {
+                return GetItemsByFilterSort<T>(conn, whereClause, args, sortColumn, sortOrder, topN, page);
+            }
+            catch (Exception)
+            {
+                return new List<T>();
+            }
         }
 
         public static List<T> GetLocationHierarchy<T>(int? id) where T : IBusinessEntity, new()
