@@ -20,8 +20,8 @@ namespace FensaZo.Shared.BL
 
         public int Count()
         {
-            // Count and FindAtIndex use the enabled list, while Find and FindIndex search all
-            // banks, so an index from FindIndex can point at a different bank in the enabled list.
+            // Count, FindAtIndex and FindIndex use the enabled list, while Find searches all
+            // banks, so Find can return a bank that has no index in the enabled list.
             return g.EnabledLockerBanks.Count;
         }
 
@@ -63,7 +63,7 @@ namespace FensaZo.Shared.BL
 
         public int FindIndex(int? id)
         {
-            var index = g.LockerBanks.FindIndex(o => o.LockerBankID == id);
+            var index = g.EnabledLockerBanks.FindIndex(o => o.LockerBankID == id);
             return index;
         }
 
