@@ -39,29 +39,31 @@ namespace FensaZo.Shared.BL
         }
 
         /// <summary>
-        /// Only loads while the list is null, so the first field type asked for fills the list and
-        /// later types reuse whatever that load produced.
+        /// Loads a field type's stored recents into the shared list while that type has none in
+        /// it yet, keeping the items already loaded for other types.
         /// </summary>
         internal static void LoadRecentItems(string itemType)
         {
-            if (Items == null)
+            if (Items == null || !Items.Any(t => itemType.Equals(t.ItemType)))
             {
-                Items = new List<RecentItem>();
+                if (Items == null)
+                    Items = new List<RecentItem>();
                 string data = null;
                 try
                 {
                     data = SettingManager.GetUserSetting(SettingName(itemType));
                     if (!string.IsNullOrEmpty(data))
                     {
-                        // Parse failures are caught below and leave the list empty rather than
+                        // Parse failures are caught below and add nothing for this type rather than
                         // failing the caller.
-                        Items = RecentItem.DeserializeList(data);
-                        foreach (RecentItem item in Items)
+                        List<RecentItem> loaded = RecentItem.DeserializeList(data);
+                        foreach (RecentItem item in loaded)
                         {
                             // Each stored list holds a single type, so the type is stamped onto
                             // every item after parsing.
                             item.ItemType = itemType;
                         }
+                        Items.AddRange(loaded);
                     }
                 }
                 catch 
