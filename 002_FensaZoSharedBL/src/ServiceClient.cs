@@ -460,7 +460,8 @@ namespace FensaZo.Shared.BL
                     url = string.Format("{0}filter={1}", url, filter);
                 }
             } else if (sort != null || page != -1 || limit != -1) {
-                url += "?";
+                if (!url.Contains("?"))
+                    url += "?";
             }
             // The value -1 means "not set" for page and limit, and null means the same for sort.
             if(sort != null) {
