@@ -124,14 +124,14 @@ namespace FensaZo.Shared.BL
                     success = await DownloadTrans(meta, progressReporter);
                 }
 
-                // The locker results overwrite success, so a failure in an earlier step can be
-                // masked here, and any locker failure blocks UpdateLastSyncData.
+                // The locker results are combined with success, so an earlier failure is kept
+                // here, and any locker failure blocks UpdateLastSyncData.
                 if (g.IsLockerDefined)
                 {
-                    success = await LoadLockerBanks(progressReporter);
+                    success = await LoadLockerBanks(progressReporter) && success;
                     Logger.Log(LogSeverity.Info, string.Format("Download LoadLockerBanks. Success: {0} -- {1}", success, g.LockerBanks.Count));
 
-                    success = await LoadEnabledLockerBanks(progressReporter, true);
+                    success = await LoadEnabledLockerBanks(progressReporter, true) && success;
                     Logger.Log(LogSeverity.Info, string.Format("Download LoadEnabledLockerBanks. Success: {0} -- {1}", success, g.EnabledLockerBanks.Count));
                 }
 
@@ -202,8 +202,8 @@ namespace FensaZo.Shared.BL
 
                 if (g.IsLockerDefined)
                 {
-                    success = await LoadLockerBanks(progressReporter);
-                    success = await LoadEnabledLockerBanks(progressReporter, true);
+                    success = await LoadLockerBanks(progressReporter) && success;
+                    success = await LoadEnabledLockerBanks(progressReporter, true) && success;
                 }
 
                 // Do in the background so that sync window shows success sooner.
@@ -307,8 +307,8 @@ namespace FensaZo.Shared.BL
             List<AssetAlert> assetAlerts = new List<AssetAlert>();
             double totalApiCallTime = 0;
             int totalAlerts = 0;
-            // The request takes no filter or page, so every pass fetches the same full list. The
-            // existing alerts are replaced wholesale on each pass.
+            // The request takes no filter or page and fetches the full list, so a single pass is
+            // made. The existing alerts are replaced wholesale.
             do
             {
                 DateTime batchStartTime = DateTime.Now;
@@ -339,7 +339,7 @@ namespace FensaZo.Shared.BL
                     LoadAssetAlerts();
                 }
             }
-            while (success && assetAlerts.Count == DATA_BATCH_SIZE_CONTACT);
+            while (false);
             Logger.Log(LogSeverity.Info, string.Format("Finish. Success: {0}. Updated {1} ASSET ALERT", success, totalAlerts));
             Logger.LogTimeTaken(startTime, "TIME_DOWNLOAD_ASSET_ALERTS");
             Logger.LogTimeTakenForApiCalls(totalApiCallTime);
@@ -1128,10 +1128,10 @@ namespace FensaZo.Shared.BL
                 };
                 DataManager.SaveItem(cache);
             }
-            // This runs even when the download failed. Old valid rows for the table are deleted
+            // This runs only when the download succeeded. Old valid rows for the table are deleted
             // and every remaining row for it, including any stale invalid row, is flipped to
             // valid.
-            MarkNewDataCacheAsValid(dsd.ApiName);
+            if (success) MarkNewDataCacheAsValid(dsd.ApiName);
 
             return success;
 
@@ -1461,6 +1461,7 @@ namespace FensaZo.Shared.BL
                 else asset.ActualProofImage = null;
 
                 List<ImageItem> images = AssetManager.GetSyncPendingImages(assetID);
+                asset.ActualImages.Clear();
                 if (images != null)
                 {
                     foreach (ImageItem image in images)
@@ -1631,6 +1632,7 @@ namespace FensaZo.Shared.BL
                     else asset.ActualProofImage = null;
 
                     List<ImageItem> images = AssetManager.GetSyncPendingImages(assetID);
+                    asset.ActualImages.Clear();
                     if (images != null)
                     {
                         foreach (ImageItem image in images)
