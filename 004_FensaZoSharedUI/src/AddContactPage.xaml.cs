@@ -182,8 +182,10 @@ namespace FensaZo.Shared.UI
         {
             MobilePopupList sourceList = new MobilePopupList();
             sourceList.FieldName = nameof(vm.LocationFloor);
-            // Requires a building to be chosen first; with LocationBuilding or its Value null this
-            // line throws, and the floor list is filtered by the building's Value.
+            // Requires a building to be chosen first; with LocationBuilding or its Value null the
+            // search page is not opened, and the floor list is filtered by the building's Value.
+            if (vm.LocationBuilding == null || vm.LocationBuilding.Value == null)
+                return;
             sourceList.DataSourceID = (int)vm.LocationBuilding.Value.Value;
             vm.SelectedField = sourceList.FieldName;
             sourceList.Caption = TextResources.add_contact_floor_title;
@@ -198,8 +200,10 @@ namespace FensaZo.Shared.UI
         {
             MobilePopupList sourceList = new MobilePopupList();
             sourceList.FieldName = nameof(vm.LocationOffice);
-            // Requires a floor to be chosen first; with LocationFloor or its Value null this line
-            // throws, and the office list is filtered by the floor's Value.
+            // Requires a floor to be chosen first; with LocationFloor or its Value null the search
+            // page is not opened, and the office list is filtered by the floor's Value.
+            if (vm.LocationFloor == null || vm.LocationFloor.Value == null)
+                return;
             sourceList.DataSourceID = (int)vm.LocationFloor.Value.Value;
             vm.SelectedField = sourceList.FieldName;
             sourceList.Caption = TextResources.add_contact_office_title;
