@@ -181,8 +181,8 @@ namespace FensaZo.Shared.UI
 			label.IsVisible = false;
 			signatureImage.IsVisible = false;
 
-			// This test leaves out the asset setting, unlike the check in the constructor.
-			if (signatureDeliveryValue != "save_only" || signatureCheckpointValue != "no_signature")
+			// This test matches the check in the constructor.
+			if (signatureDeliveryValue != "save_only" || signatureCheckpointValue != "no_signature" || signatureAssetValue != "save_only")
 			{
 				SetSignButtonText(Resx.TextResources.form_btn_sign);
 
