@@ -310,9 +310,10 @@ namespace FensaZo.Shared.UI
                 {
                     vm.ResetRearLocker();
                 }
-                // Unfocus runs for any non-empty text, so each keystroke in this field ends
-                // editing and raises Unfocused, which runs the locker status check.
-                entry.Unfocus();
+                // Unfocus runs only once a locker bank was confirmed, so typing a name by hand
+                // does not end editing and run the locker status check on each keystroke.
+                if (vm.LockerBankScanned)
+                    entry.Unfocus();
 			}
 			// This logs on every text change, including empty text.
 			Logger.Track(
