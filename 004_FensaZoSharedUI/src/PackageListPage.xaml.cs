@@ -9,6 +9,8 @@ namespace FensaZo.Shared.UI {
         
         private PackageListViewModel vm = null;
 
+        private ToolbarItem searchIconToolbarItem = null;
+
         public PackageListPage (DropdownData recipientDD = null) : base (true) {
             
             InitializeComponent();
@@ -18,7 +20,7 @@ namespace FensaZo.Shared.UI {
             this.BindingContext = vm = new PackageListViewModel(this, recipientDD);
 
             if(PbDevice.CurrentLayout.CollectionType == CollectionType.PackageSorting) {
-                var searchIconToolbarItem = new ToolbarItem();
+                searchIconToolbarItem = new ToolbarItem();
                 searchIconToolbarItem.Icon = "search_icon_white.png";
                 searchIconToolbarItem.Clicked += SearchIcon_Clicked;
             }
@@ -64,8 +66,11 @@ namespace FensaZo.Shared.UI {
 
         private void UpdatePackageListToolbarItems() {
             // The toolbar is cleared first so that rebuilding it after an account change does not
-            // duplicate buttons. Buttons are added in the order print, edit, details.
+            // duplicate buttons. Buttons are added in the order search, print, edit, details.
             ToolbarItems.Clear();
+
+            if(searchIconToolbarItem != null)
+                ToolbarItems.Add(searchIconToolbarItem);
 
             if(vm.ActionToolbar.ShowPrintLabel == true) {
                 var printLabelMenu = new ToolbarItem();
