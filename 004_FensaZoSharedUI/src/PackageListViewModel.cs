@@ -167,8 +167,8 @@ namespace FensaZo.Shared.UI
             // counts items that are no longer visible.
             DeselectAll();
             // Case-sensitive substring match on the tracking number. A null search text or a null
-            // DisplayText1 makes Contains throw.
-            FilteredItems = NonFilteredItems.FindAll(o => o.DisplayText1.Contains(_searchText));
+            // DisplayText1 is treated as an empty string.
+            FilteredItems = NonFilteredItems.FindAll(o => (o.DisplayText1 ?? string.Empty).Contains(_searchText ?? string.Empty));
         }
 
         public void OnItemSelected(object sender, EventArgs args)
