@@ -361,8 +361,8 @@ namespace FensaZo.Shared.UI
                 }
             }
    
-            // Errors are only logged; IsDiscovering stays true until the handler reports
-            // DiscoveryFinished.
+            // Errors are logged and clear IsDiscovering; otherwise it stays true until the
+            // handler reports DiscoveryFinished.
             try
             {
                 await printerDiscovery.EnableBluetooth();
@@ -372,6 +372,7 @@ namespace FensaZo.Shared.UI
             {
                 var errorMessage = "Error discovering printers: " + e.Message;
                 Logger.Log(LogSeverity.info, errorMessage);
+                IsDiscovering = false;
             }
 
            
@@ -481,6 +482,7 @@ namespace FensaZo.Shared.UI
             else
             {
                 oldPrinter.Name = d.Name;
+                oldPrinter.DiscoveredTime = DateTime.Now;
             }
         }
 
