@@ -110,7 +110,11 @@ namespace FensaZo.Shared.UI
                 Device.BeginInvokeOnMainThread(async () =>
                 {
                     // Analysis is stopped first so further frames read while the pop is in
-                    // progress cannot raise more results.
+                    // progress cannot raise more results; results already queued are ignored.
+                    if (!zxing.IsAnalyzing)
+                    {
+                        return;
+                    }
                     zxing.IsAnalyzing = false;
                     app.LastScanResult = result;
                     app.PageResult = PageResults.Success;
