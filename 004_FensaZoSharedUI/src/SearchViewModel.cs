@@ -474,10 +474,10 @@ namespace FensaZo.Shared.UI
                     {
                         var recent = new List<DropdownData>();
                         var custom = g.DataSources[datasourceID];
-                        // This assumes the current asset has a property for this custom field.
-                        // Find returns null otherwise.
+                        // The current asset may have no property for this custom field, in which
+                        // case Find returns null.
                         var property = g.CurrentAsset.CustomProperties.Find(o=>o.CustomFieldID == datasourceID);
-                        if (!string.IsNullOrEmpty(property.Value))
+                        if (!string.IsNullOrEmpty(property?.Value))
                         {
                             var displayData = custom.Find(o => o.DisplayText1 == property.Value);
                             // When the stored value is not in the data source, it is kept as a
