@@ -57,6 +57,7 @@ namespace FensaZo.Shared.UI
 		    LastItemSelected = GetSelectedItem(Options);
 		    SetOnItemSelectedEvent(Options, OnItemSelected);
 		    UpdateSelectedCount();
+		    UpdateTitle();
 	    }
 
 	    /// <summary>
