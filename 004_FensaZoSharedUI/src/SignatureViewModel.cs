@@ -60,10 +60,9 @@ namespace FensaZo.Shared.UI
             Status = status;
             IsSaving = false;
             // Starts dirty to lock orientation while the page appears, then clears after 100 ms on
-            // a thread-pool continuation. That continuation fires property changes off the UI
-            // thread.
+            // the UI thread.
             IsSignatureDirty = true;
-            Task.Delay(100).ContinueWith(t => IsSignatureDirty = false);
+            Task.Delay(100).ContinueWith(t => Device.BeginInvokeOnMainThread(() => IsSignatureDirty = false));
             ((PbContentPage)this.CurrentPage).Orientation = PageOrientation.Unspecified;
         }
 
