@@ -34,8 +34,7 @@ namespace FensaZo.Shared.UI
                 // The click event for this button created inside the method below:
                 SetupButtonStackForPage();
 
-                // A null package skips all tab and sidebar setup, but line 79 still reads
-                // g.Package.PackageId, so a null package ends in the catch below with an alert.
+                // A null package skips all tab and sidebar setup and the icon load.
                 g.Package = RuleEngine.GetInstance().GetExecutingPackage();
                 if (g.Package != null)
                 {
@@ -91,7 +90,8 @@ namespace FensaZo.Shared.UI
                 }
 
                 g.SaveInProgressPackageSettings();
-                CurrentPage.TryLoadIcon(g.Package.PackageId);
+                if (g.Package != null)
+                    CurrentPage.TryLoadIcon(g.Package.PackageId);
                 // These trigger flags are reset on every successful load, so a forced refresh or
                 // launch reason is used for one page load only.
                 Triggers.GetInstance().ForceRefresh = false;
@@ -181,9 +181,9 @@ namespace FensaZo.Shared.UI
                     RuleEngine.GetInstance().RefreshAllVisibleActions(g.Package);
                 }
                 g.SaveInProgressPackageSettings();
-                // As in the other constructor, a null package reaches this line and is caught
-                // below.
-                CurrentPage.TryLoadIcon(g.Package.PackageId);
+                // As in the other constructor, a null package skips the icon load.
+                if (g.Package != null)
+                    CurrentPage.TryLoadIcon(g.Package.PackageId);
                 Triggers.GetInstance().ForceRefresh = false;
                 Triggers.GetInstance().DisableForceRefresh = true;
                 Triggers.GetInstance().LaunchReason = LaunchReason.None;
