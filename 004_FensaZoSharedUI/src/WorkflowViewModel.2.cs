@@ -36,7 +36,12 @@ namespace FensaZo.Shared.UI
 
                     // Reset locker stuff if workflow and person has changed
                     if (g.CurrentLayout.WorkFlowType == WorkFlowType.New)
+                    {
+                        var reservedLockerNumber = asset.LockerNumber;
                         ResetLockerDetails(true);
+                        if (!IsRearLoading)
+                            asset.LockerNumber = reservedLockerNumber;
+                    }
                     if (IsRearLoading)
                     {
                         //clear Locker details if not loaded from server again
@@ -71,7 +76,9 @@ namespace FensaZo.Shared.UI
 
 			if (CurrentFormItem.Field.FieldName == "locker_bank")
             {
+                var reservedLockerNumber = asset.LockerNumber;
                 ResetLockerDetails(true);
+                asset.LockerNumber = reservedLockerNumber;
 				// Freeing the locker and reloading availability run off the UI thread.
 				// SetLockerTypes posts its UI changes back to the main thread itself.
 				Task.Run(async () =>
@@ -339,7 +346,7 @@ namespace FensaZo.Shared.UI
                 // The bank is found by the scanned bank number among the enabled banks.
                 var lockerBank = g.EnabledLockerBanks.Find(o => o.LockerBankNumber == lockerBankNumber);
 				asset.RearLockerNumber = $"{lockerNo}";
-				asset.LockerBankID = lockerBank.LockerBankID;
+				asset.LockerBankID = lockerBank?.LockerBankID;
 				asset.LockerNumber = lockerNo;
                 LockerBankDropoDownFormItem?.SetBinding();
                 asset.LockerBankNumber = lockerBank?.LockerBankNumber;
