@@ -29,6 +29,7 @@ namespace FensaZo.Shared.UI
             bool isDelivered = asset.IsDelivered;
             bool isCheckpoint = asset.IsCheckpointed;
             bool isAssetCheckpoint = g.CurrentCollectionType == CollectionType.Asset;
+            bool isSignButtonVisible = isDelivered;
 
             if (DeliveredToFormItem != null)
                 SetFormItemVisible(DeliveredToFormItem, isDelivered);
@@ -111,6 +112,7 @@ namespace FensaZo.Shared.UI
                 SetFormItemVisible(LockerTypeFormItem, true);
                 SetFormItemVisible(LockerSizeFormItem, true);
                 SetFormItemVisible(ReserveLockerField, true);
+                isSignButtonVisible = isSignatureVisible;
 
                 if (SignatureFormItem != null)
                 {
@@ -133,7 +135,7 @@ namespace FensaZo.Shared.UI
 
             // Multiple proof of delivery replaces the separate sign and photo buttons with one
             // assign button, so those two are hidden here even if set visible above. Otherwise the
-            // sign and photo buttons are shown again, whatever the status decided earlier.
+            // sign and photo buttons keep the visibility the status decided earlier.
             if (GetProofOfDeliveryButton != null && g.Settings.IsMultipleProofDelivery)
             {
                 SetFormItemVisible(GetProofOfDeliveryButton, true);
@@ -145,8 +147,8 @@ namespace FensaZo.Shared.UI
             else
             {
                 GetProofOfDeliveryButton?.SetAssignButtonVisible(false);
-                SignatureFormItem?.SetSignButtonVisible(true);
-                ProofOfDeliveryImage?.SetTakePictureButtonVisible(true);
+                SignatureFormItem?.SetSignButtonVisible(isSignButtonVisible);
+                ProofOfDeliveryImage?.SetTakePictureButtonVisible(isDelivered);
             }
 
             // Update selected signature layout to required
