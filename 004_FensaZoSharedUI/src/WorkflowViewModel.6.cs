@@ -391,6 +391,7 @@ namespace FensaZo.Shared.UI
             LockerBankScanned = true;
             var lockerBankNumber = string.Empty;
             var lockerNo = string.Empty;
+            int lockerNumber = 0;
             Logger.Log(LogSeverity.Info, $"Barcode Value: {scanData}");
 
             try
@@ -400,6 +401,7 @@ namespace FensaZo.Shared.UI
                 var barcodeDetails = JsonConvert.DeserializeObject<Dictionary<string, string>>(scanData);
                 barcodeDetails.TryGetValue("manufactureID", out lockerBankNumber);
                 barcodeDetails.TryGetValue("manufacturerLockerID", out lockerNo);
+                lockerNumber = int.Parse(lockerNo);
                 
             }
             catch (Exception ex)
@@ -417,7 +419,6 @@ namespace FensaZo.Shared.UI
             
             Device.BeginInvokeOnMainThread(async () =>
             {
-                int lockerNumber = int.Parse(lockerNo);
                 // Enabled banks are searched first, then all downloaded banks.
                 var locker = g.EnabledLockerBanks.Find(o => o.LockerBankNumber == lockerBankNumber);
 
