@@ -39,6 +39,12 @@ namespace FensaZo.Shared.UI
 			AssignedLockerFormItem.SetBinding();
 			SetFormItemEnabled(AssignedLockerFormItem, true);
 			LockerBank lb = My.EnabledLockerBanks.Find(o => o.LockerBankID == asset.LockerBankID);
+			if (lb == null)
+			{
+				SetFormItemEnabled(AssignedLockerFormItem, false);
+				ShowProcessingDialog(TextResources.loading_lockers_txt, false);
+				return;
+			}
 			asset.LockerBankNumber = lb.LockerBankNumber;
 			string availableUrl = string.Concat("locker_bank=", lb?.LockerBankNumber);
 			bool requiresAccessbile = false;
