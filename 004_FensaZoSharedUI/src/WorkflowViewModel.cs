@@ -576,6 +576,7 @@ namespace FensaZo.Shared.UI
             if (resetLockers)
             {
                 g.SelectedLockerBanks.Clear();
+                ResetLockerDropdownDataSource();
             }
 
             g.LockerSessionCookie = null;
