@@ -279,7 +279,7 @@ namespace FensaZo.Shared.UI
                     message = string.Format(messageTemplate, displayTrackingNumber, a.LockerFullName);
                     negativeButton = TextResources.button_close;
                 }
-                else if (g.CurrentWorkFlowType == WorkFlowType.Outbound || g.CurrentWorkFlowType == WorkFlowType.Inventory || asset.IsDelivered)
+                else if (g.CurrentWorkFlowType == WorkFlowType.Outbound || g.CurrentWorkFlowType == WorkFlowType.Inventory || (asset.IsDelivered && (g.CurrentWorkFlowType != WorkFlowType.Deliver || IsManifest)))
                 {
                     title = TextResources.form_deliver_duplicate_scan_dialog_title;
                     messageTemplate = TextResources.form_deliver_duplicate_scan_dialog_message;
