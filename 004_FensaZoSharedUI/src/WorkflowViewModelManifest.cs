@@ -55,9 +55,9 @@ namespace FensaZo.Shared.UI
                     _searchText = string.Empty;
                 if (SetProperty(ref _searchText, value?.Trim(), nameof(SearchText)))
                 {
-                    // Runs on a worker thread so typing is not blocked; the untrimmed value is
+                    // Runs on a worker thread so typing is not blocked; the trimmed value is
                     // passed and DoSearch throttles it.
-                    Task.Run(() => DoSearch(value));
+                    Task.Run(() => DoSearch(value?.Trim()));
                 }
             }
         }
