@@ -113,9 +113,15 @@ namespace FensaZo.Tests
             RecentItemManager.AddRecentItem("LocationID", locations.Find(3));
 
             Assert.Equal(new[] { 3, 5 }, RecentItemManager.GetRecentItems("LocationID").Select(o => o.ID).ToArray());
+            // stored, then read back after another field type's recents were loaded first
+            RecentItemManager.SaveRecentItems("LocationID");
+            RecentItemManager.Reset();
+            RecentItemManager.GetRecentItems("carrier_id");
+            Assert.Equal(new[] { 3, 5 }, RecentItemManager.GetRecentItems("LocationID").Select(o => o.ID).ToArray());
 
             var recipients = new ContactLookup(ContactType.Recipient);
             Assert.Equal(new[] { "Dana Lee" }, (await recipients.StartsWith("da")).Select(o => o.DisplayText1).ToArray());
+            Assert.Equal(new[] { "Dana Lee" }, (await recipients.StartsWith("dana l")).Select(o => o.DisplayText1).ToArray());
             Assert.Equal(new[] { "Dana Lee" }, (await recipients.Contains("lee")).Select(o => o.DisplayText1).ToArray());
             // senders are not recipients; Priya Nair is both
             Assert.Equal(new[] { "Dana Lee", "Omar Haddad", "Priya Nair" }, (await recipients.GetAll()).Select(o => o.DisplayText1).ToArray());

@@ -102,6 +102,24 @@ namespace FensaZo.Tests
         }
 
         [Fact]
+        public async Task AFailedDownloadKeepsTheCachedCarriersAndTheLastSyncDate()
+        {
+            await SignIn("anna.clerk@northwind.example", "Parcel#2024");
+            Assert.True(await SyncManager.Sync(null));
+            var lastSync = g.Settings.LastSyncDate;
+            // the server fails the carrier download; the locker calls still succeed
+            lock (store.Sync)
+                store.Tables.Remove("carrier");
+            g.Settings.IsSyncSystemDataRequired = true;
+
+            Assert.False(await SyncManager.Sync(null));
+
+            Assert.Contains(g.Carriers, o => o.DisplayText1 == "UPS");
+            Assert.Equal(lastSync, g.Settings.LastSyncDate);
+            Assert.True(g.Settings.IsSyncSystemDataRequired);
+        }
+
+        [Fact]
         public async Task WithoutNetworkTheHomeSyncIsNotAttempted()
         {
             await SignIn("anna.clerk@northwind.example", "Parcel#2024");
