@@ -75,11 +75,13 @@ namespace FensaZo.Shared.UI.Pages
 
         private void FloorFocused(object sender, FocusEventArgs e)
         {
+            if (vm.LocationBuilding == null)
+                return;
             this.vm.KeepOpen = true;
             MobilePopupList listInfo = new MobilePopupList();
             listInfo.FieldName = "LocationFloor";
-            // Needs a building already chosen; with LocationBuilding null this line throws, so the
-            // entry's IsEnabled binding must keep it off until then.
+            // Needs a building already chosen; with LocationBuilding null the search page is not
+            // opened.
             listInfo.DataSourceID = vm.LocationBuilding.Value;
             vm.SelectedField = listInfo.FieldName;
             listInfo.Caption = Localization.Resx.TextResources.add_contact_floor_title;
@@ -92,11 +94,13 @@ namespace FensaZo.Shared.UI.Pages
 
         private void OfficeFocused(object sender, FocusEventArgs e)
         {
+            if (vm.LocationFloor == null)
+                return;
             this.vm.KeepOpen = true;
             MobilePopupList listInfo = new MobilePopupList();
             listInfo.FieldName = "LocationOffice";
-            // Same rule one level down: the office list is filtered by the chosen floor and throws
-            // if none is set.
+            // Same rule one level down: the office list is filtered by the chosen floor and is not
+            // opened if none is set.
             listInfo.DataSourceID = vm.LocationFloor.Value;
             vm.SelectedField = listInfo.FieldName;
             listInfo.Caption = Localization.Resx.TextResources.add_contact_office_title;
