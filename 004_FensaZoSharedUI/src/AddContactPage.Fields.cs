@@ -3,8 +3,8 @@ using Xamarin.Forms;
 namespace FensaZo.Shared.UI
 {
     /// <summary>
-    /// The named views that InitializeComponent (AddContactPage.2.xaml.cs) builds in code; the page
-    /// has no XAML, so they are declared here instead of by the XAML generator.
+    /// The named views that InitializeComponent (AddContactPage.InitializeComponent.cs) builds
+    /// in code; the page has no XAML, so they are declared here instead of by the XAML generator.
     /// </summary>
     public partial class AddContactPage
     {
