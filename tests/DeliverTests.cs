@@ -18,7 +18,7 @@ using static FensaZo.Tests.TestApp;
 namespace FensaZo.Tests
 {
     /// <summary>
-    /// Deliver (issue step 7): a group delivery on the stand-in device, from the scans to the
+    /// Deliver: a group delivery on the stand-in device, from the scans to the
     /// server, with a signature and a photo, against the stand-in server started in-process; and
     /// the rule that hides save while a delivery proof is required.
     /// </summary>

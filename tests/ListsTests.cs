@@ -13,7 +13,7 @@ using Xunit;
 namespace FensaZo.Tests
 {
     /// <summary>
-    /// Lists (issue step 8): adding a contact and its upload, the lookups behind the search page,
+    /// Lists: adding a contact and its upload, the lookups behind the search page,
     /// and the manifest filter, against the stand-in server started in-process, the app pointed
     /// at it through Setting.ServerURL.
     /// </summary>

@@ -8,7 +8,7 @@ using Xunit;
 namespace FensaZo.Tests
 {
     /// <summary>
-    /// Lockers (issue step 9): reserve, refresh and free a locker, and a locker in use, through
+    /// Lockers: reserve, refresh and free a locker, and a locker in use, through
     /// the app's SyncManager calls against the stand-in server started in-process.
     /// </summary>
     [Collection("App")]

@@ -10,7 +10,7 @@ using Xunit;
 namespace FensaZo.Tests
 {
     /// <summary>
-    /// Home page sync (issue step 5): the app's SyncManager against the stand-in server started
+    /// Home page sync: the app's SyncManager against the stand-in server started
     /// in-process, the app pointed at it through Setting.ServerURL.
     /// </summary>
     [Collection("App")]

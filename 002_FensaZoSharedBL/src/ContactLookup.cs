@@ -82,10 +82,8 @@ namespace FensaZo.Shared.BL
 			string namePattern;
 			if (filterType == FilterType.StartsWith)
 			{
-				// Bug 78246
-				// This method is typically used for Autocomplete. So, we remove extra spaces.
-				// Usually the Bind method replaces spaces with %, but it doesn't when starts with
-				// is used. So this is a workaround.
+				// This method is typically used for Autocomplete. Surrounding spaces are trimmed
+				// and each space becomes "% ", so "dana l" becomes "dana% l%".
 				name = name.Trim().Replace(" ", "% ");
 				namePattern = name + "%";
 			}
