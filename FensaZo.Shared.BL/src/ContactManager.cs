@@ -372,7 +372,6 @@ namespace FensaZo.Shared.BL
                 fullName = null;
             }
 
-            // changed from BRADELIN-3280 for BRADELIN-3596
             var whereText = $"{Contact.LocationIDColumn}=?";
             // Arguments go in placeholder order: the new full name, the new ID, then the original
             // LocationID for the where clause.

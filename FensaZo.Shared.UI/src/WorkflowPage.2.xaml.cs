@@ -43,7 +43,7 @@ namespace FensaZo.Shared.UI
 
                     // init the page
                     g.InitSidebarToolbar(g.Package);
-                    g.InitPackageStateIndicator();// SSTOMOB-107
+                    g.InitPackageStateIndicator();
 
                     // Tabs stay hidden when TabList is empty; any single tab makes the tab bar
                     // visible.
@@ -75,7 +75,7 @@ namespace FensaZo.Shared.UI
                     // Not awaited; the scroll restore runs on its own after the constructor
                     // carries on.
                     scrollView.ScrollToAsync(0, contentOffsetY, false);
-                    InitSidebarEvents();//SSTOMOB-711 - Sidebar errors
+                    InitSidebarEvents();
                     // Locking is tried only after the tabs and sidebar events are wired up.
                     g.AttemptToLockPackage();
 
@@ -135,7 +135,7 @@ namespace FensaZo.Shared.UI
                 g.Settings.HiddenPackageValue = packageValue;
                 SetupButtonStackForPage();
 
-                //SSTOMOB-252 fix code for resetting the UI based on prev/next wHere condition fails
+                // Resets the UI based on prev/next where the condition fails
                 g.Package = RuleEngine.GetInstance().GetExecutingPackage();
                 if (g.Package != null)
                 {
@@ -144,7 +144,7 @@ namespace FensaZo.Shared.UI
 
                     // init the page
                     g.InitSidebarToolbar(g.Package);
-                    g.InitPackageStateIndicator();// SSTOMOB-107
+                    g.InitPackageStateIndicator();
 
                     layoutTabs.IsVisible = false; // Assume there are no tabs
                     tabControl.Headers = new List<string>();
@@ -170,7 +170,7 @@ namespace FensaZo.Shared.UI
                             tabControl.SelectedIndex = g.Package.TabList.IndexOf(tab);
                     }
                     scrollView.ScrollToAsync(0, contentOffsetY, false);
-                    InitSidebarEvents();//SSTOMOB-711 - Sidebar errors
+                    InitSidebarEvents();
                     g.AttemptToLockPackage();
 
                     // Don't do this too soon.  Android had a problem with stack intitalize
