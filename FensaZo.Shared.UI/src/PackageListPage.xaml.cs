@@ -19,7 +19,7 @@ namespace FensaZo.Shared.UI {
             // that method reads vm.ActionToolbar.
             this.BindingContext = vm = new PackageListViewModel(this, recipientDD);
 
-            if(PbDevice.CurrentLayout.CollectionType == CollectionType.PackageSorting) {
+            if(g.CurrentLayout.CollectionType == CollectionType.PackageSorting) {
                 searchIconToolbarItem = new ToolbarItem();
                 searchIconToolbarItem.Icon = "search_icon_white.png";
                 searchIconToolbarItem.Clicked += SearchIcon_Clicked;
@@ -47,7 +47,7 @@ namespace FensaZo.Shared.UI {
             // Packages are reloaded only when a page opened from here reported a package change.
             // OnDisappearing resets PageResult to None, so each result triggers at most one
             // reload.
-            if(PbDevice.PageResult == PageResults.PackageChange) {
+            if(g.PageResult == PageResults.PackageChange) {
                 vm.LoadAssets();
             }
         }
@@ -61,7 +61,7 @@ namespace FensaZo.Shared.UI {
                 vm.PopAllModals();
 
             // This resets PageResult even when the modals are kept open.
-            PbDevice.PageResult = PageResults.None;
+            g.PageResult = PageResults.None;
         }
 
         private void UpdatePackageListToolbarItems() {

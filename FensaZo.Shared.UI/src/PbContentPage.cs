@@ -16,8 +16,6 @@ namespace FensaZo.Shared.UI
     {
         public static Data g { get { return Data.Instance; } }
         public static Data Global => g;
-        protected static Data PbDevice => g;
-        protected static Data app => g;
         public bool IsAndroid { get { return Device.RuntimePlatform == Device.Android; } }
         public bool IsIos { get { return Device.RuntimePlatform == Device.iOS; } }
 

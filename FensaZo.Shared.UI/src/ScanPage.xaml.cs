@@ -116,8 +116,8 @@ namespace FensaZo.Shared.UI
                         return;
                     }
                     zxing.IsAnalyzing = false;
-                    app.LastScanResult = result;
-                    app.PageResult = PageResults.Success;
+                    g.LastScanResult = result;
+                    g.PageResult = PageResults.Success;
                     // Pops without animation, which raises OnDisappearing and turns scanning off.
                     await Navigation.PopAsync(false);
                 });

@@ -21,7 +21,6 @@ namespace FensaZo.Shared.UI
     public class ViewModelBase : BaseViewModel
     {
         public static Data g => Data.Instance;
-        public static Data My => Data.Instance;
 
         public bool IsAndroid
         {

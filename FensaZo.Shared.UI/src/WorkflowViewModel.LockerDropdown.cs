@@ -38,7 +38,7 @@ namespace FensaZo.Shared.UI
 			asset.LockerNumber = null;
 			AssignedLockerFormItem.SetBinding();
 			SetFormItemEnabled(AssignedLockerFormItem, true);
-			LockerBank lb = My.EnabledLockerBanks.Find(o => o.LockerBankID == asset.LockerBankID);
+			LockerBank lb = g.EnabledLockerBanks.Find(o => o.LockerBankID == asset.LockerBankID);
 			if (lb == null)
 			{
 				SetFormItemEnabled(AssignedLockerFormItem, false);
@@ -60,15 +60,15 @@ namespace FensaZo.Shared.UI
 			// The accessibility filter runs after the fetch, so the empty check below counts only
 			// lockers this recipient can use.
 			if (requiresAccessbile)
-				My.AvailabledReserveLockers.RemoveAll(o => !o.IsAccessible);
+				g.AvailabledReserveLockers.RemoveAll(o => !o.IsAccessible);
 			asset.LockerBankNumber = lb.LockerBankNumber;
 			OnPropertyChanged("LockerFullName");
 			LockerBarcodeFormItem.SetBinding();
 			// The locker field stays disabled when nothing is free, so an empty list cannot be
 			// picked from.
-			SetFormItemEnabled(AssignedLockerFormItem, My.AvailabledReserveLockers.Count > 0);
+			SetFormItemEnabled(AssignedLockerFormItem, g.AvailabledReserveLockers.Count > 0);
 			ShowProcessingDialog(TextResources.loading_lockers_txt, false);
-			if (My.AvailabledReserveLockers.Count == 0)
+			if (g.AvailabledReserveLockers.Count == 0)
 			{
 				string title = TextResources.rear_locker_full_title;
 				string message = TextResources.locker_full_msg;

@@ -154,8 +154,8 @@ namespace FensaZo.Shared.UI.ViewModels
 			// With nothing chosen, the value is whatever a new DropdownData holds by default, and
 			// that value is still looked up for a full name.
 			dd.DisplayText1 = LocationManager.GetLocationFullName(dd.Value);
-			My.CurrentSelectedItem = dd;
-			// The result is handed back through My.CurrentSelectedItem before all modals are
+			g.CurrentSelectedItem = dd;
+			// The result is handed back through g.CurrentSelectedItem before all modals are
 			// closed.
 			await PopAllModals();
 		}
