@@ -174,10 +174,11 @@ namespace FensaZo.Shared.UI
 		public bool IsStatusTextVisibleLandscape => IsStatusTextVisible && IsLandscape;
 
 		/// <summary>
-		///     Gets a value indicating whether [is signature required].
+		///     Gets a value indicating whether the Skip button shows (SignaturePage binds it): with
+		///     multiple proof delivery, a signature that is not required may be skipped.
 		/// </summary>
 		/// <value>
-		///     <c>true</c> if [is signature required]; otherwise, <c>false</c>.
+		///     <c>true</c> if the signature may be skipped; otherwise, <c>false</c>.
 		/// </value>
 		public bool IsSignatureRequired => g.Settings.IsMultipleProofDelivery && !g.Settings.IsSignatureRequired;
 
