@@ -35,6 +35,9 @@ namespace FensaZo.Tests
             // Does not match the pattern, so it adds nothing.
             g.DecodeFormats.Add(Format(2, "^[0-9]{18}$", 18, 18,
                 new DecodeField { DecodeFormatId = 2, FieldName = "carrier_name", HardcodedValue = "FedEx" }));
+            // Matches, but its slice runs past the barcode's end: it adds nothing, and the others stand.
+            g.DecodeFormats.Add(Format(5, "^1z", 18, 18,
+                new DecodeField { DecodeFormatId = 5, FieldName = "tracking_number", SliceFrom = 10, SliceTo = 30 }));
 
             var assets = await DecodeManager.DecodeAsync("1z999aa10123456784");
 

@@ -215,9 +215,17 @@ namespace FensaZo.Tests
                 Assert.Contains("#imagePreview (image png 40x30)", Run(device, "tap \"png 40x30\""));
                 Run(device, "tap buttonDelete");
                 Assert.DoesNotContain("PbImage", Run(device, "answer OK"));
+                // the deleted photo no longer counts against the one photo allowed
+                Assert.Contains("CameraPage", Run(device, "tap toolbarTakePicture"));
+                Run(device, "back");
                 Run(device, "back");
                 Run(device, "tap buttonSave");
-            }, WorkFlowType.Edit);
+            }, WorkFlowType.Edit, () =>
+            {
+                var max = g.Settings.MaxImages;
+                g.Settings.MaxImages = 1;
+                return () => g.Settings.MaxImages = max;
+            });
 
             Assert.True(await SyncManager.SyncTrans(null));
 

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Android.OS;
@@ -99,6 +101,41 @@ namespace FensaZo.Tests
                     device.Shutdown();
                 }
             });
+        }
+
+        [Fact]
+        public void TheEncryptedDatabaseOfThePreviousVersionIsMigratedAtStart()
+        {
+            TestApp.Init();
+            // a device of its own in another process, as the database opens once a process
+            string home = Path.Combine(TestApp.DataFolder, "upgrade-" + Guid.NewGuid().ToString("N"));
+            string files = Path.Combine(home, ".local", "share", "com.pb.fensazo", "files");
+            Directory.CreateDirectory(home);
+            StartDevice(home, "type entryUsername anna.clerk@northwind.example\ntype entryPassword Parcel#2024\ntap buttonSignIn\nquit\n");
+            File.Move(Path.Combine(files, LocalDatabase.GetDbFilename(7)), Path.Combine(files, LocalDatabase.GetDbFilename(6)));
+
+            string screen = StartDevice(home, "quit\n");
+
+            Assert.StartsWith("== HomePage", screen);
+            Assert.False(File.Exists(Path.Combine(files, LocalDatabase.GetDbFilename(6))));
+        }
+
+        /// <summary>Runs the stand-in device in a process of its own with the home folder; returns what it printed.</summary>
+        private static string StartDevice(string home, string commands)
+        {
+            string device = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "Device", "bin", "Debug", "net10.0", "Device.dll");
+            var start = new ProcessStartInfo("dotnet", device) { RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.Environment["HOME"] = home;
+            // the device names the app's files folder itself, from its home
+            start.Environment.Remove("XDG_CONFIG_HOME");
+            using (var process = Process.Start(start))
+            {
+                process.StandardInput.Write(commands);
+                process.StandardInput.Close();
+                string printed = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return printed;
+            }
         }
     }
 }

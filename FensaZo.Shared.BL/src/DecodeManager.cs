@@ -125,7 +125,16 @@ namespace FensaZo.Shared.BL
                         break;  // don't waste time, we found a bad scan, set the barcode flag (below) and User Warning (see ScanHomePage.BarCode_Complete())
                     }
 
-                    var decode = ProcessDecodeFields(barcode, format);
+                    Decode decode = null;
+                    try
+                    {
+                        decode = ProcessDecodeFields(barcode, format);
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Log("Decoder.Decode", LogSeverity.Error, $"Decoding error - DecodeID {format.DecodeFormatId}, Barcode {barcode}", e);
+                        // continue on
+                    }
                     // Decodes without a tracking number are dropped.
                     if (decode != null && !string.IsNullOrEmpty(decode.TrackingNumber))
                     {
@@ -263,7 +272,7 @@ namespace FensaZo.Shared.BL
                 if (start != null && end != null)
                 {
                     // SliceTo is an exclusive end. For example, a slice from 2 to 5 takes 3
-                    // characters. Out-of-range bounds throw, and they are not caught here.
+                    // characters. Out-of-range bounds throw; Decode drops this format's decode.
                     var length = end.Value - start.Value;
                     value = ((string) value).Substring(start.Value, length);
                 }

@@ -108,7 +108,7 @@ namespace FensaZo.Shared.BL
 
                 // Runs even if opening the new database failed, since it is outside the try; it
                 // needs db, which is null if DependencyService lookup threw.
-                UpgradeDB();
+                UpgradeDB(IsEncrypted);
             }
         }
 
@@ -129,8 +129,7 @@ namespace FensaZo.Shared.BL
 
                     //open connection to old db
                     string oldKey = string.Empty;
-                    // Called without arguments, so isEncrypted is false and the old database is
-                    // opened with an empty key.
+                    // An encrypted device opens the old database with the same device key.
                     if (isEncrypted) oldKey = KeyManager.GetKey();
                     conn = db.GetConnection(oldFile, LICENSE_KEY, oldKey, false);
 

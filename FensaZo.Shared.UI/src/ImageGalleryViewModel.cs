@@ -74,7 +74,7 @@ namespace FensaZo.Shared.UI
 		    g.IsPackageImages = true;
           
             // g.MaxImagesInGroup is read as the current image count; it goes down by one per
-            // deleted image in DeleteSelected.
+            // deleted image in DeleteSelected and in the preview's delete.
             int currentImageCount=g.MaxImagesInGroup;
 
             if (currentImageCount>= g.Settings.MaxImages)

@@ -220,6 +220,7 @@ namespace FensaZo.Shared.UI
                     ImageItem imageItem = (ImageItem)_pageInstance.SelectedItem;
                     AssetManager.DeleteAssetImage(imageItem);
                     g.Images.Remove(imageItem);
+                    g.MaxImagesInGroup--;
                 }
                 g.PageResult = PageResults.PictureDelete;
                 await PageInstance.Navigation.PopAsync();

@@ -242,9 +242,9 @@ namespace FensaZo.Shared.UI
                     ? TextResources.sig_pkg_count
                     : TextResources.sig_asset_count;
 
-                // The count shown comes from the current asset group, not from PackageCount, which
-                // only decides whether the text is visible.
-                return string.Format(formatString, g.CurrentAssetGroup.Count);
+                // PackageCount is the count the page was opened with; it also decides whether the
+                // text is visible.
+                return string.Format(formatString, PackageCount);
             }
         }
 

@@ -133,7 +133,7 @@ namespace FensaZo.Shared.UI
             }
             else
             {
-                DoSave();
+                await DoSave();
             }
         }
 

@@ -41,6 +41,7 @@ namespace FensaZo.Shared.UI
                 catch (Exception ex)
                 {
                     Logger.Log(LogSeverity.Error, $"ERR_GROUP_SAVE count: {count} ", ex);
+                    ShowToast(TextResources.package_details_save_error);
                 }
                 finally
                 {

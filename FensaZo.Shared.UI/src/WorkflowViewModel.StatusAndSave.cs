@@ -178,9 +178,8 @@ namespace FensaZo.Shared.UI
             }
             else
             {
-                // DoSave is not awaited: ClosePage can run before the server save and validation
-                // have finished.
-                DoSave();
+                // The save and its validation finish before the page may close.
+                await DoSave();
                 if (CloseOnSave)
                 {
                     await ClosePage();
